@@ -1,0 +1,103 @@
+using System.Collections.Concurrent;
+using System.ComponentModel;
+using System.Runtime.CompilerServices;
+
+namespace DalveTra.Core.ObjectHandling
+{
+    /// <summary>
+    /// Stores property values per property name and raises the parent's PropertyChanged only when a
+    /// stored value differs from the last one notified.
+    /// </summary>
+    public class NotifyProperty
+    {
+        private dynamic parent;
+        private ConcurrentDictionary<string, PropertyValues> dictionary = new ConcurrentDictionary<string, PropertyValues>();
+
+        public NotifyProperty(object parent)
+        {
+            this.parent = parent;
+        }
+
+        internal class PropertyValues
+        {
+            internal dynamic OldValue;
+            internal dynamic currentValue;
+        }
+
+        /// <summary>
+        /// A name not yet stored is recorded with the default, so later Gets return it and the
+        /// first Set compares against it without notifying on creation here.
+        /// </summary>
+        public object Get(object defaultValue, [CallerMemberName] string propertyName = "")
+        {
+            if (dictionary.TryGetValue(propertyName, out var obj))
+            {
+                return obj.currentValue;
+            }
+            else
+            {
+                obj = new PropertyValues();
+                obj.currentValue = defaultValue;
+                obj.OldValue = defaultValue;
+                dictionary.TryAdd(propertyName, obj);
+                return defaultValue;
+            }
+        }
+
+        public void Set(dynamic newValue, [CallerMemberName] string propertyName = "")
+        {
+            if (dictionary.TryGetValue(propertyName, out var obj))
+            {
+                obj.currentValue = newValue;
+                // Comparison is dynamic, so value types compare by value and reference types by
+                // reference unless they overload the operator.
+                if (obj.OldValue != obj.currentValue)
+                {
+                    obj.OldValue = obj.currentValue;
+                    NotifyPropertyChanged(propertyName);
+                }
+            }
+            else
+            {
+                // The first Set of an unseen name always notifies, even if the value equals what a
+                // getter would have defaulted to.
+                obj = new PropertyValues();
+                obj.currentValue = newValue;
+                obj.OldValue = newValue;
+                dictionary.TryAdd(propertyName, obj);
+                NotifyPropertyChanged(propertyName);
+            }
+        }
+
+        /// <summary>
+        /// Walks up the type chain to find the private PropertyChanged backing field; a type with
+        /// no such field throws once BaseType runs out.
+        /// </summary>
+        private void NotifyPropertyChanged(string callerName)
+        {
+            System.Type type = parent.GetType();
+            dynamic field;
+            while (true)
+            {
+                field = type.GetField("PropertyChanged", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Instance);
+                if (field != null)
+                {
+                    break;
+                }
+                type = type.BaseType;
+            }
+            // Throws if no handler is attached, because the field then holds null.
+            field.GetValue(parent).Invoke(parent, new PropertyChangedEventArgs(callerName));
+        }
+
+        private dynamic GetDynamicDefault(dynamic dynamicValue)
+        {
+            System.Type type = dynamicValue.GetType();
+            if (!type.IsValueType)
+            {
+                return null;
+            }
+            return System.Activator.CreateInstance(type);
+        }
+    }
+}

@@ -1,0 +1,24 @@
+using DalveTra.CoSoG2.InterfaceManager;
+using System.Windows;
+
+namespace DalveTra.CoSoG2.LTC_114x
+{
+    public partial class DeviceDiscoveryWindow : Window
+    {
+        private readonly DiscoverdDevicesManager discoverdDevicesManager;
+        public ConnectionCriteria CurrentConnectionCriteria;
+
+        /// <summary>
+        /// The list is bound directly, so discovered devices appear as the manager's collection
+        /// changes.
+        /// </summary>
+        public DeviceDiscoveryWindow(DiscoverdDevicesManager discoverdDevicesManager)
+        {
+            InitializeComponent();
+
+            this.discoverdDevicesManager = discoverdDevicesManager;
+
+            ItemControl1.ItemsSource = discoverdDevicesManager.DiscoveredDevices;
+        }
+    }
+}

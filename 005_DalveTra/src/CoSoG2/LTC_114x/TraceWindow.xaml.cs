@@ -1,0 +1,38 @@
+using System.Diagnostics;
+using System.Windows;
+using System.Windows.Input;
+
+namespace DalveTra.CoSoG2.LTC_114x
+{
+    /// <summary>
+    /// Interaction logic for TraceWindow.xaml
+    /// </summary>
+    public partial class TraceWindow : WindowBase
+    {
+        private DalveTra.Lib.TextBoxTraceListener debugListener;
+
+        public TraceWindow()
+        {
+            InitializeComponent();
+            this.debugListener = new DalveTra.Lib.TextBoxTraceListener(this.txtTrace);
+            // The listener stays in the global Trace.Listeners collection, so every Trace call
+            // process-wide reaches this text box.
+            Trace.Listeners.Add(this.debugListener);
+        }
+
+        private void txtTrace_TextChanged( object sender, System.Windows.Controls.TextChangedEventArgs e )
+        {
+            // IsChecked is a nullable bool; comparing to true treats the indeterminate state as
+            // off.
+            if( this.CheckBox_AutoScroll.IsChecked == true )
+            {
+                this.txtTrace.ScrollToEnd();
+            }
+        }
+
+        private void txtTrace_MouseEnter( object sender, MouseEventArgs e )
+        {
+            this.debugListener.ResetColor();
+        }
+    }
+}

@@ -1,0 +1,214 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+using System.Collections;
+
+namespace DalveTra.Core.PropHelper
+{
+    public static class PropertiesUpdater
+    {
+        /// <summary>
+        /// Shallow copy of every writable public property, including indexers. Reference values end
+        /// up shared, and nothing is compared or reported.
+        /// </summary>
+        public static void UpdatePublicProperties(Object destination, Object source)
+        {
+            if (destination.GetType().FullName != source.GetType().FullName)
+            {
+                throw new NotSupportedException("UpdatePublicProperties can only handle two objects of the same type");
+            }
+
+            foreach (var property in source.GetType().GetProperties())
+            {
+                if (property.CanWrite)
+                {
+                    property.SetValue(destination, property.GetValue(source));
+                }
+            }
+        }
+
+        /// <summary>
+        /// Receives the work that changes a list's membership, so the caller can run it on the
+        /// thread that owns the list.
+        /// </summary>
+        public delegate void DispatcherCallback(Action callback);
+
+        /// <summary>
+        /// will udpate all properties of destionationObject with the values of sourceObject
+        /// </summary>
+        /// <param name="destinationObject"></param>
+        /// <param name="sourceObject"></param>
+        /// <param name="dispatcher">a delegate for executing the callback on the right thread</param>
+        /// <returns>false if destination changed</returns>
+        public static bool UpdatePropertiesTree(object destinationObject, object sourceObject, DispatcherCallback dispatcher)
+        {
+            // True means no difference was found so far. Any difference flips it to false, and it
+            // never flips back.
+            bool destChanged = true;
+
+            //check if base is enumerable
+
+            if (destinationObject.GetType().FullName != sourceObject.GetType().FullName)
+            {
+                throw new NotSupportedException("UpdatePropertiesTree can only handle two objects of the same type");
+            }
+
+            // Both arguments must be non-null, since GetType is called on them and on every nested
+            // value reached by recursion.
+            if (typeof(IList).IsAssignableFrom(destinationObject.GetType()))
+            {
+                if (!UpdateList(destinationObject, sourceObject, dispatcher))
+                {
+                    destChanged = false;
+                }
+            }
+            else
+            {
+
+                foreach (var property in sourceObject.GetType().GetProperties())
+                {
+                    // List properties are synced in place even when they have no setter, so the
+                    // destination list must already exist.
+                    if (typeof(IList).IsAssignableFrom(property.PropertyType))
+                    {
+                        dynamic sourceList = property.GetValue(sourceObject);
+                        dynamic destList = property.GetValue(destinationObject);
+
+                        if (UpdateList(destList, sourceList, dispatcher) == false)
+                        {
+                            destChanged = false;
+                        }
+                        continue;
+                    }
+
+                    // Types implementing IComparable, such as primitives, strings and enums, are
+                    // treated as leaf values. Other properties are recursed into.
+                    if (property.PropertyType.GetInterface("IComparable") != null)
+                    {
+                        // Read-only leaf properties are neither compared nor reported.
+                        if (property.CanWrite)
+                        {
+                            dynamic sourceValue = property.GetValue(sourceObject);
+                            dynamic destValue = property.GetValue(destinationObject);
+
+                            if (sourceValue != destValue)
+                            {
+                                destChanged = false;
+                                // A null dispatcher makes this a dry run that reports differences
+                                // without writing.
+                                if (dispatcher != null)
+                                {
+                                    property.SetValue(destinationObject, property.GetValue(sourceObject));
+                                }
+                            }
+                        }
+                        continue;
+                    }
+
+                    if (!UpdatePropertiesTree(property.GetValue(destinationObject), property.GetValue(sourceObject), dispatcher))
+                    {
+                        destChanged = false;
+                    }
+                }
+            }
+
+            return destChanged;
+        }
+
+
+        private static bool UpdateList(dynamic destinationList, dynamic sourceList, DispatcherCallback dispatcher)
+        {
+            bool destChanged = true;
+
+            // An empty source empties the destination through the dispatcher.
+            if (sourceList.Count == 0 && destinationList.Count != 0)
+            {
+                destChanged = false;
+
+                if (dispatcher != null)
+                {
+                    dispatcher(() => destinationList.Clear());
+                }
+
+                return destChanged;
+            }
+
+            var sameNumberOfElements = 0;
+
+            if (sourceList.Count < destinationList.Count)
+            {
+                sameNumberOfElements = sourceList.Count;
+            }
+            else
+            {
+                sameNumberOfElements = destinationList.Count;
+            }
+
+            // The first source element alone decides whether elements are compared as values or
+            // recursed into.
+            if (sourceList.Count > 0 && sourceList[0].GetType().GetInterface("IComparable") != null)
+            {
+                for (int i = 0; i < sameNumberOfElements; i++)
+                {
+                    if (destinationList[i] != sourceList[i])
+                    {
+                        destChanged = false;
+                        if (dispatcher != null)
+                        {
+                            destinationList[i] = sourceList[i];
+                        }
+                    }
+                }
+            }
+            else
+            {
+                for (int i = 0; i < sameNumberOfElements; i++)
+                {
+                    if (UpdatePropertiesTree(destinationList[i], sourceList[i], dispatcher) == false)
+                    {
+                        destChanged = false;
+                    }
+                }
+            }
+
+            // With a source of 5 and a destination of 3, indexes 0 to 2 are synced above and 3 and
+            // 4 are appended here.
+            if (sourceList.Count > destinationList.Count)
+            {
+                destChanged = false;
+                //this method may be called from outside the UI thread.
+                //if so, we need to marshall the call to the UI thread
+                if (dispatcher != null)
+                {
+                    dispatcher(delegate
+                    {
+                        for (int i = sameNumberOfElements; i < sourceList.Count; i++)
+                        {
+                            destinationList.Add(sourceList[i]);
+                        }
+                    });
+                }
+            }
+            else if (destinationList.Count - 1 >= sameNumberOfElements)
+            {
+                destChanged = false;
+                if (dispatcher != null)
+                {
+                    dispatcher(delegate
+                    {
+                        // Removing from the end keeps the lower indexes valid. With a destination
+                        // of 5 and a source of 2, indexes 4, 3 and 2 go.
+                        for (int i = destinationList.Count - 1; i >= sameNumberOfElements; i--)
+                        {
+                            destinationList.RemoveAt(i);
+                        }
+                    });
+                }
+            }
+
+
+            return destChanged;
+        }
+    }
+}
