@@ -27,7 +27,7 @@ namespace DalveTra.Core.PropHelper
 		/// The first read of a name stores the default as both values, so a later Set with that
 		/// same value raises nothing.
 		/// </summary>
-		public object Get(object defaultValue, [CallerMemberName] string propertyName = "")
+		public dynamic Get(object defaultValue, [CallerMemberName] string propertyName = "")
 		{
 			if (dictionary.TryGetValue(propertyName, out PropertyValues values))
 				return values.currentValue;

@@ -6,7 +6,7 @@ namespace DalveTra.Core.StartupHelper
 {
   public static class StartupArgumentHandler
   {
-    public static List<(string, KeyValuePair<string, string>)> Arguments;
+    public static List<(string Argument, KeyValuePair<string, string> Param)> Arguments;
 
     static StartupArgumentHandler()
     {

@@ -35,7 +35,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 			// FirstOrDefault yields a default element when no "UseOldCS" argument exists, so this
 			// relies on that default exposing a KeyValuePair whose Value is null; bool.Parse
 			// throws on any text other than true or false.
-			var useOldCsStr = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.ModuleName == "InterfaceManager" && p.KeyValuePair.Key == "UseOldCS").KeyValuePair.Value;
+			var useOldCsStr = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "InterfaceManager" && p.Param.Key == "UseOldCS").Param.Value;
 			if (useOldCsStr != null && bool.Parse(useOldCsStr))
 				useOldCs = true;
 		}
