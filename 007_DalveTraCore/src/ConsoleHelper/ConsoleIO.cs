@@ -1,7 +1,9 @@
+using System;
+
 namespace DalveTra.Core.ConsoleHelper;
 
 // just few additions to provide overwriting in same line and direct cursor jump to desired position
-public static class ConsoleIO2
+public static partial class ConsoleIO
 {
     public static void SameLineWrite(string text)
     {

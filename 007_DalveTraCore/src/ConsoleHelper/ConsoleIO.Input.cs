@@ -1,11 +1,11 @@
 using System;
 
-namespace DalveTra.LanreLio.Test;
+namespace DalveTra.Core.ConsoleHelper;
 
 /// <summary>
 /// This class contains several helper methods that shall simplify work in a console application.
 /// </summary>
-public static class ConsoleHelper
+public static partial class ConsoleIO
 {
     #region Parse int types
     /// <summary>
