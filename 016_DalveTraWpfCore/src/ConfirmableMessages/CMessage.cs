@@ -6,7 +6,6 @@ using System.Windows;
 using DalveTra.Core.PropHelper;
 using DalveTra.Core.StartupHelper;
 using DalveTra.Core.Threading;
-using DalveTra.WpfCore.ConfirmableMessages.Helper;
 using Microsoft.Extensions.Configuration;
 
 namespace DalveTra.WpfCore.ConfirmableMessages;

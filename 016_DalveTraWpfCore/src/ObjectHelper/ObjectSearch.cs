@@ -5,7 +5,7 @@ using System.Collections.Generic;
 
 namespace DalveTra.WpfCore.ObjectHelper;
 
-public class ObjectSearch
+public static class ObjectSearch
 {
     /// <summary>
     /// 此方法将搜索所提供的parent的任意深度, 并直接从parent的子节点中返回 "第一个" 
@@ -15,7 +15,7 @@ public class ObjectSearch
     /// <param name="parent"></param>
     /// <param name="maxDepth"></param>
     /// <returns></returns>
-    public static T FindClosestLogicalChildren<T>(DependencyObject parent, int maxDepth) where T : DependencyObject
+    public static T FindClosestLogicalChildren<T>(this DependencyObject parent, int maxDepth) where T : DependencyObject
     {
         // Depth widens one level per pass, so a match at depth 2 is preferred over one at depth 3
         // in an earlier branch. Example: maxDepth=3 searches to depth 1, then 2, then 3.
@@ -75,7 +75,7 @@ public class ObjectSearch
     /// <typeparam name="T"></typeparam>
     /// <param name="parent"></param>
     /// <returns></returns>
-    public static IEnumerable<T> FindLogicalChildren<T>(DependencyObject parent) where T : DependencyObject
+    public static IEnumerable<T> FindLogicalChildren<T>(this DependencyObject parent) where T : DependencyObject
     {
         // Null parent yields an empty sequence instead of throwing.
         if (parent is null)
