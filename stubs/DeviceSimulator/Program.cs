@@ -1,0 +1,144 @@
+// DeviceSimulator: a stand-in for the devices (TEC controllers, laser diode drivers). It listens
+// on the loopback address and port given on its command line and answers LanreLio frames for
+// the devices of its starting file (devices.txt beside it, or the file given as third
+// argument), keeping the values written to it. Each connection (an FTDI stand-in link, a TCP
+// client) is a bus that reaches all the devices. Address 0 reaches the first device; 255 (broadcast)
+// reaches all, and the first one answers. An unknown command gets a server error.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using DalveTra.LanreLio.Core;
+
+namespace DalveTra.DeviceSimulator
+{
+	public class Simulator
+	{
+		public List<SimDevice> Devices { get; }
+
+		private readonly object memoryLock = new object();
+		private TcpListener listener;
+
+		public Simulator(List<SimDevice> devices)
+		{
+			Devices = devices;
+		}
+
+		/// <returns>The port listened on (port 0 picks a free one).</returns>
+		public int Start(IPAddress address, int port)
+		{
+			listener = new TcpListener(address, port);
+			listener.Start();
+			new Thread(AcceptLoop) { IsBackground = true, Name = "Accept" }.Start();
+			return ((IPEndPoint)listener.LocalEndpoint).Port;
+		}
+
+		public void Stop()
+		{
+			listener.Stop();
+		}
+
+		/// <summary>
+		/// The reply frame for a request, or null when no device answers.
+		/// </summary>
+		public byte[] Answer(LanreLioPacket request)
+		{
+			lock (memoryLock)
+			{
+				List<SimDevice> targets = Devices.Where(d => d.RestartingUntil <= DateTime.UtcNow &&
+					(request.Address == 255 || request.Address == 0 || d.Address == request.Address)).ToList();
+				if (request.Address == 0)
+				{
+					targets = targets.Take(1).ToList();
+				}
+				MemoryStream reply = null;
+				foreach (SimDevice device in targets)
+				{
+					MemoryStream payload;
+					try
+					{
+						payload = device.Execute(request);
+					}
+					catch (ServerErrorException e)
+					{
+						payload = new MemoryStream();
+						payload.WriteByte((byte)LanreLioFrame.ServerErrorMark);
+						payload.AddUint8(e.Code);
+					}
+					reply ??= payload;
+				}
+				return reply == null ? null : LanreLioFrame.BuildFrame(LanreLioFrame.ReplyControl, (byte)request.Address, (ushort)request.SeqNr, reply);
+			}
+		}
+
+		private void AcceptLoop()
+		{
+			try
+			{
+				while (true)
+				{
+					TcpClient client = listener.AcceptTcpClient();
+					new Thread(() => Serve(client)) { IsBackground = true, Name = "Client" }.Start();
+				}
+			}
+			catch (SocketException)
+			{
+				// listener stopped
+			}
+		}
+
+		private void Serve(TcpClient client)
+		{
+			LanreLioFrame frame = new LanreLioFrame("#%");
+			byte[] buffer = new byte[1024];
+			using (client)
+			{
+				try
+				{
+					NetworkStream stream = client.GetStream();
+					int count;
+					while ((count = stream.Read(buffer, 0, buffer.Length)) > 0)
+					{
+						for (int i = 0; i < count; i++)
+						{
+							LanreLioPacket request = frame.Add(buffer[i]);
+							byte[] reply = request == null ? null : Answer(request);
+							if (reply != null)
+							{
+								stream.Write(reply, 0, reply.Length);
+							}
+						}
+					}
+				}
+				catch (IOException)
+				{
+					// connection closed
+				}
+			}
+		}
+	}
+
+	public static class Program
+	{
+		public static void Main(string[] args)
+		{
+			if (args.Length < 2)
+			{
+				Console.WriteLine("Usage: DeviceSimulator <loopback address> <port> [starting file]");
+				Environment.Exit(1);
+			}
+			string file = args.Length > 2 ? args[2] : Path.Combine(AppContext.BaseDirectory, "devices.txt");
+			Simulator simulator = new Simulator(SimDevice.Load(file));
+			int port = simulator.Start(IPAddress.Parse(args[0]), int.Parse(args[1]));
+			Console.WriteLine($"DeviceSimulator (device stand-in) listening on {args[0]}:{port}");
+			foreach (SimDevice device in simulator.Devices)
+			{
+				Console.WriteLine($"  Address {device.Address}: '{device.Ident}', {device.Parameters.Count} parameters");
+			}
+			Thread.Sleep(Timeout.Infinite);
+		}
+	}
+}
