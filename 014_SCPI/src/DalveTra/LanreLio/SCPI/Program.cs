@@ -67,9 +67,8 @@ namespace DalveTra.LanreLio.SCPI
                     string lineRead = Console.ReadLine();
                     TraceLog.Info("Executing Command: " + lineRead);
 
-                    // Console.ReadLine returns null at end of input, so StartsWith then throws and
-                    // the general catch reports it, and the loop keeps going.
-                    if (lineRead.StartsWith(">>>EXIT"))
+                    // Console.ReadLine returns null at end of input, which ends the program like ">>>EXIT".
+                    if (lineRead == null || lineRead.StartsWith(">>>EXIT"))
                     {
                         Console.WriteLine("OK");
                         threadMaster.CancelAllThreads();
@@ -115,7 +114,7 @@ namespace DalveTra.LanreLio.SCPI
             // for float.Parse, e.g. "...CH1 25.5" leaves "25.5".
             if (IsPath("TEC0:TempControl:NominalTemp:TargetObjectTemp:CH1 ", ref commandString))
             {
-                lanreLioBasicCmd.SetFloatValue(null, 3000 /*par_TargetObjectTemperature*/, 1, float.Parse(commandString));
+                lanreLioBasicCmd.SetFloatValue(null, 3000 /*par_TargetObjectTemperature*/, 1, float.Parse(commandString, System.Globalization.CultureInfo.InvariantCulture));
                 Console.WriteLine("OK");
                 return;
             }
