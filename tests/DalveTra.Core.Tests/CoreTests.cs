@@ -5,6 +5,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using DalveTra.Core.Diagnostics;
+using DalveTra.Core.ObjectHelper;
 using DalveTra.Core.PropHelper;
 using DalveTra.Core.StartupHelper;
 using DalveTra.Core.Threading;
@@ -105,6 +106,27 @@ namespace DalveTra.Core.Tests
             Assert.DoesNotContain("not written", text);
             Assert.Contains("WARN    - CoreTests.", text);
             Assert.Contains("value 42", text);
+        }
+        [Serializable]
+        public class Criteria
+        {
+            public bool Cancel;
+            public Inner General { get; set; } = new Inner();
+            [Serializable]
+            public class Inner { public int? BranchId { get; set; } public string Ident { get; set; } }
+        }
+
+        [Fact]
+        public void DeepCopySharesNoReferenceWithTheSource()
+        {
+            var source = new Criteria { Cancel = true, General = { BranchId = 7, Ident = "9023-LDD-113x G2    " } };
+
+            var copy = ObjectCopier.DeepCopy(source);
+            copy.General.BranchId = 8;
+
+            Assert.True(copy.Cancel);
+            Assert.Equal("9023-LDD-113x G2    ", copy.General.Ident);
+            Assert.Equal(7, source.General.BranchId);
         }
     }
 }
