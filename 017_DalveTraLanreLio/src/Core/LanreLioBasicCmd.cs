@@ -158,14 +158,14 @@ namespace DalveTra.LanreLio.Core
 			});
 		}
 
-		private static LanreLioPacket Request(char control, byte? address, string mnemonic)
+		internal static LanreLioPacket Request(char control, byte? address, string mnemonic)
 		{
 			LanreLioPacket request = new LanreLioPacket(control, address);
 			request.Payload.AddString(mnemonic);
 			return request;
 		}
 
-		private static LanreLioPacket ParameterRequest(byte? address, string mnemonic, ushort parameterId, byte instance)
+		internal static LanreLioPacket ParameterRequest(byte? address, string mnemonic, ushort parameterId, byte instance)
 		{
 			LanreLioPacket request = Request('#', address, mnemonic);
 			request.Payload.AddUint16(parameterId);
@@ -192,7 +192,7 @@ namespace DalveTra.LanreLio.Core
 			return querySet.Set(request, specs);
 		}
 
-		private static T Run<T>(string command, byte? address, Func<T> action)
+		internal static T Run<T>(string command, byte? address, Func<T> action)
 		{
 			try
 			{

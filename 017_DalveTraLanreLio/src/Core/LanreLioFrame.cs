@@ -16,6 +16,11 @@ namespace DalveTra.LanreLio.Core
 		public const char ReplyControl = '!';
 		public const char ServerErrorMark = '+';
 
+		/// <summary>
+		/// The longest payload, in characters, that a device takes or sends in one frame; longer data travels in pieces.
+		/// </summary>
+		public const int MaxPayloadLength = 1500;
+
 		// Start char, address, sequence number and CRC: the shortest frame before the CR.
 		private const int MinFrameLength = 1 + 2 + 4 + 4;
 
