@@ -4,6 +4,7 @@ using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using DalveTra.LanreLio.Core;
 
 namespace DalveTra.DeviceSimulator
@@ -28,6 +29,36 @@ namespace DalveTra.DeviceSimulator
 		public ServerErrorException(byte code) : base($"Server error {code}")
 		{
 			Code = code;
+		}
+	}
+
+	/// <summary>
+	/// Marks a SimDevice method (LanreLioPacket request, MemoryStream payload, MemoryStream reply)
+	/// that executes the mnemonic; each group of commands adds its handlers in its own file.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Method)]
+	public class CommandAttribute : Attribute
+	{
+		public string Mnemonic { get; }
+
+		public CommandAttribute(string mnemonic)
+		{
+			Mnemonic = mnemonic;
+		}
+	}
+
+	/// <summary>
+	/// Marks a SimDevice method (SimParameter parameter, byte instance) that makes the device's
+	/// change after a value of the parameter is written.
+	/// </summary>
+	[AttributeUsage(AttributeTargets.Method)]
+	public class WriteHookAttribute : Attribute
+	{
+		public ushort ParameterId { get; }
+
+		public WriteHookAttribute(ushort parameterId)
+		{
+			ParameterId = parameterId;
 		}
 	}
 
@@ -136,10 +167,17 @@ namespace DalveTra.DeviceSimulator
 
 	/// <summary>
 	/// A device: address, ident string, firmware version info and parameters. Executes the
-	/// requests (see LanreLioBasicCmd for the field layouts).
+	/// requests (see LanreLioBasicCmd for the field layouts); the commands of the other files come
+	/// from their Command methods.
 	/// </summary>
-	public class SimDevice
+	public partial class SimDevice
 	{
+		private static readonly Dictionary<string, Action<SimDevice, LanreLioPacket, MemoryStream, MemoryStream>> commands =
+			Handlers<CommandAttribute, string, Action<SimDevice, LanreLioPacket, MemoryStream, MemoryStream>>(a => a.Mnemonic);
+
+		private static readonly Dictionary<ushort, Action<SimDevice, SimParameter, byte>> writeHooks =
+			Handlers<WriteHookAttribute, ushort, Action<SimDevice, SimParameter, byte>>(a => a.ParameterId);
+
 		/// <summary>
 		/// After RD the device acknowledges, then does not answer for this long.
 		/// </summary>
@@ -192,6 +230,10 @@ namespace DalveTra.DeviceSimulator
 		{
 			MemoryStream payload = request.Payload;
 			payload.Position = 0;
+			if (payload.Length > LanreLioFrame.MaxPayloadLength)
+			{
+				throw new ServerErrorException(ServerError.BadPayload);
+			}
 			MemoryStream reply = new MemoryStream();
 			try
 			{
@@ -212,6 +254,7 @@ namespace DalveTra.DeviceSimulator
 							throw new ServerErrorException(ServerError.ReadOnly);
 						}
 						parameter.ReadValue(payload, instance);
+						ParameterWritten(parameter, instance);
 						break;
 					case "?VL":
 						parameter = ReadParameter(payload, out _);
@@ -240,18 +283,19 @@ namespace DalveTra.DeviceSimulator
 						}
 						break;
 					case "RD":
-						foreach (SimParameter p in Parameters.Values)
-						{
-							p.Values = (object[])p.Saved.Clone();
-						}
-						RestartingUntil = DateTime.UtcNow + RestartTime;
+						Restart();
 						break;
 					case "CS" when request.Control == '%':
 					case "SS":
 						BaudRate = (int)payload.ReadUint32();
 						break;
 					default:
-						throw new ServerErrorException(ServerError.UnknownCommand);
+						if (!commands.TryGetValue(mnemonic, out var command))
+						{
+							throw new ServerErrorException(ServerError.UnknownCommand);
+						}
+						command(this, request, payload, reply);
+						break;
 				}
 			}
 			catch (ArgumentOutOfRangeException)
@@ -263,6 +307,33 @@ namespace DalveTra.DeviceSimulator
 				throw new ServerErrorException(ServerError.BadPayload);
 			}
 			return reply;
+		}
+
+		/// <summary>
+		/// The values a restart brings back; the device answers again after RestartTime.
+		/// </summary>
+		private void Restart()
+		{
+			foreach (SimParameter p in Parameters.Values)
+			{
+				p.Values = (object[])p.Saved.Clone();
+			}
+			RestartingUntil = DateTime.UtcNow + RestartTime;
+		}
+
+		private void ParameterWritten(SimParameter parameter, byte instance)
+		{
+			if (writeHooks.TryGetValue(parameter.Id, out var hook))
+			{
+				hook(this, parameter, instance);
+			}
+		}
+
+		private static Dictionary<TKey, TDelegate> Handlers<TAttribute, TKey, TDelegate>(Func<TAttribute, TKey> key) where TAttribute : Attribute where TDelegate : Delegate
+		{
+			return typeof(SimDevice).GetMethods(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic)
+				.Where(m => m.GetCustomAttribute<TAttribute>() != null)
+				.ToDictionary(m => key(m.GetCustomAttribute<TAttribute>()), m => (TDelegate)m.CreateDelegate(typeof(TDelegate)));
 		}
 
 		private SimParameter ReadParameter(MemoryStream payload, out byte instance)
