@@ -38,7 +38,7 @@ namespace DalveTra.LanreLio.Tests
 			return new LanreLioBasicCmd(querySet);
 		}
 
-		private static byte ServerErrorCode(Action action)
+		internal static byte ServerErrorCode(Action action)
 		{
 			return ((LanreLioQuerySet.ServerException)Assert.Throws<ComCommandException>(action).InnerException).ServerErrorCode;
 		}
