@@ -1,6 +1,6 @@
 using DalveTra.LanreLio.Core;
 
-namespace DalveTra.CoSoG2.InterfaceManager {
+namespace DalveTra.CoSoG2.InterfaceManager.ConnectionCriteria {
   /// <summary>
   /// Holds the device selection criteria; each value paired with a "Use" flag is meant to apply
   /// only when that flag is set.

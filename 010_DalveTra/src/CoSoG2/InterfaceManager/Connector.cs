@@ -1,7 +1,6 @@
 using DalveTra.CoSoG2.InterfaceManager.ConnectionCriteria;
 using DalveTra.CoSoG2.InterfaceManager.StatusBarInfo;
 using DalveTra.Core.Diagnostics;
-using DalveTra.Core.ShowEx;
 using DalveTra.Core.StartupHelper;
 using DalveTra.Core.Threading;
 using DalveTra.LanreLio.Core;

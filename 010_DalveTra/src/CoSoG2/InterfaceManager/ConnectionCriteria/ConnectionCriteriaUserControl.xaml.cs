@@ -1,5 +1,6 @@
 using DalveTra.CoSoG2.InterfaceManager.StatusBarInfo;
 using DalveTra.Core.ObjectHelper;
+using DalveTra.Core.PropHelper;
 using DalveTra.WpfCore.ObjectHelper;
 using System;
 using System.Windows;
@@ -53,7 +54,7 @@ namespace DalveTra.CoSoG2.InterfaceManager.ConnectionCriteria
             }
             // Copies values into the existing live object rather than replacing it, so holders of
             // that reference see the new values.
-            ObjectUpdater.UpdatePublicProperties(LiveCriteriaParameters, localParameterCopy);
+            PropertiesUpdater.UpdatePublicProperties(LiveCriteriaParameters, localParameterCopy);
             // Close window to make the connection take over the window
             RaiseCloseWindow?.Invoke(this, EventArgs.Empty);
             // Set after the window is closed; the running connection sees the flag and stops, then

@@ -5,6 +5,7 @@ namespace DalveTra.CoSoG2.InterfaceManager.StatusBarInfo
     /// </summary>
     internal enum InterfaceStatus
     {
+        NotConnected,
         Connecting,
         Error,
         LoadingParameters,
