@@ -94,11 +94,11 @@ namespace DalveTra.CoSoG2.InterfaceManager
 
                 int deviceSN = basicCmd.GetINT32Value(null, 102);
                 TraceLog.Verbose("Detected Serial Number: {0}", deviceSN);
-                // A serial mismatch leaves ShortMessage and DetailMessage unchanged, so the status
-                // bar shows whatever they held before.
                 if (criteria.General.DeviceSerialNumberUse && criteria.General.DeviceSerialNumber != deviceSN)
                 {
-                    TraceLog.Info("Device skipped because of the wrong Device Serial Number. Expected: {0}, Detected: {1}", criteria.General.DeviceSerialNumber, deviceSN);
+                    ShortMessage = "Wrong serial number.";
+                    DetailMessage = $"Ethernet host skipped, because of the wrong Device Serial Number. Expected: {criteria.General.DeviceSerialNumber}, Detected: {deviceSN}";
+                    TraceLog.Info(DetailMessage);
                     phyCom.CloseClient();
                     return false;
                 }
@@ -107,19 +107,18 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 criteria.General.DeviceSerialNumber = deviceSN;
                 connectedToString = @"IP Host: " + criteria.Ethernet.Host + ":" + criteria.Ethernet.Port.ToString() + "\n" +
                                                     "Device: " + criteria.General.DeviceIdentification + "\n" +
-                                                    "Device Serial Number: " + deviceSN;
+                                                    "Device Serial Number: " + deviceSN + "\n";
                 return true;
             }
             catch (ComCommandException comE)
             {
                 phyCom.CloseClient();
 
-                // Only com errors whose inner exception is a GeneralException return early. Every
-                // other com error falls through to the generic "No valid device found" message.
+                // A com error whose inner exception is a GeneralException is logged; every com
+                // error ends with the generic "No valid device found" message.
                 if (comE.InnerException != null && comE.InnerException.GetType() == typeof(LanreLioQuerySet.GeneralException))
                 {
                     TraceLog.Verbose("Ethernet: Com problem during connecting: {0}", comE.Message);
-                    return false;
                 }
             }
 

@@ -271,12 +271,11 @@ namespace DalveTra.CoSoG2.InterfaceManager
 		}
 
 		/// <summary>
-		/// Returns the entries before the first null; if no slot is null, lastValidIndex stays 0
-		/// and the result is empty, so an array filled to its last slot yields no devices.
+		/// Returns the entries before the first null, or all of them when no slot is null.
 		/// </summary>
 		private FTDI.FT_DEVICE_INFO_NODE[] TrimFtdiNodeArray(FTDI.FT_DEVICE_INFO_NODE[] listOfFTDI)
 		{
-			var lastValidIndex = 0;
+			var lastValidIndex = listOfFTDI.Length;
 			for (var i = 0; i < listOfFTDI.Length; i++)
 			{
 				if (listOfFTDI[i] is null)

@@ -126,7 +126,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 				ifString = basicCmd.GetIdentString(); // Try again with high speed
 
 				criteria.General.DeviceSerialNumber = deviceSerialNumber;
-				connectedToString = $"Serial Device: {criteria.General.DeviceIdentification}\nDevice Serial Number: {deviceSerialNumber}";
+				connectedToString = $"Serial Device: {criteria.General.DeviceIdentification}\nDevice Serial Number: {deviceSerialNumber}\n";
 				return true;
 			}
 			catch (System.Exception ex)
