@@ -246,9 +246,9 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
                 }
                 else
                 {
-                    // Wraps at 0xFFFF, e.g. last 0xFFF0 and now 0x0010 gives 0x0F + 0x10 = 31
-                    // ticks = 310 us.
-                    addTime = 0xFFFF - lastTimeStamp.Value + timeStamp;
+                    // Wraps after 0xFFFF, e.g. last 0xFFF0 and now 0x0010 gives 0x10 + 0x10 = 32
+                    // ticks = 320 us.
+                    addTime = 0x10000 - lastTimeStamp.Value + timeStamp;
                 }
                 // 100000 ticks per second, so 250 ticks adds 2.5 ms.
                 packageTime += TimeSpan.FromSeconds(addTime / 100000.0); //Timestamp step is 10us = 100kHz

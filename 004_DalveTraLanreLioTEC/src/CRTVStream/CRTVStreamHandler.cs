@@ -1,3 +1,4 @@
+using DalveTra.Core.ObjectHelper;
 using DalveTra.Core.Threading;
 using DalveTra.LanreLio.Core;
 using DalveTra.LanreLio.TEC.CRTVStream;

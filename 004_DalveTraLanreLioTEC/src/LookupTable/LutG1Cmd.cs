@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Threading;
@@ -384,7 +385,7 @@ namespace DalveTra.LanreLio.TEC.LookupTable
                             throw new LutG1Exception("Error in Field1 Enumeration");
                         }
 
-                        record.Field2Float = Convert.ToSingle(field2);
+                        record.Field2Float = float.Parse(field2, NumberStyles.Float, CultureInfo.InvariantCulture);
 
                         break;
                     case "REPEAT_MARK":
@@ -409,7 +410,7 @@ namespace DalveTra.LanreLio.TEC.LookupTable
                         uint val = Convert.ToUInt32(field1);
                         if (val >= 10 && val <= 16777216)
                             record.Field1 = val;
-                        record.Field2Float = Convert.ToSingle(field2);
+                        record.Field2Float = float.Parse(field2, NumberStyles.Float, CultureInfo.InvariantCulture);
                         break;
                     case "STATUS":
                         record.Instruction = LUT_STATUS_INSTR;
@@ -452,7 +453,7 @@ namespace DalveTra.LanreLio.TEC.LookupTable
                         // rejected value silently leaves Field1 at 0.
                         if (val2 >= 0 && val2 <= 16777216)
                             record.Field1 = val2;
-                        record.Field2Float = Convert.ToSingle(field2);
+                        record.Field2Float = float.Parse(field2, NumberStyles.Float, CultureInfo.InvariantCulture);
                         break;
                     case "SET_INT":
                         record.Instruction = LUT_SET_INT_INSTR;

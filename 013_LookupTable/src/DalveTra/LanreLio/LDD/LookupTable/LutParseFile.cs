@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 
@@ -123,9 +124,8 @@ namespace DalveTra.LanreLio.LDD.LookupTable
                         {
                             try
                             {
-                                // Convert.ToSingle parses with the current culture, so the decimal
-                                // separator depends on the machine settings.
-                                table.Records.Add(Convert.ToSingle(rawRecord));
+                                // A point is the decimal separator on every machine.
+                                table.Records.Add(float.Parse(rawRecord, NumberStyles.Float, CultureInfo.InvariantCulture));
                             }
                             catch (FormatException)
                             {

@@ -1,0 +1,5 @@
+static partial class VersionDefinition
+{
+    public const string Build = "0";
+    public const string Revision = "0";
+}
