@@ -84,9 +84,9 @@ namespace DalveTra.DeviceSimulator
 					new Thread(() => Serve(client)) { IsBackground = true, Name = "Client" }.Start();
 				}
 			}
-			catch (SocketException)
+			catch (Exception e) when (e is SocketException or InvalidOperationException)
 			{
-				// listener stopped
+				// listener stopped (before or while accepting)
 			}
 		}
 
