@@ -1,6 +1,6 @@
 using DalveTra.LanreLio.Core;
 
-namespace DalveTra.CoSoG2.InterfaceManager {
+namespace DalveTra.LanreLio.Core {
   public class ExtendedCommands {
     public ExtendedCommands(LanreLioQuerySet inMeQuerySet) {
       MeQuerySet1 = inMeQuerySet;

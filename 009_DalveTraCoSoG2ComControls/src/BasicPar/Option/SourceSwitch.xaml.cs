@@ -2,13 +2,13 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Controls;
-using DalveTra.Lib;
+using DalveTra.Core.PropHelper;
 using DalveTra.Core.Diagnostics;
 using System.Diagnostics;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 
-namespace DalveTra.CoSoG2.ComControls.BasicPar
+namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 {
   /// <summary>
   /// SourceSwitch.xaml の相互作用ロジック

@@ -1,7 +1,7 @@
 using System;
 using System.ComponentModel;
 
-namespace DalveTra.Lib
+namespace DalveTra.Core.PropHelper
 {
 	public class PropObservable<T> : INotifyPropertyChanged
 	{
