@@ -17,7 +17,7 @@ namespace DalveTra.LanreLio.Tests
 	/// The G2 commands, the blob download and the HEX bootloader against an in-process device stand-in
 	/// (TEC at address 1, LDD-113x at address 2).
 	/// </summary>
-	public class G2Tests : IDisposable
+	public partial class G2Tests : IDisposable
 	{
 		private readonly Simulator simulator = new Simulator(SimDevice.Load(Path.Combine(AppContext.BaseDirectory, "devices.txt")));
 		private readonly LanreLioQuerySet querySet;
