@@ -316,6 +316,34 @@ namespace DalveTra.CoSoG2.ComControls
 
 
 
+        /// <summary>
+        /// A parameter as the data logger records it.
+        /// </summary>
+        public class Item
+        {
+            private readonly BasicPar.BasicParBase basicPar;
+
+            internal Item(BasicPar.BasicParBase basicPar)
+            {
+                this.basicPar = basicPar;
+            }
+
+            public bool ParIsMonitor => basicPar.ParIsMonitor;
+            public UInt16 MeParID => basicPar.MeParID;
+            public byte MeParInst => basicPar.MeParInst;
+            public string ParName => basicPar.ParName;
+
+            public object GetExportValue()
+            {
+                return basicPar.GetSettingsLoggerValue();
+            }
+        }
+
+        public static List<Item> GetAllItems()
+        {
+            return BasicParBases.Select(p => new Item(p)).ToList();
+        }
+
         public static void Initialize()
         {
             // Must run after SynchronizeSiblings is set up. The lists are built once and stay

@@ -40,6 +40,8 @@ namespace DalveTra.CoSoG2.ComControls
 				DirectAccess.SynchronizeSiblings = synchronizeSiblings;
 
 				DirectAccess.QuerySet = querySet;
+				DirectAccess.Initialize();
+				LogHandler.Initialize();
 			}
 			catch (Exception e)
 			{
@@ -47,6 +49,14 @@ namespace DalveTra.CoSoG2.ComControls
 				TraceLog.Error("ComControls initialization Exception: {0}", e.Message);
 			}
 
+		}
+		/// <summary>
+		/// Asks the parameter thread to write every changed parameter (File › Write Config); returns
+		/// at once.
+		/// </summary>
+		public void BeginWriteConfig()
+		{
+			BasicPar.BasicParBase.WriteConfigTrigger();
 		}
 		public void ExportConfig(XmlExportImportConfigBase.XSettings set)
 		{

@@ -161,7 +161,7 @@ namespace DalveTra.CoSoG2.ComControls
 					// Reset before parsing so a missing or non-numeric serial leaves it false
 					// instead of keeping a value from an earlier import.
 					set.SnIsEqual = false;
-					if (int.Parse(SelectSingleNodeOrException(xRoot, "Info/DeviceSerialNumber").InnerText) == DirectAccess.GetValue(102, 1))
+					if (int.Parse(SelectSingleNodeOrException(xRoot, "Info/DeviceSerialNumber").InnerText) == (int)DirectAccess.GetValue(102, 1))
 						set.SnIsEqual = true;
 				}
 				catch {}

@@ -7,7 +7,6 @@ using System.Windows.Controls;
 using System.Windows.Input;
 using DalveTra.Core.Diagnostics;
 using DalveTra.Core.PropHelper;
-using DalveTra.Core.Util;
 
 namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 {
