@@ -96,9 +96,8 @@ namespace DalveTra.CoSoG2.ComControls
 			xInfo.AppendChild(subElem);
 
 			subElem = doc.CreateElement("SaveDate");
-			// The "R" format writes an RFC1123 pattern without converting local time to UTC, so
-			// the "GMT" it shows can be wrong.
-			subElem.InnerText = DateTime.Now.ToString("R");
+			// The "R" format writes an RFC1123 pattern and labels it "GMT", so it is given UTC.
+			subElem.InnerText = DateTime.UtcNow.ToString("R");
 			xInfo.AppendChild(subElem);
 
 			subElem = doc.CreateElement("ComputerInformation");

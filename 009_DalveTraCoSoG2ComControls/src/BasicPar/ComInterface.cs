@@ -189,11 +189,10 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                         OnConnectionLost();
 
                         Registration.ShowMessage("Write Config failed", MessageBoxImage.Error);
+                        continue;
                     }
                 }
 
-                // This is also reached after a failed write has reset the state, so the flag is
-                // set to true again right after being cleared in that case.
                 if (!this.someMetaDataCouldNotBeLoaded)
                 {
                     IsInitializedAfterConnect = true;
@@ -236,8 +235,8 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                 try
                 {
                     parItem.MetaDataCouldNotBeLoaded = false;
-                    // MetaData is replaced on every reconnect. The filters below rely on it being
-                    // non-null for every item, including ones that failed with code 5.
+                    // MetaData is replaced on every reconnect. It stays null for an item that failed
+                    // with code 5 on the first connect, so the filters below test that flag first.
                     parItem.MetaData = g2Cmd.GetMetaData(null, parItem.MeParID, parItem.MeParInst);
 
                     // read big configs
@@ -280,7 +279,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             // These are the scalar parameters only. Strings and byte arrays are read one by one in
             // the two methods below, and unsupported items are excluded everywhere.
             List<LanreLioG2Cmd.BulkParElement> bulkElements = this.basicParItems
-                .Where(p => p.MetaData.Type != LanreLioG2Cmd.MeParType.C_STRING && p.MetaData.Type != LanreLioG2Cmd.MeParType.BYTEARRAY && !p.MetaDataCouldNotBeLoaded && (ignoreUpdatePolicy || p.UpdatePolicy != ParUpdatePolicy.Once))
+                .Where(p => !p.MetaDataCouldNotBeLoaded && p.MetaData.Type != LanreLioG2Cmd.MeParType.C_STRING && p.MetaData.Type != LanreLioG2Cmd.MeParType.BYTEARRAY && (ignoreUpdatePolicy || p.UpdatePolicy != ParUpdatePolicy.Once))
                 .Select(parItem => new LanreLioG2Cmd.BulkParElement(parItem.MeParID, parItem.MeParInst, parItem.MetaData.Type, parItem)).ToList();
 
             try
@@ -310,7 +309,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                 return false;
             }
 
-            foreach (BasicParBase parItem in this.basicParItems.Where(p => p.MetaData.Type == LanreLioG2Cmd.MeParType.C_STRING && !p.MetaDataCouldNotBeLoaded && (ignoreUpdatePolicy || p.UpdatePolicy != ParUpdatePolicy.Once)))
+            foreach (BasicParBase parItem in this.basicParItems.Where(p => !p.MetaDataCouldNotBeLoaded && p.MetaData.Type == LanreLioG2Cmd.MeParType.C_STRING && (ignoreUpdatePolicy || p.UpdatePolicy != ParUpdatePolicy.Once)))
             {
                 try
                 {
@@ -340,7 +339,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                 return false;
             }
 
-            foreach (BasicParBase parItem in this.basicParItems.Where(p => p.MetaData.Type == LanreLioG2Cmd.MeParType.BYTEARRAY && !p.MetaDataCouldNotBeLoaded && (ignoreUpdatePolicy || p.UpdatePolicy != ParUpdatePolicy.Once)))
+            foreach (BasicParBase parItem in this.basicParItems.Where(p => !p.MetaDataCouldNotBeLoaded && p.MetaData.Type == LanreLioG2Cmd.MeParType.BYTEARRAY && (ignoreUpdatePolicy || p.UpdatePolicy != ParUpdatePolicy.Once)))
             {
                 try
                 {
@@ -382,8 +381,8 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                         return false;
                     }
 
-                    // write parameter if not a monitor and its value is changed
-                    if (!parItem.ParIsMonitor && parItem.ActualIsUnequalNew)
+                    // write parameter if not a monitor, known to the device and its value is changed
+                    if (!parItem.ParIsMonitor && parItem.ActualIsUnequalNew && !parItem.MetaDataCouldNotBeLoaded)
                     {
                         // Non-writable parameters go through the extended command path instead of
                         // a plain set.

@@ -493,7 +493,8 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             switch (NumberStyle)
             {
                 case NumberStyles.Default:
-                    return string.Format("{0} ... {1}", MetaData.Min, MetaData.Max);              
+                    // Shown as the input is typed: scaled by MultiplicationFactor.
+                    return string.Format("{0} ... {1}", DynamicToString(MetaData.Min), DynamicToString(MetaData.Max));
                 case NumberStyles.IPv4:
                     return "0.0.0.0 ... 255.255.255.255";
 
@@ -501,7 +502,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                     return $"Up to {MetaData.MaxNrOfElements - 1} Latin 1 characters.";
 
                 case NumberStyles.Engineering:
-                    return string.Format("{0} ... {1}", DalveTra.WpfCore.ValueConverter.EngineeringNumberFormatConverter.Format(MetaData.Min), DalveTra.WpfCore.ValueConverter.EngineeringNumberFormatConverter.Format(MetaData.Max));
+                    return string.Format("{0} ... {1}", DynamicToString(MetaData.Min), DynamicToString(MetaData.Max));
 
                 case NumberStyles.Hexadecimal:
                     return GetHexRangeString(MetaData);

@@ -67,6 +67,7 @@ public partial class DropDownOption
         }
 
         actualSelectedIndex      = UserSelectedIndex.Value;
+        MonitorText.Text         = GetActualOptionText();
         SuppressUserInputDetection = false;
         
         if (!SuppressUpdateSiblings)
@@ -81,12 +82,12 @@ public partial class DropDownOption
     /// </summary>
     private void ChangedIcon1Clicked(object? sender, EventArgs e)
     {
-        // Restoring -1 clears the selection, so the error text has to be shown again.
+        UserSelectedIndex.Value   = actualSelectedIndex;
+        // Restoring -1 clears the selection (SelectionChanged hides the icon), so the error text has to be shown again.
         if (actualSelectedIndex == -1) //Necessary in the case of a wrong value
         {
             IconShowErrorText(); // Shows the error icon again, if the user used it for changing the actual value.
         }
-        UserSelectedIndex.Value   = actualSelectedIndex;
         // For example, restoring index 2 also sets the number of OptionItems[2]; -1 gives null.
         UserSelectedNumber.Value  = actualSelectedIndex >= 0 ? OptionItems[actualSelectedIndex].Number : null;
     }
@@ -108,7 +109,8 @@ public partial class DropDownOption
             return;
         }
 
-        UserSelectedNumber.Value = OptionItems[UserSelectedIndex.Value].Number;
+        // -1 comes back from the icon click when the device value has no item.
+        UserSelectedNumber.Value = UserSelectedIndex.Value >= 0 ? OptionItems[UserSelectedIndex.Value].Number : null;
         if (UserSelectedIndex.Value != actualSelectedIndex)
         {
             ParNew = OptionItems[UserSelectedIndex.Value].Number;

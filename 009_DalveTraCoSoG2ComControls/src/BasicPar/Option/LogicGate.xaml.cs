@@ -5,6 +5,7 @@ using System.ComponentModel;
 using System.Windows;
 using System.Windows.Controls;
 using System.Windows.Input;
+using System.Windows.Media;
 using DalveTra.Core.Diagnostics;
 using DalveTra.Core.PropHelper;
 
@@ -21,6 +22,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 			GateOutputStatus = new (false);
 			InitializeComponent();
 			OptionItems.CollectionChanged += OptionItems_CollectionChanged;
+			OptionItemsReplaced += () => { OptionItems.CollectionChanged += OptionItems_CollectionChanged; OptionItems_CollectionChanged(null, null); };
 		}
 
 		[Category("CoSo Detail")]
@@ -60,6 +62,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 			// Bit 31 is the sign bit of the Int32 and always drives the output, so inputs are
 			// limited to bits 0..30 and a negative value means the output is set.
 			GateOutputStatus.Value = bits[31];
+			Rectangle1.Fill = GateOutputStatus.Value ? Brushes.LimeGreen : Brushes.LightGray;
 			if (!SuppressUpdateSiblings) OnRiseUpdateSiblings(new UpdateSiblingsEventArgs(UpdateSiblingsEventArgs.Options.ActualValueChanged));
 		}
 

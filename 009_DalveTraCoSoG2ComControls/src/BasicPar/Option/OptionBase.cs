@@ -19,7 +19,13 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 
         public static readonly DependencyProperty OptionItemsProperty =
             DependencyProperty.Register("OptionItems", typeof(ObservableCollection<OptionItem>),
-                                        typeof(OptionBase), new UIPropertyMetadata(null));
+                                        typeof(OptionBase), new UIPropertyMetadata(null, (d, e) => ((OptionBase)d).OptionItemsReplaced()));
+
+        /// <summary>
+        /// OptionItems got another collection (a sibling takes its main control's): a control that
+        /// follows the collection's changes subscribes to the new one.
+        /// </summary>
+        internal event Action OptionItemsReplaced = delegate { };
 
         [Category("CoSo Detail")]
         public ObservableCollection<OptionItem> OptionItems

@@ -28,6 +28,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
       ItemControl1.Uid = Guid.NewGuid().ToString();
 
       OptionItems.CollectionChanged += OptionItems_CollectionChanged;
+      OptionItemsReplaced += () => { OptionItems.CollectionChanged += OptionItems_CollectionChanged; OptionItems_CollectionChanged(null, null); };
       UserSelectedIndex.PropertyChanged += UserSelectedIndex_PropertyChanged;
     }
     protected override void UpdateWithChangedActualValue()
@@ -137,6 +138,12 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
         SelectedRadioButtons.Add(op);
         op.PropObservableChanged += ObservableBool_PropObservableChanged;
       }
+    }
+    private void RadioButton_Loaded(object sender, System.Windows.RoutedEventArgs e)
+    {
+      // The button of option i shows its text.
+      var radioButton = (RadioButton)sender;
+      radioButton.Content = OptionItems[((PropObservable<bool?>)radioButton.DataContext).Index].Option;
     }
     private void IconShowErrorText()
     {
