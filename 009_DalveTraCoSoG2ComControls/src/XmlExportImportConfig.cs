@@ -96,9 +96,8 @@ namespace DalveTra.CoSoG2.ComControls
 			xInfo.AppendChild(subElem);
 
 			subElem = doc.CreateElement("SaveDate");
-			// The "R" format writes an RFC1123 pattern without converting local time to UTC, so
-			// the "GMT" it shows can be wrong.
-			subElem.InnerText = DateTime.Now.ToString("R");
+			// The "R" format writes an RFC1123 pattern and labels it "GMT", so it is given UTC.
+			subElem.InnerText = DateTime.UtcNow.ToString("R");
 			xInfo.AppendChild(subElem);
 
 			subElem = doc.CreateElement("ComputerInformation");
@@ -161,7 +160,7 @@ namespace DalveTra.CoSoG2.ComControls
 					// Reset before parsing so a missing or non-numeric serial leaves it false
 					// instead of keeping a value from an earlier import.
 					set.SnIsEqual = false;
-					if (int.Parse(SelectSingleNodeOrException(xRoot, "Info/DeviceSerialNumber").InnerText) == DirectAccess.GetValue(102, 1))
+					if (int.Parse(SelectSingleNodeOrException(xRoot, "Info/DeviceSerialNumber").InnerText) == (int)DirectAccess.GetValue(102, 1))
 						set.SnIsEqual = true;
 				}
 				catch {}
