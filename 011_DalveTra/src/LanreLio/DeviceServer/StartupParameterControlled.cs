@@ -1,4 +1,5 @@
 using DalveTra.Core;
+using StartupHelper = DalveTra.Core.StartupHelper;
 using DalveTra.Core.Threading;
 using DalveTra.LanreLio.Core;
 using DalveTra.LanreLio.DeviceServer.Observer;

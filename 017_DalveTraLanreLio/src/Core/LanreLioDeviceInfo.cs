@@ -1,8 +1,8 @@
 using DalveTra.LanreLio.Core;
 
-namespace DalveTra.LanreLio.DeviceServer;
+namespace DalveTra.LanreLio.Core;
 
-public class DeviceInfo
+public class LanreLioDeviceInfo
 {
     public int DeviceTypeNr { get; set; }
 
@@ -18,7 +18,7 @@ public class DeviceInfo
 
     public bool NeedsServiceChangeSpeed { get; set; }
 
-    public static void UpdateDetailsFromInfoString(LanreLioQuerySet querySet, DeviceInfo device)
+    public static void UpdateDetailsFromInfoString(LanreLioQuerySet querySet, LanreLioDeviceInfo device)
     {
         switch (device.InfoString)
         {
@@ -33,7 +33,17 @@ public class DeviceInfo
         }
     }
 
-    private static void UpdateDetailsForStandardDevices(LanreLioQuerySet querySet, DeviceInfo device)
+    /// <summary>
+    /// A new device for infoString; its details are read at address 0, which a device answers whatever its address.
+    /// </summary>
+    public static LanreLioDeviceInfo UpdateDetailsFromInfoString(LanreLioQuerySet querySet, string infoString)
+    {
+        var device = new LanreLioDeviceInfo { InfoString = infoString };
+        UpdateDetailsFromInfoString(querySet, device);
+        return device;
+    }
+
+    private static void UpdateDetailsForStandardDevices(LanreLioQuerySet querySet, LanreLioDeviceInfo device)
     {
         LanreLioBasicCmd cmd = new LanreLioBasicCmd(querySet);
         // Parameter 100 gives the type number and 102 the serial number, both read from the device
