@@ -2,13 +2,13 @@ using System;
 using System.ComponentModel;
 using System.Linq;
 using System.Windows.Controls;
-using DalveTra.Lib;
+using DalveTra.Core.PropHelper;
 using DalveTra.Core.Diagnostics;
 using System.Diagnostics;
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
 
-namespace DalveTra.CoSoG2.ComControls.BasicPar
+namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 {
   /// <summary>
   /// SourceSwitch.xaml の相互作用ロジック
@@ -28,6 +28,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
       ItemControl1.Uid = Guid.NewGuid().ToString();
 
       OptionItems.CollectionChanged += OptionItems_CollectionChanged;
+      OptionItemsReplaced += () => { OptionItems.CollectionChanged += OptionItems_CollectionChanged; OptionItems_CollectionChanged(null, null); };
       UserSelectedIndex.PropertyChanged += UserSelectedIndex_PropertyChanged;
     }
     protected override void UpdateWithChangedActualValue()
@@ -137,6 +138,12 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
         SelectedRadioButtons.Add(op);
         op.PropObservableChanged += ObservableBool_PropObservableChanged;
       }
+    }
+    private void RadioButton_Loaded(object sender, System.Windows.RoutedEventArgs e)
+    {
+      // The button of option i shows its text.
+      var radioButton = (RadioButton)sender;
+      radioButton.Content = OptionItems[((PropObservable<bool?>)radioButton.DataContext).Index].Option;
     }
     private void IconShowErrorText()
     {
