@@ -28,6 +28,7 @@ public class LanreLioDeviceInfo
             case "8063-LDD SW G01     ":
             case "8144-LDD-130X G1    ":
             case "8157-LDD-AN-LIN  G01":
+            case "9023-LDD-113x G2    ":
                 UpdateDetailsForStandardDevices(querySet, device);
                 break;
         }
