@@ -14,7 +14,7 @@ using DalveTra.Core.PropHelper;
 using DalveTra.Core.Threading;
 using DalveTra.CoSoG2.ComControls;
 using DalveTra.CoSoG2.ComControls.BasicPar;
-using DalveTra.CoSoG2.ComControls.DirectAccess;
+using static DalveTra.CoSoG2.ComControls.DirectAccess;
 using DalveTra.LanreLio.Core;
 using Microsoft.Win32;
 using Number = DalveTra.CoSoG2.ComControls.BasicPar.Number;
@@ -200,6 +200,8 @@ namespace DalveTra.CoSoG2.BasicWindows
             sw.Start();
 
             TraceLog.Info("Exporting data to Excel file (*.xlsx)...");
+            // All that was logged since the program started: the whole ring, less its unused slots.
+            exportLimitTime = DateTime.Now - Process.GetCurrentProcess().StartTime;
 
             var excelFile = new ExcelFile();
             ExcelWorksheet monitorWorksheet = excelFile.Worksheets.Add("Monitor");

@@ -10,9 +10,9 @@ using System.Threading;
 using System.Windows;
 using System.Windows.Threading;
 
-namespace DalveTra.CoSoG2.LTC_114x
+namespace DalveTra.CoSoG2.BasicWindows
 {
-    public partial class FirmwareUpdaterWindow : WindowBase
+    public partial class FirmwareUpdaterMeFwWindow : WindowBase, FirmwareUpdateHandler
     {
         private int StatusTextCounter = -1;
         private readonly ThreadCreator threadCreatorStatusUpdate;
@@ -25,14 +25,15 @@ namespace DalveTra.CoSoG2.LTC_114x
         private readonly AutoResetEvent syncDownloadThread = new AutoResetEvent(false);
         private bool resetDeviceClicked;
 
-        public FirmwareUpdaterWindow(LanreLioQuerySet querySet)
+        public FirmwareUpdaterMeFwWindow(LanreLioQuerySet querySet)
         {
             InitializeComponent();
             this.querySet = querySet;
             basicCmd = new LanreLioBasicCmd(querySet);
             g2Cmd = new LanreLioG2Cmd(querySet);
 
-            threadCreatorStatusUpdate = new ThreadCreator(StatusUpdateThread, "Firmware Updater, Status Update", true);
+            threadCreatorStatusUpdate = new ThreadCreator(StatusUpdateThread, "Firmware Updater, Status Update");
+            threadCreatorStatusUpdate.Start();
         }
 
         /// <summary>
@@ -284,11 +285,66 @@ namespace DalveTra.CoSoG2.LTC_114x
 
         private void btnStartUpdateClick(object sender, RoutedEventArgs e)
         {
+            TriggerBootloaderStart(selectedMeFwFile);
+        }
+
+        /// <summary>
+        /// Starts the download of a *.mefw file, as the Start Update button does; call it on a thread
+        /// with a ThreadMaster (the UI thread or a ThreadCreator thread).
+        /// </summary>
+        public void TriggerBootloaderStart(string filePath)
+        {
             // Only one download thread at a time; clicks during a running download are ignored.
             if (threadCreatorDownload == null)
             {
-                threadCreatorDownload = new ThreadCreator(DownloadDataThread, "Firmware Updater, download", true);
+                selectedMeFwFile = filePath;
+                threadCreatorDownload = new ThreadCreator(DownloadDataThread, "Firmware Updater, download");
+                threadCreatorDownload.Start();
             }
+        }
+
+        public FirmwareUpdaterStatus GetStatusInformation()
+        {
+            return firmwareUpdaterStatus;
+        }
+
+        /// <summary>
+        /// Reads version (e.g. 1.42), revision and branch id with ?VI; false without a connection or answer.
+        /// </summary>
+        public bool ReadFirmwareInformation(out float version, out int revision, out int? branchId)
+        {
+            version = 0;
+            revision = 0;
+            branchId = null;
+            if (querySet.IsReady)
+            {
+                try
+                {
+                    var info = basicCmd.GetFirmwareVersionInfo(null);
+                    version = info.Version / 100f;
+                    revision = info.Revision;
+                    branchId = info.BranchId;
+                    return true;
+                }
+                catch (ComCommandException ex)
+                {
+                    TraceLog.Warn("Exception: {0}", ex.Message);
+                }
+            }
+            return false;
+        }
+
+        /// <summary>
+        /// Ready to take a firmware file as DownloadDataThread requires it (Idle); null while the
+        /// status is unknown.
+        /// </summary>
+        public bool? IsFlashReady()
+        {
+            if (firmwareUpdaterStatus == FirmwareUpdaterStatus.Unknown)
+            {
+                return null;
+            }
+            return firmwareUpdaterStatus == FirmwareUpdaterStatus.Idle;
         }
 
         private void SetStatusText(string text)
@@ -331,6 +387,11 @@ namespace DalveTra.CoSoG2.LTC_114x
 
         private void btnResetDevice(object sender, RoutedEventArgs e)
         {
+            TriggerReset();
+        }
+
+        public void TriggerReset()
+        {
             // Only a flag is set here; CheckForReset sends the command on the next poll, up to 2 s
             // later.
             if (querySet.IsReady)
@@ -341,19 +402,6 @@ namespace DalveTra.CoSoG2.LTC_114x
             {
                 ShowErrorMessageBox("The Configuration Software must be connected to reset the Device!");
             }
-        }
-
-        /// <summary>
-        /// Values match the integers read from and written to the device, so they must not be
-        /// renumbered.
-        /// </summary>
-        private enum FirmwareUpdaterStatus
-        {
-            Unknown = -1,
-            Idle = 0,
-            Activated = 1,
-            Error = 2,
-            Successful = 3,
         }
     }
 }

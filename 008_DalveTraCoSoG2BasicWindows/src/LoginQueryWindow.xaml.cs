@@ -3,7 +3,7 @@ using System.Windows.Controls;
 using System.Windows.Input;
 
 
-namespace DalveTra.CoSoG2.LTC_114x
+namespace DalveTra.CoSoG2.BasicWindows
 {
     /// <summary>
     /// Interaction logic for LoginQueryWindow.xaml

@@ -4,7 +4,7 @@ namespace DalveTra.CoSoG2.LTC_114x
 {
     public partial class ConnectionCriteriaWindow : Window
     {
-        public ConnectionCriteriaWindow(InterfaceManager.ConnectionCriteria connectionCriteria)
+        public ConnectionCriteriaWindow(InterfaceManager.ConnectionCriteria.ConnectionCriteria connectionCriteria)
         {
             InitializeComponent();
             // The criteria object is bound through the named root element.

@@ -1,4 +1,5 @@
 using DalveTra.CoSoG2.InterfaceManager;
+using DalveTra.CoSoG2.InterfaceManager.ConnectionCriteria;
 using System.Windows;
 
 namespace DalveTra.CoSoG2.LTC_114x
