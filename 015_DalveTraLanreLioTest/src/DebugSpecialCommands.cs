@@ -411,11 +411,11 @@ namespace DalveTra.LanreLio.Test
 			long[] data22 = new long[5];
 			long[] data23 = new long[5];
 			for (int i = 0; i < 5; i++)
-				data21[i] = r.Next() * 10;
+				data21[i] = (long)r.Next() * 10;
 			for (int i = 0; i < 5; i++)
-				data22[i] = r.Next() * 100;
+				data22[i] = (long)r.Next() * 100;
 			for (int i = 0; i < 5; i++)
-				data23[i] = r.Next() * 1000;
+				data23[i] = (long)r.Next() * 1000;
 			lanreLioG2Cmd.SetBigData(null, 667, 1, LanreLioG2Cmd.MeParType.Par64Integer, data21);
 			lanreLioG2Cmd.SetBigData(null, 667, 2, LanreLioG2Cmd.MeParType.Par64Integer, data22);
 			lanreLioG2Cmd.SetBigData(null, 667, 3, LanreLioG2Cmd.MeParType.Par64Integer, data23);
@@ -490,7 +490,7 @@ namespace DalveTra.LanreLio.Test
 			Thread.Sleep(1000);
 
 			// This asks for the samples of the last second. The result is not used.
-			streamHandler.GetSamplesSince(DateTime.Now - TimeSpan.FromSeconds(1));
+			streamHandler.GetSamplesSince(DateTime.Now - TimeSpan.FromSeconds(1), false);
 
 			// #############################################
 

@@ -59,22 +59,22 @@ namespace DalveTra.LanreLio.Test
                 lanreLioLutCmd.DownloadLookupTable(null, line, ProgressUpdate);
 
                 // Check the status of the lookup table (Optional but recommended)
-                var status = LutG1Status.Uninitialized;
+                var status = LutG1Status.NoInit;
 
                 // Polls at most 50 times, 10 ms apart, so about half a second. The loop leaves
-                // early once the status is anything other than Idle or Running.
+                // early once the status is anything other than NoInit or Analyzing.
                 for (int i = 0; i < 50; i++)
                 {
-                    status = lanreLioLutCmd.GetStatus(null, (byte)LutG1Instance.Instance1);
-                    if (status != LutG1Status.Idle && status != LutG1Status.Running)
+                    status = lanreLioLutCmd.GetStatus(null, 1);
+                    if (status != LutG1Status.NoInit && status != LutG1Status.Analyzing)
                         break;
 
                     System.Threading.Thread.Sleep(10);
                 }
 
-                // If the table is still Idle or Running after the polling window, the download is
+                // If the table is still NoInit or Analyzing after the polling window, the download is
                 // treated as unconfirmed. Any other status counts as success.
-                if (status == LutG1Status.Idle || status == LutG1Status.Running)
+                if (status == LutG1Status.NoInit || status == LutG1Status.Analyzing)
                     throw new LutG1Exception("Timeout while trying to get Lookup Table status!");
 
                 ProgressUpdate(100, "Download successful.\n");

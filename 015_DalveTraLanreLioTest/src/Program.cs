@@ -46,6 +46,7 @@ namespace DalveTra.LanreLio.Test
                     lanreLioQuerySet.SetDefaultDeviceAddress(0);
                     // Marks the query set ready before any command class uses it.
                     lanreLioQuerySet.SetIsReady(true);
+                    lanreLioQuerySet.SetVersionIsOK(true);
 
                     Console.WriteLine("Physical interface is ready");
 

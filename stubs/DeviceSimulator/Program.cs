@@ -1,9 +1,10 @@
 // DeviceSimulator: a stand-in for the devices (TEC controllers, laser diode drivers). It listens
 // on the loopback address and port given on its command line and answers LanreLio frames for
-// the devices of its starting file (devices.txt beside it, or the file given as third
-// argument), keeping the values written to it. Each connection (an FTDI stand-in link, a TCP
-// client) is a bus that reaches all the devices. Address 0 reaches the first device; 255 (broadcast)
-// reaches all, and the first one answers. An unknown command gets a server error.
+// the devices of its starting files (devices.txt beside it, or the files given after the
+// port), keeping the values written to it. Each connection (an FTDI stand-in link, a TCP
+// client) is a bus that reaches all the devices, or those that its port serves. Address 0 reaches
+// the first device; 255 (broadcast) reaches all, and the first one answers. An unknown command gets
+// a server error.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -20,35 +21,37 @@ namespace DalveTra.DeviceSimulator
 		public List<SimDevice> Devices { get; }
 
 		private readonly object memoryLock = new object();
-		private TcpListener listener;
+		private readonly List<TcpListener> listeners = new List<TcpListener>();
 
 		public Simulator(List<SimDevice> devices)
 		{
 			Devices = devices;
 		}
 
+		/// <param name="served">The devices that the port's connections reach; null: all.</param>
 		/// <returns>The port listened on (port 0 picks a free one).</returns>
-		public int Start(IPAddress address, int port)
+		public int Start(IPAddress address, int port, List<SimDevice> served = null)
 		{
-			listener = new TcpListener(address, port);
+			TcpListener listener = new TcpListener(address, port);
 			listener.Start();
-			new Thread(AcceptLoop) { IsBackground = true, Name = "Accept" }.Start();
+			listeners.Add(listener);
+			new Thread(() => AcceptLoop(listener, served ?? Devices)) { IsBackground = true, Name = "Accept" }.Start();
 			return ((IPEndPoint)listener.LocalEndpoint).Port;
 		}
 
 		public void Stop()
 		{
-			listener.Stop();
+			listeners.ForEach(l => l.Stop());
 		}
 
 		/// <summary>
 		/// The reply frame for a request, or null when no device answers.
 		/// </summary>
-		public byte[] Answer(LanreLioPacket request)
+		public byte[] Answer(LanreLioPacket request, List<SimDevice> served = null)
 		{
 			lock (memoryLock)
 			{
-				List<SimDevice> targets = Devices.Where(d => d.RestartingUntil <= DateTime.UtcNow &&
+				List<SimDevice> targets = (served ?? Devices).Where(d => d.RestartingUntil <= DateTime.UtcNow &&
 					(request.Address == 255 || request.Address == 0 || d.Address == request.Address)).ToList();
 				if (request.Address == 0)
 				{
@@ -74,14 +77,14 @@ namespace DalveTra.DeviceSimulator
 			}
 		}
 
-		private void AcceptLoop()
+		private void AcceptLoop(TcpListener listener, List<SimDevice> served)
 		{
 			try
 			{
 				while (true)
 				{
 					TcpClient client = listener.AcceptTcpClient();
-					new Thread(() => Serve(client)) { IsBackground = true, Name = "Client" }.Start();
+					new Thread(() => Serve(client, served)) { IsBackground = true, Name = "Client" }.Start();
 				}
 			}
 			catch (Exception e) when (e is SocketException or InvalidOperationException)
@@ -90,7 +93,7 @@ namespace DalveTra.DeviceSimulator
 			}
 		}
 
-		private void Serve(TcpClient client)
+		private void Serve(TcpClient client, List<SimDevice> served)
 		{
 			LanreLioFrame frame = new LanreLioFrame("#%");
 			byte[] buffer = new byte[1024];
@@ -105,7 +108,7 @@ namespace DalveTra.DeviceSimulator
 						for (int i = 0; i < count; i++)
 						{
 							LanreLioPacket request = frame.Add(buffer[i]);
-							byte[] reply = request == null ? null : Answer(request);
+							byte[] reply = request == null ? null : Answer(request, served);
 							if (reply != null)
 							{
 								stream.Write(reply, 0, reply.Length);
@@ -127,16 +130,23 @@ namespace DalveTra.DeviceSimulator
 		{
 			if (args.Length < 2)
 			{
-				Console.WriteLine("Usage: DeviceSimulator <loopback address> <port> [starting file]");
+				Console.WriteLine("Usage: DeviceSimulator <loopback address> <port>[=<addresses>] [starting files] [<port>=<addresses>]...");
 				Environment.Exit(1);
 			}
-			string file = args.Length > 2 ? args[2] : Path.Combine(AppContext.BaseDirectory, "devices.txt");
-			Simulator simulator = new Simulator(SimDevice.Load(file));
-			int port = simulator.Start(IPAddress.Parse(args[0]), int.Parse(args[1]));
-			Console.WriteLine($"DeviceSimulator (device stand-in) listening on {args[0]}:{port}");
-			foreach (SimDevice device in simulator.Devices)
+			// A port given as <port>=<addresses> (e.g. 50001=2 or 50001=1,2) serves only the devices that the
+			// starting files put at these addresses; any other argument after the address is a starting file.
+			bool IsPort(string arg) => arg.Split('=')[0].All(char.IsDigit);
+			string[] files = args.Skip(1).Where(a => !IsPort(a)).DefaultIfEmpty(Path.Combine(AppContext.BaseDirectory, "devices.txt")).ToArray();
+			Simulator simulator = new Simulator(SimDevice.Load(files));
+			foreach (string[] spec in args.Skip(1).Where(IsPort).Select(a => a.Split('=')))
 			{
-				Console.WriteLine($"  Address {device.Address}: '{device.Ident}', {device.Parameters.Count} parameters");
+				List<SimDevice> served = spec.Length < 2 ? null : simulator.Devices.Where(d => spec[1].Split(',').Select(byte.Parse).Contains(d.Address)).ToList();
+				int port = simulator.Start(IPAddress.Parse(args[0]), int.Parse(spec[0]), served);
+				Console.WriteLine($"DeviceSimulator (device stand-in) listening on {args[0]}:{port}");
+				foreach (SimDevice device in served ?? simulator.Devices)
+				{
+					Console.WriteLine($"  Address {device.Address}: '{device.Ident}', {device.Parameters.Count} parameters");
+				}
 			}
 			Thread.Sleep(Timeout.Infinite);
 		}

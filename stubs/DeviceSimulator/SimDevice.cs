@@ -193,14 +193,15 @@ namespace DalveTra.DeviceSimulator
 		public Dictionary<ushort, SimParameter> Parameters { get; } = new Dictionary<ushort, SimParameter>();
 
 		/// <summary>
-		/// Reads a starting file: a "device &lt;address&gt; &lt;version x100&gt; &lt;revision&gt;
+		/// Reads starting files: a "device &lt;address&gt; &lt;version x100&gt; &lt;revision&gt;
 		/// &lt;branch id&gt; &lt;ident&gt;" line starts each device, the parameter lines below it
-		/// belong to it (SimParameter.Parse). '#' starts a comment line.
+		/// belong to it (SimParameter.Parse), a "supplies &lt;addresses&gt;" line below it names the
+		/// devices above that its output supplies. '#' starts a comment line.
 		/// </summary>
-		public static List<SimDevice> Load(string path)
+		public static List<SimDevice> Load(params string[] paths)
 		{
 			List<SimDevice> devices = new List<SimDevice>();
-			foreach (string line in File.ReadAllLines(path).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith('#')))
+			foreach (string line in paths.SelectMany(File.ReadAllLines).Select(l => l.Trim()).Where(l => l.Length > 0 && !l.StartsWith('#')))
 			{
 				if (line.StartsWith("device "))
 				{
@@ -213,6 +214,10 @@ namespace DalveTra.DeviceSimulator
 						BranchId = int.Parse(f[4]),
 						Ident = f[5].PadRight(20).Substring(0, 20),
 					});
+				}
+				else if (line.StartsWith("supplies "))
+				{
+					devices[^1].Supplied.AddRange(devices.Where(d => line.Split(' ', ',').Skip(1).Contains(d.Address.ToString())));
 				}
 				else
 				{

@@ -58,13 +58,13 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
         /// Blocks until the capture setup is sent or the token is cancelled; a token that never
         /// cancels waits for as long as the setup takes.
         /// </summary>
-        public void ConfigureCaptureWait(ushort captureConfigId, List<CRTVStreamCaptureItem> captures, CancellationToken? cancellationToken = null)
+        public void ConfigureCaptureWait(ushort capId, List<CRTVStreamCaptureItem> captures, CancellationToken? cancellationToken = null)
         {
             AutoResetEvent autoReset = new AutoResetEvent(false);
             CancellationToken ct = cancellationToken ?? new CancellationToken();
 
             CurrentCaptures = captures;
-            cRTVStreamData.TriggerConfigureCapture(captureConfigId, captures, () => autoReset.Set());
+            cRTVStreamData.TriggerConfigureCapture(capId, captures, () => autoReset.Set());
             RWTS.WaitAny(new RWTS[] { autoReset, ct.WaitHandle });
         }
 
