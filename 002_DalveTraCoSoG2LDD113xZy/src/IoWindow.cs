@@ -6,16 +6,9 @@ using DalveTra.CoSoG2.BasicWindows;
 using DalveTra.CoSoG2.ComControls;
 using DalveTra.CoSoG2.ComControls.BasicPar.Option;
 using DalveTra.CoSoG2.ComControls.BasicPar;
-using DalveTra.CoSoG2.ComControls.Expression;
 
-using DalveTra.Core.Communication;
 using DalveTra.Core.Diagnostics;
-using DalveTra.Core.Fluxcompensator;
-using DalveTra.Core.Periodic;
-using DalveTra.Core.Statistics;
 using DalveTra.Core.Threading;
-using DalveTra.Core.User;
-using DalveTra.CoSoG2.HexLoaderLibrary;
 
 namespace DalveTra.CoSoG2.LDD_113xZy
 {

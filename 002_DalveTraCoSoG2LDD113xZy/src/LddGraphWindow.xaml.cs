@@ -67,7 +67,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
             dispatcherTimer.Interval = new TimeSpan(0, 0, 1);
             dispatcherTimer.Start();
 
-            NrSamplingTime.SetNewDynamicValue(adcSmplingTime);
+            NrSamplingTime.SetActualDynamicValue(adcSmplingTime, false);
             // Graph acquisition is set to 1 when the window opens. Plotting only happens while
             // this option reads 1.
             dropGraphEnable.SetNewValue(1);
@@ -311,9 +311,13 @@ namespace DalveTra.CoSoG2.LDD_113xZy
                 {
                     e.LocalizedValue = string.Format("{0:N1}uA", e.Value * 1000000);
                 }
-                else
+                else if (step > 0.00000001)
                 {
                     e.LocalizedValue = string.Format("{0:N2}uA", e.Value * 1000000);
+                }
+                else
+                {
+                    e.LocalizedValue = string.Format("{0:N0}nA", e.Value * 1000000000);
                 }
             }
         }
@@ -433,7 +437,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
                         }
                     }
 
-                    if (dropGraphEnable.GetNewValue() == 1)
+                    if ((int?)dropGraphEnable.GetNewValue() == 1)
                     {
                         SetUploadProgressText("Plotting graph...");
                         // This short pause gives the dispatcher time to show the progress text
@@ -652,12 +656,13 @@ namespace DalveTra.CoSoG2.LDD_113xZy
                     // 0.05 s.
                     double averaging = (double)NrAveraging.GetActualValue() * adcSmplingTime;
                     double totalTime = nrOfPoints * averaging;
-                    NrPointToPointTime.SetNewDynamicValue(averaging);
-                    NrTotalAcqTime.SetNewDynamicValue(totalTime);
+                    NrPointToPointTime.SetActualDynamicValue(averaging, false);
+                    NrTotalAcqTime.SetActualDynamicValue(totalTime, false);
                 }
                 catch (Exception exc)
                 {
-                    // Any failure here also turns auto update off in the checkbox.
+                    // Any failure here also turns auto update off.
+                    autoUpdate = false;
                     CbAutoUpdate.IsChecked = false;
                     TraceLog.Error("Unhandled Exception occurred in LDD Graph Dispatcher Timer :{0}", exc.Message);
                 }
@@ -667,9 +672,10 @@ namespace DalveTra.CoSoG2.LDD_113xZy
         private void BtnAutoUpdateClick(object sender, RoutedEventArgs e)
         {
             // A single shot triggers one recording on the next poll and turns auto update off. The
-            // checkbox's Click handler does not run on a programmatic change, so the autoUpdate
-            // field is not updated here.
+            // checkbox's Click handler does not run on a programmatic change, so the field is set
+            // here too.
             singleSequenceStart = true;
+            autoUpdate = false;
             CbAutoUpdate.IsChecked = false;
         }
 

@@ -9,8 +9,6 @@ using static DalveTra.Core.Diagnostics.TraceLog;
 using DalveTra.LanreLio.Core;
 using System.Threading;
 using DalveTra.Core.Threading;
-using DalveTra.GUICoreCl.WPF.MeErrorDialog;
-using DalveTra.CoSoG2.GUICore;
 using System.Windows;
 using NumberPar = DalveTra.CoSoG2.ComControls.BasicPar.Number;
 

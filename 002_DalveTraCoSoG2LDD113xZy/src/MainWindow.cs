@@ -12,25 +12,14 @@ using System.Windows.Threading;
 using DalveTra.CoSoG2.BasicWindows;
 using DalveTra.CoSoG2.ComControls;
 using DalveTra.CoSoG2.ComControls.BasicPar.Option;
-using DalveTra.CoSoG2.ComControls.Expression;
-using DalveTra.CoSoG2.ComControls.XmlExportImportConfigBase;
-using DalveTra.CoSoG2.ComControls.KnownDevices;
-using DalveTra.CoSoG2.HexLoaderLibrary;
 
-using DalveTra.Core.Communication;
 using DalveTra.Core.Diagnostics;
-using DalveTra.Core.Fluxcompensator;
-using DalveTra.Core.Periodic;
-using DalveTra.Core.Statistics;
 using DalveTra.Core.Threading;
-using DalveTra.Core.User;
 
 using DalveTra.CoSoG2.InterfaceManager;
-using DalveTra.CoSoG2.ComControls.InterfaceManager.QuerySets;
 using DalveTra.LanreLio.Core;
 using DalveTra.CoSoG2.CustLock;
 using System.ComponentModel;
-using DalveTra.Core.Util;
 using DalveTra.CoSoG2.SeSoTCP;
 using static DalveTra.LanreLio.Core.LanreLioG2Cmd;
 
@@ -86,12 +75,12 @@ namespace DalveTra.CoSoG2.LDD_113xZy
             interfaceConnector.FirmwareVersionFwUpdaterMin = 1.4f;
             interfaceConnector.FirmwareVersionFwUpdaterMax = 1.49f;
 
-            interfaceConnector.LiveConnectioinCriteria.Ftdi.Use = true;
-            interfaceConnector.LiveConnectioinCriteria.Ftdi.TryConnecting = true;
-            interfaceConnector.LiveConnectioinCriteria.Ftdi.SpeedChangeHigh = 921600;
+            interfaceConnector.LiveConnectionCriteria.Ftdi.Use = true;
+            interfaceConnector.LiveConnectionCriteria.Ftdi.TryConnecting = true;
+            interfaceConnector.LiveConnectionCriteria.Ftdi.SpeedChangeHigh = 921600;
 
-            interfaceConnector.LiveConnectioinCriteria.General.DeviceIdentification = "9023-LDD-113x G2    ";
-            interfaceConnector.LiveConnectioinCriteria.General.BranchId = 0;
+            interfaceConnector.LiveConnectionCriteria.General.DeviceIdentification = "9023-LDD-113x G2    ";
+            interfaceConnector.LiveConnectionCriteria.General.BranchId = 0;
 
             // Start connecting
             interfaceConnector.StartConnecting();

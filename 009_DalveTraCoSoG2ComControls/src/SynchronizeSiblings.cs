@@ -56,6 +56,8 @@ namespace DalveTra.CoSoG2.ComControls
 
 			//  remove levelmeters from normal call list - in this element already logwidgetcallback is setting parameters -> we can handle this parameter special
 			allComControlBaseElements.RemoveAll(p => p.ParIsPassive);
+			//  a control without a parameter id (MeParID 0) reads no device parameter and has no siblings
+			allComControlBaseElements.RemoveAll(p => p.MeParID == 0);
 
 			//  collect all ParID & Inst combinations in a list
 			var allMeParIdAndInstCombos = new List<MeParIdAndInst>();
