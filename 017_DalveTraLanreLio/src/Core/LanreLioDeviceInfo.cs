@@ -35,11 +35,11 @@ public class LanreLioDeviceInfo
     }
 
     /// <summary>
-    /// A new device for infoString; its details are read at address 0, which a device answers whatever its address.
+    /// A new device for infoString; its details are read at the query set's default device address.
     /// </summary>
     public static LanreLioDeviceInfo UpdateDetailsFromInfoString(LanreLioQuerySet querySet, string infoString)
     {
-        var device = new LanreLioDeviceInfo { InfoString = infoString };
+        var device = new LanreLioDeviceInfo { InfoString = infoString, DeivceAddress = querySet.DefaultDeviceAddress };
         UpdateDetailsFromInfoString(querySet, device);
         return device;
     }

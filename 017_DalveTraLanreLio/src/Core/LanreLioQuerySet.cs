@@ -57,6 +57,7 @@ namespace DalveTra.LanreLio.Core
 
 		private ILanreLioPhy phy;
 		private byte defaultAddress;
+		internal byte DefaultDeviceAddress => defaultAddress;
 		private ushort seqNr;
 		private readonly object transactionLock = new object();
 		private readonly LanreLioFrame replyFrame = new LanreLioFrame(LanreLioFrame.ReplyControl.ToString());
