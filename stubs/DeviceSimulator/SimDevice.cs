@@ -317,11 +317,18 @@ namespace DalveTra.DeviceSimulator
 		/// <summary>
 		/// The values a restart brings back; the device answers again after RestartTime.
 		/// </summary>
+		private int restarts;
+
 		private void Restart()
 		{
 			foreach (SimParameter p in Parameters.Values)
 			{
 				p.Values = (object[])p.Saved.Clone();
+			}
+			// 115 differs after every start: a program that watches it sees that the device rebooted.
+			if (Parameters.TryGetValue(115, out SimParameter bootParameter) && bootParameter.Type == ParType.Int32)
+			{
+				bootParameter.Values[0] = (int)bootParameter.Saved[0] + ++restarts;
 			}
 			RestartingUntil = DateTime.UtcNow + RestartTime;
 		}
