@@ -1,5 +1,6 @@
 // Part of the device stand-in (see Program.cs): the extended ('%') parameter write of
 // ExtendedCommands.SetMeValue (field layout there).
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using DalveTra.LanreLio.Core;
@@ -22,14 +23,12 @@ namespace DalveTra.DeviceSimulator
 			SimParameter parameter = ReadParameter(payload, out byte instance);
 			MeParType type = (MeParType)(CheckType(payload, parameter) - 1);
 			int count = payload.ReadUint16();
-			object[] elements = Enumerable.Range(0, count).Select(_ => LanreLioG2Cmd.ReadValue(payload, type)).ToArray();
-			bool scalar = parameter.Type <= ParType.Int64;
-			if (count > parameter.MaxElements || (scalar && count != 1))
+			List<object> elements = Enumerable.Range(0, count).Select(_ => LanreLioG2Cmd.ReadValue(payload, type)).ToList();
+			if (count > parameter.MaxElements)
 			{
 				throw new ServerErrorException(ServerError.OutOfRange);
 			}
-			parameter.Values[instance - 1] = scalar ? elements[0] : FromElements(type, elements.ToList());
-			ParameterWritten(parameter, instance);
+			StoreElements(parameter, instance, type, elements);
 		}
 	}
 }

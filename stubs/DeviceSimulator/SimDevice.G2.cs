@@ -131,14 +131,23 @@ namespace DalveTra.DeviceSimulator
 			if (!more)
 			{
 				bigDataReceived.Remove((parameter.Id, instance));
-				bool scalar = parameter.Type <= ParType.Int64;
-				if (scalar && elements.Count != 1)
-				{
-					throw new ServerErrorException(ServerError.OutOfRange);
-				}
-				parameter.Values[instance - 1] = scalar ? elements[0] : FromElements(type, elements);
-				ParameterWritten(parameter, instance);
+				StoreElements(parameter, instance, type, elements);
 			}
+		}
+
+		/// <summary>
+		/// Stores written elements as the instance's value: one element for a number, else the
+		/// array, string or bytes they make.
+		/// </summary>
+		private void StoreElements(SimParameter parameter, byte instance, MeParType type, List<object> elements)
+		{
+			bool scalar = parameter.Type <= ParType.Int64;
+			if (scalar && elements.Count != 1)
+			{
+				throw new ServerErrorException(ServerError.OutOfRange);
+			}
+			parameter.Values[instance - 1] = scalar ? elements[0] : FromElements(type, elements);
+			ParameterWritten(parameter, instance);
 		}
 
 		/// <summary>

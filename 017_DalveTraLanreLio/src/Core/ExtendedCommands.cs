@@ -39,7 +39,7 @@ namespace DalveTra.LanreLio.Core {
         LanreLioVarConvert.AddString(req.Payload, "MV");
         LanreLioVarConvert.AddUint16(req.Payload, id);
         LanreLioVarConvert.AddUint8(req.Payload, inst);
-        LanreLioVarConvert.AddUint8(req.Payload, (byte)(type + 1));
+        LanreLioVarConvert.AddUint8(req.Payload, LanreLioG2Cmd.WireType(type));
         LanreLioVarConvert.AddUint16(req.Payload, (ushort)elements.Length);
         foreach (object element in elements) {
           LanreLioG2Cmd.AddValue(req.Payload, type, element);

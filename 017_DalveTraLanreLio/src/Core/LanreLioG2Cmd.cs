@@ -332,7 +332,7 @@ namespace DalveTra.LanreLio.Core
 			return type >= MeParType.Float && type <= MeParType.Int64;
 		}
 
-		private static byte WireType(MeParType type)
+		internal static byte WireType(MeParType type)
 		{
 			return (byte)((int)type + 1);
 		}
