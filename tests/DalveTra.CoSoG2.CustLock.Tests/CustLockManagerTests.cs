@@ -73,7 +73,7 @@ namespace DalveTra.CoSoG2.CustLock.Tests
 		}
 
 		[Fact]
-		public async Task LocksRoundTripThroughTheDeviceAndReset()
+		public async Task LocksRoundTripThroughTheDevice()
 		{
 			manager.Initialize(querySet, Identification);
 			Assert.True(manager.LocksReadAndApplied);
@@ -83,14 +83,15 @@ namespace DalveTra.CoSoG2.CustLock.Tests
 			manager.Initialize(querySet, Identification);
 			Assert.True(manager.LocksReadAndApplied);
 			Assert.Equal(Describe(Locks()), Describe(manager.CurrentlyAppliedLocks));
-
-			manager.ResetCustomLockSettingsOnTheDevice();
-			manager.Initialize(querySet, Identification);
-			Assert.Empty(manager.CurrentlyAppliedLocks);
 		}
 
+		/// <summary>
+		/// CustLockConfigWindow: CheckPasswordAndShow asks for the applied password, applies the locks
+		/// and collects them; Window_Closing applies what was collected; Save and Apply sets the password
+		/// in the collected list and writes it; the ME settings' Reset clears it.
+		/// </summary>
 		[Fact]
-		public async Task PasswordFromTheDeviceRefusesAWrongOneAfterAReconnect()
+		public async Task PasswordStaysThroughTheEditorAndAReconnectUntilReplacedOrReset()
 		{
 			manager.Initialize(querySet, Identification);
 			await manager.SaveNewLocksToDeviceAsync(Locks());
@@ -105,11 +106,23 @@ namespace DalveTra.CoSoG2.CustLock.Tests
 			querySet.SetIsReady(true);
 			querySet.SetVersionIsOK(true);
 			Assert.True(manager.LocksReadAndApplied);
-			// CustLockConfigWindow.CheckPasswordAndShow: a non-empty password prompts, and a
-			// ResultText that differs from it is refused.
-			string password = manager.CurrentlyAppliedLocks.OfType<PasswordDescriptor>().SingleOrDefault().Password;
-			Assert.Equal("secret", password);
-			Assert.True("secre" != password && "Secret" != password);
+			for (int open = 0; open < 2; open++)
+			{
+				Assert.Equal("secret", manager.CurrentlyAppliedLocks.OfType<PasswordDescriptor>().Single().Password);
+				manager.ApplyNewLocks(manager.CurrentlyAppliedLocks);
+				manager.ApplyNewLocks(manager.RiseOnCollectLocks().Locks);
+			}
+
+			List<CustLockBase> collected = manager.RiseOnCollectLocks().Locks;
+			collected.OfType<PasswordDescriptor>().Single().Password = "changed";
+			await manager.SaveNewLocksToDeviceAsync(collected);
+			manager.ApplyNewLocks(collected);
+			manager.Initialize(querySet, Identification);
+			Assert.Equal("password changed", Describe(manager.CurrentlyAppliedLocks));
+
+			manager.ResetCustomLockSettingsOnTheDevice();
+			manager.Initialize(querySet, Identification);
+			Assert.Empty(manager.CurrentlyAppliedLocks);
 		}
 	}
 }

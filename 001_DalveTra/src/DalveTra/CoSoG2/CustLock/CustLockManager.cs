@@ -1,9 +1,11 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using DalveTra.Core.Diagnostics;
+using DalveTra.CoSoG2.CustLock.Descriptors;
 using DalveTra.LanreLio.Core;
 using static DalveTra.LanreLio.Core.LanreLioG2Cmd;
 
@@ -77,11 +79,13 @@ namespace DalveTra.CoSoG2.CustLock
         }
 
         /// <summary>
-        /// Each handler adds the locks of its part to the list.
+        /// Each handler adds the locks of its part to the list. The password is the manager's own
+        /// lock, which no part holds: the applied one is kept.
         /// </summary>
         public OnApplyLocksEventArgs RiseOnCollectLocks()
         {
             var args = new OnApplyLocksEventArgs();
+            args.Locks.AddRange(CurrentlyAppliedLocks.OfType<PasswordDescriptor>());
             OnCollectLocks?.Invoke(this, args);
             return args;
         }
