@@ -158,7 +158,7 @@ namespace DalveTra.DeviceSimulator
 		private void FirmwareData(LanreLioPacket request, MemoryStream payload, MemoryStream reply)
 		{
 			int count = payload.ReadUint16();
-			payload.ReadByteArray(count);
+			ReadBytes(payload, count);
 			if (IntValue(9002) != FirmwareUpdateActivated)
 			{
 				throw new ServerErrorException(ServerError.NotSupported);
@@ -225,7 +225,7 @@ namespace DalveTra.DeviceSimulator
 					break;
 				case 0x02:
 					int offset = (int)payload.ReadUint32();
-					byte[] piece = payload.ReadByteArray(payload.ReadUint16());
+					byte[] piece = ReadBytes(payload, payload.ReadUint16());
 					if (offset > blobReceived.Count || offset + piece.Length > blobSize)
 					{
 						throw new ServerErrorException(ServerError.OutOfRange);
@@ -265,7 +265,7 @@ namespace DalveTra.DeviceSimulator
 					break;
 				case 0x03:
 					uint address = payload.ReadUint32();
-					byte[] data = payload.ReadByteArray(payload.ReadUint16());
+					byte[] data = ReadBytes(payload, payload.ReadUint16());
 					int at = FlashIndex(address, data.Length);
 					if (data.Where((b, i) => Flash[at + i] != 0xFF && Flash[at + i] != b).Any())
 					{

@@ -34,7 +34,7 @@ namespace DalveTra.DeviceSimulator
 				case 0x01:
 					byte instance = payload.ReadUint8();
 					int offset = payload.ReadInt32();
-					byte[] page = payload.ReadByteArray(LutPageSize);
+					byte[] page = ReadBytes(payload, LutPageSize);
 					if (offset == 0 && instance >= 1 && instance <= 4)
 					{
 						lutFramesReceived[instance] = new List<byte>();

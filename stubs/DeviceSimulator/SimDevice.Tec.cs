@@ -50,7 +50,7 @@ namespace DalveTra.DeviceSimulator
 			{
 				case 0x01:
 					int offset = (int)payload.ReadUint32() * LutG1PageSize;
-					byte[] page = payload.ReadByteArray(LutG1PageSize);
+					byte[] page = ReadBytes(payload, LutG1PageSize);
 					if (offset > LutG1Table.Count)
 					{
 						throw new ServerErrorException(ServerError.OutOfRange);

@@ -359,6 +359,14 @@ namespace DalveTra.DeviceSimulator
 			return parameter;
 		}
 
+		/// <summary>
+		/// A byte array of the payload, each byte a Uint8 (2 hex chars).
+		/// </summary>
+		private static byte[] ReadBytes(MemoryStream payload, int length)
+		{
+			return Enumerable.Range(0, length).Select(_ => payload.ReadUint8()).ToArray();
+		}
+
 		private int IntValue(ushort id)
 		{
 			return Parameters.TryGetValue(id, out SimParameter p) && p.Type == ParType.Int32 ? (int)p.Values[0] : 0;

@@ -103,7 +103,7 @@ namespace DalveTra.LanreLio.Tests
 			payload.Position = 0;
 			Assert.Equal(("?VR", 0xAu, (byte)5, (ushort)0xBB8, -2, 25.5f, -1.5, -2L), (payload.ReadString(3), payload.ReadUint4(), payload.ReadUint8(),
 				payload.ReadUint16(), payload.ReadInt32(), payload.ReadFloat32(), payload.ReadFloat64(), payload.ReadInt64()));
-			Assert.Equal(new byte[] { 0x0A, 0xFF }, payload.ReadByteArray(2));
+			payload.Position = payload.Length;
 			Assert.Throws<ArgumentOutOfRangeException>(() => payload.ReadUint8());
 			Assert.Throws<ArgumentOutOfRangeException>(() => new MemoryStream(Encoding.ASCII.GetBytes("G0")).ReadUint8());
 		}

@@ -69,16 +69,6 @@ namespace DalveTra.LanreLio.Core
 
 		public static double ReadFloat64(this MemoryStream stream) => BitConverter.UInt64BitsToDouble(ReadHex(stream, 16));
 
-		public static byte[] ReadByteArray(this MemoryStream stream, int length)
-		{
-			byte[] value = new byte[length];
-			for (int i = 0; i < length; i++)
-			{
-				value[i] = (byte)ReadHex(stream, 2);
-			}
-			return value;
-		}
-
 		private static void AddHex(MemoryStream stream, ulong value, int digits)
 		{
 			for (int shift = (digits - 1) * 4; shift >= 0; shift -= 4)
