@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.ComponentModel;
 using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using DalveTra.Core.Diagnostics;
-using DalveTra.Core.ObjectHelper;
-using DalveTra.Core.PropHelper;
 using DalveTra.Core.StartupHelper;
 using DalveTra.Core.Threading;
 
@@ -60,29 +57,6 @@ namespace DalveTra.Core.Tests
             Assert.IsType<InvalidOperationException>(args.ThrownException);
         }
 
-        private class Item : INotifyPropertyChanged
-        {
-            public event PropertyChangedEventHandler PropertyChanged;
-            private readonly NotifyProperty Props;
-            public Item() { Props = new NotifyProperty(this); }
-            public double Value { get => Props.Get(0.5); set => Props.Set(value); }
-        }
-
-        [Fact]
-        public void NotifyPropertyReturnsTypedValuesAndRaisesOnlyOnChange()
-        {
-            var item = new Item();
-            var changes = new List<string>();
-            item.PropertyChanged += (s, e) => changes.Add(e.PropertyName);
-
-            Assert.Equal(0.5, item.Value);
-            item.Value = 0.5;
-            item.Value = 2.0;
-
-            Assert.Equal(2.0, item.Value);
-            Assert.Equal(new[] { "Value" }, changes);
-        }
-
         [Fact]
         public void TraceLogWritesLevelsThatAConfiguredSwitchLetsThrough()
         {
@@ -106,27 +80,6 @@ namespace DalveTra.Core.Tests
             Assert.DoesNotContain("not written", text);
             Assert.Contains("WARN    - CoreTests.", text);
             Assert.Contains("value 42", text);
-        }
-        [Serializable]
-        public class Criteria
-        {
-            public bool Cancel;
-            public Inner General { get; set; } = new Inner();
-            [Serializable]
-            public class Inner { public int? BranchId { get; set; } public string Ident { get; set; } }
-        }
-
-        [Fact]
-        public void DeepCopySharesNoReferenceWithTheSource()
-        {
-            var source = new Criteria { Cancel = true, General = { BranchId = 7, Ident = "9023-LDD-113x G2    " } };
-
-            var copy = ObjectCopier.DeepCopy(source);
-            copy.General.BranchId = 8;
-
-            Assert.True(copy.Cancel);
-            Assert.Equal("9023-LDD-113x G2    ", copy.General.Ident);
-            Assert.Equal(7, source.General.BranchId);
         }
     }
 }

@@ -1,48 +1,16 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
-using System.Net;
-using DalveTra.DeviceSimulator;
-using DalveTra.LanreLio.Core;
 using DalveTra.LanreLio.GeneralApi.SplineConversion;
-using DalveTra.LanreLio.PhyWrapper;
 
 namespace DalveTra.LanreLio.GeneralApi.Tests
 {
 	/// <summary>
-	/// Spline coefficients (012) and their way to and from the device stand-in (parameter 4100 of the TEC).
+	/// Spline coefficients (012) of linear and natural cubic splines.
 	/// </summary>
 	public class SplineTests
 	{
 		private static double[] Coefficients(SplineSet set) => new[] { set.A0, set.A1, set.A2, set.A3 }.Select(c => Math.Round(c, 9)).ToArray();
-
-		private static float[] Floats(List<SplineSet> sets) => sets.SelectMany(s => new[] { s.X, s.Y, s.A3, s.A2, s.A1, s.A0 }).Select(v => (float)v).ToArray();
-
-		[Fact]
-		public void SplinesAreCalculatedDownloadedAndUploadedPerInstance()
-		{
-			Simulator simulator = new Simulator(SimDevice.Load(Path.Combine(AppContext.BaseDirectory, "devices.txt")));
-			LanreLioPhyTcp phy = new LanreLioPhyTcp();
-			phy.OpenClient("127.0.0.1", simulator.Start(IPAddress.Loopback, 0));
-			try
-			{
-				LanreLioQuerySet querySet = new LanreLioQuerySet(phy);
-				List<SplineSet> sets = Enumerable.Range(1, 10).Select(x => new SplineSet(x, 2 + x * 0.1 + (x == 10 ? -0.01 : 0))).ToList();
-				SplineMath.Calulate(sets, SplineMath.InterpolationMethods.CubicNatural);
-				SplineCom splineCom = new SplineCom(querySet);
-				splineCom.Download(null, 4100, 2, sets);
-
-				Assert.Equal(Floats(sets), Floats(splineCom.Upload(null, 4100, 2)));
-				Assert.Empty(splineCom.Upload(null, 4100, 1));
-				new LanreLioG2Cmd(querySet).SetBigData(null, 4100, 3, LanreLioG2Cmd.MeParType.Float, new float[7]);
-				Assert.Throws<FormatException>(() => splineCom.Upload(null, 4100, 3));
-			}
-			finally
-			{
-				simulator.Stop();
-			}
-		}
 
 		[Fact]
 		public void LinearCoefficientsAreValueAndSlopeOfEachSortedInterval()

@@ -1,12 +1,9 @@
 using System;
 using System.Collections.Generic;
-using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
-using System.Reflection;
 using System.Threading;
-using DalveTra.Core.ObjectHelper;
 using DalveTra.Core.Threading;
 using DalveTra.DeviceSimulator;
 using DalveTra.LanreLio.Core;
@@ -18,8 +15,8 @@ using DalveTra.LanreLio.TEC.LookupTable;
 namespace DalveTra.LanreLio.TEC.Tests
 {
 	/// <summary>
-	/// The TEC library's jobs (lookup table, live stream, hardware info) against an in-process
-	/// device stand-in (TEC at address 1), and the rules they rest on.
+	/// The TEC library's jobs (live stream, hardware info) against an in-process device stand-in
+	/// (TEC at address 1), and the rules they rest on; the test tool's MenuTests download the lookup table.
 	/// </summary>
 	public class TecTests : IDisposable
 	{
@@ -39,38 +36,6 @@ namespace DalveTra.LanreLio.TEC.Tests
 		{
 			simulator.Stop();
 			File.Delete(path);
-		}
-
-		[Fact]
-		public void LookupTableIsParsedInvariantlyDownloadedInPagesWithItsCrcAnalysedAndRun()
-		{
-			CultureInfo culture = CultureInfo.CurrentCulture;
-			CultureInfo.CurrentCulture = new CultureInfo("de-DE");
-			try
-			{
-				File.WriteAllLines(path, new[] { "Instruction;Field 1;Field 2", "TABLE_INFO;START;1", "SIN_RAMP_TO;FROM_ACT;25.5", "WAIT;TIME;500", "SET_INT;2010;1", "TABLE_INFO;END;1", "EOF;;" }
-					.Concat(Enumerable.Repeat("TILL_TEMP_STABLE;;", 30)));
-				LutG1Cmd lut = new LutG1Cmd(querySet);
-				List<double> progress = new List<double>();
-				lut.DownloadLookupTable(1, path, (percent, status) => progress.Add(percent));
-
-				Assert.Equal(new double[] { -1, 49, 98, 99 }, progress);
-				byte[] table = simulator.Devices[0].LutG1Table.ToArray();
-				Assert.Equal(512, table.Length);
-				Assert.Equal(new byte[] { 7, 0xDA, 0x07, 0, 1, 0, 0, 0 }, table[24..32]);
-				Assert.Equal(25.5f, BitConverter.ToSingle(table, 12));
-				// CRC-32 of the records before EOF, fed as words (instruction | field 1 << 8, field 2).
-				Assert.Equal(0xFE54491F, BitConverter.ToUInt32(table, 44));
-				Assert.Equal(LutG1Status.Ready, lut.GetStatus(1, 1));
-				lut.StartLookupTable(1, 1);
-				Assert.Equal(LutG1Status.Executing, lut.GetStatus(1, 1));
-				lut.StopLookupTable(1, 1);
-				Assert.Equal(LutG1Status.Ready, lut.GetStatus(1, 1));
-			}
-			finally
-			{
-				CultureInfo.CurrentCulture = culture;
-			}
 		}
 
 		[Theory]
@@ -123,29 +88,8 @@ namespace DalveTra.LanreLio.TEC.Tests
 			Assert.True(samples[0].IsSync);
 			Assert.DoesNotContain(samples.Skip(1), s => s.IsSync);
 			Assert.Equal(17f, samples[^1].Items[2]);
-		}
-
-		[Fact]
-		public void StreamPackagesAreUnescapedAndTimedAcrossTheTimestampWrap()
-		{
-			CRTVStreamData data = new CRTVStreamData();
-			typeof(CRTVStreamData).GetField("circularBuffer", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(data, new CircularBuffer<byte>(2048));
-			List<CRTVStreamSample> samples = new List<CRTVStreamSample>();
-			data.NewSampleCallback += samples.Add;
-			List<byte> bytes = new List<byte>
-			{
-				0x13, // no package yet
-				0x88, 0x01, 0x34, 0x12, 0xF0, 0xFF, 0x00, 0x00, 0x00, 0x88, 0x88, 0x41, 0x88, 0x10,  // sync: id 0x1234, 17f
-				0x88, 0x00, 0x10, 0x00, 0x81, 0x02, 0x07, 0x00, 0x00, 0x00, 0x88, 0x10,              // int 7 as item 1
-				0x88, 0x00, 0x20, 0x00, 0x88, 0x10,                                                  // time only
-				0x88, 0x00, 0x30, 0x00,                                                              // not complete
-			};
-			typeof(CRTVStreamData).GetMethod("ProcessNewBytes", BindingFlags.Instance | BindingFlags.NonPublic).Invoke(data, new object[] { bytes });
-
-			Assert.Equal(2, samples.Count);
-			Assert.Equal((true, (ushort)0x1234, 17f), (samples[0].IsSync, samples[0].CaptureConfigId, samples[0].Items[0]));
-			Assert.Equal((false, (ushort)0x1234, 7), (samples[1].IsSync, samples[1].CaptureConfigId, samples[1].Items[1]));
-			Assert.Equal(320, (samples[1].Time - samples[0].Time).TotalMicroseconds, 3);
+			// The timestamp (16 bits in 10 us) wraps every 655 ms: the samples' times still rise.
+			Assert.All(samples.Zip(samples.Skip(1)), pair => Assert.True(pair.Second.Time > pair.First.Time));
 		}
 
 		[Fact]

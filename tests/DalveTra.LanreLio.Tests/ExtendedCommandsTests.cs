@@ -1,6 +1,5 @@
 using DalveTra.LanreLio.Core;
 using static DalveTra.LanreLio.Core.LanreLioG2Cmd;
-using static DalveTra.LanreLio.Tests.StandInTests;
 
 namespace DalveTra.LanreLio.Tests
 {

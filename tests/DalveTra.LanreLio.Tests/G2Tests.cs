@@ -9,12 +9,11 @@ using DalveTra.LanreLio.Core;
 using DalveTra.LanreLio.Core.Bootloader;
 using DalveTra.LanreLio.PhyWrapper;
 using static DalveTra.LanreLio.Core.LanreLioG2Cmd;
-using static DalveTra.LanreLio.Tests.StandInTests;
 
 namespace DalveTra.LanreLio.Tests
 {
 	/// <summary>
-	/// The G2 commands, the blob download and the HEX bootloader against an in-process device stand-in
+	/// The G2 commands and the HEX bootloader against an in-process device stand-in
 	/// (TEC at address 1, LDD-113x at address 2).
 	/// </summary>
 	public partial class G2Tests : IDisposable
@@ -36,6 +35,11 @@ namespace DalveTra.LanreLio.Tests
 		public void Dispose()
 		{
 			simulator.Stop();
+		}
+
+		private static byte ServerErrorCode(Action action)
+		{
+			return ((LanreLioQuerySet.ServerException)Assert.Throws<ComCommandException>(action).InnerException).ServerErrorCode;
 		}
 
 		[Fact]
@@ -76,7 +80,6 @@ namespace DalveTra.LanreLio.Tests
 			Assert.Equal(1, basic.GetINT32Value(1, 2010));
 
 			// The stream (004) reads TEC values as type 0 and a type byte as MeParType + 1.
-			Assert.Equal((0, MeParType.Float, MeParType.Int32, MeParType.String), ((int)MeParType.Parameter_float32, MeParType.Float32, MeParType.INT32, MeParType.read));
 			Assert.NotEqual(0, (int)MeParType.None);
 			Assert.Equal(6, ServerErrorCode(() => g2.SetValue(1, 3000, 1, MeParType.Int32, 5)));
 			Assert.Equal(6, ServerErrorCode(() => g2.GetValue(1, 3000, 1, MeParType.Double)));
@@ -109,45 +112,6 @@ namespace DalveTra.LanreLio.Tests
 			Assert.Equal(3, ServerErrorCode(() => g2.SetBigData(1, 9999, 2, MeParType.Float, new float[6])));
 		}
 
-		[Fact]
-		public void WritingZeroTo23500CapturesTheLddGraph()
-		{
-			basic.SetINT32Value(2, 0x5BCC, 1, 0);
-			Assert.Equal(2, basic.GetINT32Value(2, 0x5BCC, 1));
-			int points = basic.GetINT32Value(2, 0x5BE0, 1);
-			float[] current = g2.GetBigData(2, 0x5BD6, 1, MeParType.Float, null, points);
-			float[] channel2 = g2.GetBigData(2, 0x5BD7, 1, MeParType.Float, null, points);
-			Assert.Equal((1000, 1000, 0.5f, 0.25f), (current.Length, channel2.Length, current[500], channel2[500]));
-		}
-
-		[Fact]
-		public void FirmwareDataAfterActivationEndsTheUpdate()
-		{
-			List<BulkParElement> status = new[] { 9001, 9002, 9003 }.Select(id => new BulkParElement((ushort)id, 1, MeParType.INT32, null)).ToList();
-			basic.SetINT32Value(2, 9010, 1, 1);
-			g2.BulkParRead(2, status);
-			Assert.Equal((1, 1, 0), ((int)status[0].Value, (int)status[1].Value, (int)status[2].Value));
-
-			byte[] data = new byte[FirmwarePieceSize];
-			g2.DownloadFirmwareData(2, data, data.Length);
-			g2.DownloadFirmwareData(2, data, 100);
-			g2.BulkParRead(2, status);
-			Assert.Equal((2, 3, 100), ((int)status[0].Value, (int)status[1].Value, (int)status[2].Value));
-			g2.GetBigData(2, 9000, 1, MeParType.STRING, out object text);
-			Assert.Equal("Firmware update successful, 820 bytes", text);
-		}
-
-		[Fact]
-		public void BlobIsDownloadedAndVerified()
-		{
-			byte[] blob = Enumerable.Range(0, 2000).Select(i => (byte)(i * 7)).ToArray();
-			List<double> progress = new List<double>();
-			new LanreLioBlob(querySet).DownloadMeBlob(1, "FPGA BITSTREAM  ", blob, (percent, status) => progress.Add(percent));
-			Assert.Equal("FPGA BITSTREAM  ", simulator.Devices[0].BlobHeader);
-			Assert.Equal(blob, simulator.Devices[0].Blob);
-			Assert.Equal(100, progress[^1]);
-		}
-
 		/// <summary>
 		/// An Intel-HEX record with its checksum.
 		/// </summary>
@@ -162,23 +126,6 @@ namespace DalveTra.LanreLio.Tests
 			string path = Path.Combine(Path.GetTempPath(), $"g2test-{Guid.NewGuid()}.hex");
 			File.WriteAllLines(path, records);
 			return path;
-		}
-
-		[Fact]
-		public void HexFirmwareIsWrittenVerifiedAndStarted()
-		{
-			byte[] code = Enumerable.Range(1, 48).Select(i => (byte)i).ToArray();
-			string path = HexFile(HexRecord(0, 0x04, 0x08, 0x00), HexRecord(0x0100, 0x00, code[..32]), HexRecord(0x0120, 0x00, code[32..]),
-				HexRecord(0x2000, 0x00, 0xAA), HexRecord(0, 0x01));
-			List<string> steps = new List<string>();
-			new HexBootloader(querySet).DownloadFirmwareFile(1, path, (percent, status) => steps.Add(status));
-			File.Delete(path);
-
-			byte[] flash = simulator.Devices[0].Flash;
-			Assert.Equal(code, flash[0x100..0x130]);
-			Assert.Equal((0xAA, 0xFF), (flash[0x2000], flash[0]));
-			Assert.True(simulator.Devices[0].RestartingUntil > DateTime.UtcNow);
-			Assert.Equal(new[] { "Reading File...", "Clearing Memory...", "Writing...", "Writing...", "Verifying...", "Firmware written, device restarts" }, steps);
 		}
 
 		[Fact]

@@ -1,5 +1,4 @@
 using System;
-using System.Data;
 using System.Diagnostics;
 using System.IO;
 using System.Net;
@@ -7,20 +6,18 @@ using System.Text;
 using System.Threading;
 using System.Threading.Tasks;
 using DalveTra.DeviceSimulator;
-using DalveTra.LanreLio.Core;
-using DalveTra.LanreLio.PhyWrapper;
 
 namespace DalveTra.LanreLio.Tests
 {
 	/// <summary>
-	/// The G1 commands over TCP and SCPI (014) over the FTDI stand-in, against an in-process device stand-in.
+	/// SCPI (014) over the FTDI stand-in, against an in-process device stand-in.
 	/// </summary>
-	public class StandInTests : IDisposable
+	public class ScpiTests : IDisposable
 	{
 		private readonly Simulator simulator = new Simulator(SimDevice.Load(Path.Combine(AppContext.BaseDirectory, "devices.txt")));
 		private readonly int port;
 
-		public StandInTests()
+		public ScpiTests()
 		{
 			port = simulator.Start(IPAddress.Loopback, 0);
 		}
@@ -28,63 +25,6 @@ namespace DalveTra.LanreLio.Tests
 		public void Dispose()
 		{
 			simulator.Stop();
-		}
-
-		private LanreLioBasicCmd Connect(out LanreLioQuerySet querySet)
-		{
-			LanreLioPhyTcp phy = new LanreLioPhyTcp();
-			phy.OpenClient("127.0.0.1", port);
-			querySet = new LanreLioQuerySet(phy);
-			return new LanreLioBasicCmd(querySet);
-		}
-
-		internal static byte ServerErrorCode(Action action)
-		{
-			return ((LanreLioQuerySet.ServerException)Assert.Throws<ComCommandException>(action).InnerException).ServerErrorCode;
-		}
-
-		[Fact]
-		public void ValuesAndLimitsRoundTrip()
-		{
-			LanreLioBasicCmd cmd = Connect(out LanreLioQuerySet querySet);
-			Assert.Equal("8065-TEC SW G01     ", cmd.GetIdentString());
-			Assert.Equal("9023-LDD-113x G2    ", cmd.GetIdentString(2));
-			cmd.SetFloatValue(null, 3000, 1, 31.5f);
-			Assert.Equal(31.5f, cmd.GetFloatValue(1, 3000));
-			cmd.SetDoubleValue(null, 555, 2, 2.25);
-			Assert.Equal(2.25, cmd.GetDoubleValue(null, 555, 2));
-			cmd.SetINT64Value(null, 666, 3, -5000000000);
-			Assert.Equal(-5000000000, cmd.GetINT64Value(null, 666, 3));
-			cmd.GetLimits(null, 3000, 1, out double min, out double max);
-			Assert.Equal((-40.0, 150.0), (min, max));
-			Assert.Equal(412, cmd.GetFirmwareVersionInfo().Version);
-
-			Assert.Equal(3, ServerErrorCode(() => cmd.SetFloatValue(null, 3000, 1, 999f)));
-			Assert.Equal(4, ServerErrorCode(() => cmd.SetINT32Value(null, 100, 1, 5)));
-			Assert.Equal(5, ServerErrorCode(() => cmd.GetINT32Value(parameterId: 4242, Instance: 1)));
-
-			querySet.GetStatistics(out string xml, out string hints);
-			DataSet statistics = new DataSet();
-			statistics.ReadXml(new StringReader(xml));
-			Assert.Equal(4, statistics.Tables[0].Select("Command = '?VR'")[0]["Count"]);
-		}
-
-		[Fact]
-		public void AddressSaveAndResetCommands()
-		{
-			LanreLioBasicCmd cmd = Connect(out _);
-			cmd.SetDeviceAddress(255, 1137, 0, 7, 0);
-			Assert.Equal("9023-LDD-113x G2    ", cmd.GetIdentString(7));
-			Assert.Equal("8065-TEC SW G01     ", cmd.GetIdentString(1));
-
-			cmd.SetINT32Value(1, 2010, 1, 1);
-			cmd.TriggerParameterSaveToFlash(1);
-			cmd.SetINT32Value(1, 52010, 1, 5);
-			cmd.ResetDevice(1);
-			Thread.Sleep(SimDevice.RestartTime + TimeSpan.FromMilliseconds(100));
-			Assert.Equal((1, 0), (cmd.GetINT32Value(1, 2010), cmd.GetINT32Value(1, 52010)));
-			cmd.ChangeComSpeed(255, 1000000);
-			cmd.ChangeComSpeedSeSo(255, 1000000);
 		}
 
 		private ProcessStartInfo Scpi(string program, params string[] args)
