@@ -102,7 +102,8 @@ namespace DalveTra.LanreLio.Test.Tests
 			Assert.Contains("Actual Value: 1", output);
 			Assert.Contains("A few Current values:\n0.000000;0.001000;", output.Replace("\r", ""));
 
-			output = Run(port, q => new G2Commands(q).SubLoop(), "5", "6024", "2", "Hello", "6", "6024", "2");
+			output = Run(port, q => new G2Commands(q).SubLoop(), "3", "6024", "2", "5", "6024", "2", "Hello", "6", "6024", "2");
+			Assert.Matches(@"Type: (String|STRING|string|C_STRING|Parameter_String)\r?\n", output);
 			Assert.Contains("Value set: Hello", output);
 			Assert.Contains("Read Value: Hello", output);
 		}

@@ -38,12 +38,12 @@ namespace DalveTra.LanreLio.Core
 			/// <summary>
 			/// No type given: a read takes the type from the device's reply, a write from the value (float[] is Float ...).
 			/// </summary>
-			None = -1,
+			None = -1, read = None,
 			Float = 0, Float32 = Float, Parameter_float32 = Float,
 			Int32 = 1, INT32 = Int32, @int = Int32, Parameter_int32 = Int32,
 			Double = 2, Par64Float = Double,
 			Int64 = 3, Par64Integer = Int64,
-			String = 4, STRING = String, @string = String, C_STRING = String, Parameter_String = String, read = String,
+			String = 4, STRING = String, @string = String, C_STRING = String, Parameter_String = String,
 			BYTEARRAY = 5,
 		}
 
