@@ -4,6 +4,7 @@ using System.Diagnostics;
 using System.IO;
 using System.Threading;
 using DalveTra.Core.Diagnostics;
+using DalveTra.Core.PropHelper;
 using DalveTra.Core.StartupHelper;
 using DalveTra.Core.Threading;
 
@@ -40,6 +41,17 @@ namespace DalveTra.Core.Tests
 
             Assert.True(rounds > 0);
             Assert.False(creator.ThreadObject.IsAlive);
+        }
+
+        [Fact]
+        public void MasterBuiltOnATokenReportsItsCancellation()
+        {
+            var source = new CancellationTokenSource();
+            var master = new ThreadMaster(source.Token, "test");
+
+            Assert.False(master.IsTerminationRequested);
+            source.Cancel();
+            Assert.True(master.IsTerminationRequested);
         }
 
         [Fact]
@@ -80,6 +92,74 @@ namespace DalveTra.Core.Tests
             Assert.DoesNotContain("not written", text);
             Assert.Contains("WARN    - CoreTests.", text);
             Assert.Contains("value 42", text);
+        }
+
+        [Fact]
+        public void TraceConfigWithAnUnknownListenerTypeStillRegistersItsSwitches()
+        {
+            AppSettings.Configuration["TraceConfig:Listeners:Misspelled:Type"] = "System.Diagnostics.NoSuchTraceListener";
+            AppSettings.Configuration["TraceConfig:Switches:CoreTestsConfig"] = "warning";
+            try
+            {
+                AppSettings.LoadTraceConfig();
+
+                Assert.Contains(TraceLog.Switches, s => s.DisplayName == "CoreTestsConfig" && s.Level == TraceLevel.Warning);
+            }
+            finally
+            {
+                TraceLog.Switches.Clear();
+            }
+        }
+
+        public class Settings
+        {
+            public string Name { get; set; }
+            public int? Limit { get; set; }
+            public List<int> Values { get; set; } = new List<int>();
+        }
+
+        public class IndexedSettings : Settings
+        {
+            private readonly string[] slots = new string[2];
+            public string this[int i] { get => slots[i]; set => slots[i] = value; }
+        }
+
+        [Fact]
+        public void PropertiesAreCopiedPastAnIndexer()
+        {
+            var copy = new IndexedSettings();
+            var tree = new IndexedSettings();
+
+            PropertiesUpdater.UpdatePublicProperties(copy, new IndexedSettings { Name = "LDD" });
+            PropertiesUpdater.UpdatePropertiesTree(tree, new IndexedSettings { Name = "LDD" }, callback => callback());
+
+            Assert.Equal("LDD", copy.Name);
+            Assert.Equal("LDD", tree.Name);
+        }
+
+        [Theory]
+        [InlineData(null, 5)]
+        [InlineData(3, 5)]
+        [InlineData(3, null)]
+        public void TreeUpdateFindsAndCopiesAChangedNullableValue(int? old, int? now)
+        {
+            var destination = new Settings { Limit = old };
+
+            Assert.False(PropertiesUpdater.UpdatePropertiesTree(destination, new Settings { Limit = now }, callback => callback()));
+            Assert.Equal(now, destination.Limit);
+        }
+
+        [Fact]
+        public void TreeUpdateReplacesListElementsOnlyThroughTheDispatcher()
+        {
+            var destination = new Settings { Values = { 1, 2, 3 } };
+            var pending = new List<Action>();
+
+            Assert.False(PropertiesUpdater.UpdatePropertiesTree(destination, new Settings { Values = { 1, 7, 8, 9 } }, pending.Add));
+            Assert.Equal(new[] { 1, 2, 3 }, destination.Values);
+
+            pending.ForEach(callback => callback());
+            Assert.Equal(new[] { 1, 7, 8, 9 }, destination.Values);
         }
     }
 }

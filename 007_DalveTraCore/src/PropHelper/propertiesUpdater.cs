@@ -9,8 +9,8 @@ namespace DalveTra.Core.PropHelper
     public static class PropertiesUpdater
     {
         /// <summary>
-        /// Shallow copy of every writable public property, including indexers. Reference values end
-        /// up shared, and nothing is compared or reported.
+        /// Shallow copy of every writable public property except indexers, which take an index.
+        /// Reference values end up shared, and nothing is compared or reported.
         /// </summary>
         public static void UpdatePublicProperties(Object destination, Object source)
         {
@@ -21,7 +21,7 @@ namespace DalveTra.Core.PropHelper
 
             foreach (var property in source.GetType().GetProperties())
             {
-                if (property.CanWrite)
+                if (property.CanWrite && property.GetIndexParameters().Length == 0)
                 {
                     property.SetValue(destination, property.GetValue(source));
                 }
@@ -29,8 +29,8 @@ namespace DalveTra.Core.PropHelper
         }
 
         /// <summary>
-        /// Receives the work that changes a list's membership, so the caller can run it on the
-        /// thread that owns the list.
+        /// Receives the work that changes a list (its elements or its membership), so the caller
+        /// can run it on the thread that owns the list.
         /// </summary>
         public delegate void DispatcherCallback(Action callback);
 
@@ -68,6 +68,12 @@ namespace DalveTra.Core.PropHelper
 
                 foreach (var property in sourceObject.GetType().GetProperties())
                 {
+                    // Indexers take an index and are left out.
+                    if (property.GetIndexParameters().Length > 0)
+                    {
+                        continue;
+                    }
+
                     // List properties are synced in place even when they have no setter, so the
                     // destination list must already exist.
                     if (typeof(IList).IsAssignableFrom(property.PropertyType))
@@ -82,9 +88,10 @@ namespace DalveTra.Core.PropHelper
                         continue;
                     }
 
-                    // Types implementing IComparable, such as primitives, strings and enums, are
-                    // treated as leaf values. Other properties are recursed into.
-                    if (property.PropertyType.GetInterface("IComparable") != null)
+                    // Types implementing IComparable, such as primitives, strings and enums, and
+                    // nullables of them are treated as leaf values. Other properties are recursed
+                    // into.
+                    if ((Nullable.GetUnderlyingType(property.PropertyType) ?? property.PropertyType).GetInterface("IComparable") != null)
                     {
                         // Read-only leaf properties are neither compared nor reported.
                         if (property.CanWrite)
@@ -156,7 +163,8 @@ namespace DalveTra.Core.PropHelper
                         destChanged = false;
                         if (dispatcher != null)
                         {
-                            destinationList[i] = sourceList[i];
+                            int index = i;
+                            dispatcher(() => destinationList[index] = sourceList[index]);
                         }
                     }
                 }

@@ -48,9 +48,10 @@ namespace DalveTra.Core.StartupHelper
             Trace.AutoFlush = config.AutoFlush;
             foreach (var listener in config.Listeners.Values)
             {
+                // A type name that cannot be resolved skips this listener only.
                 var type = Type.GetType(listener["Type"]);
                 if (type == null)
-                    return;
+                    continue;
 
                 var instance = Activator.CreateInstance(type) as TextWriterTraceListener;
                 if (instance != null)

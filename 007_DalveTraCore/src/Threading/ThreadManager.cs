@@ -9,8 +9,8 @@ using DalveTra.Core.StreamHelper;
 namespace DalveTra.Core.Threading
 {
   /// <summary>
-  /// Wraps a background thread that registers itself in its ThreadMaster's Threads list for its
-  /// whole run, and removes itself even when the method throws.
+  /// Wraps a background thread that is in its ThreadMaster's Threads list from Start until its run
+  /// ends, and removes itself even when the method throws.
   /// </summary>
   public class ThreadCreator
   {
@@ -28,6 +28,15 @@ namespace DalveTra.Core.Threading
     /// </summary>
     public void Start()
     {
+      // Registered before the thread runs, so WaitTillAllThreadsAreTerminated cannot see a count
+      // of zero while a started thread has not yet been scheduled.
+      if (localMaster != null)
+      {
+        lock (localMaster.LockObj)
+        {
+          localMaster.Threads.Add(ThreadObject);
+        }
+      }
       ThreadObject.Start();
     }
 
@@ -119,12 +128,6 @@ namespace DalveTra.Core.Threading
       ThreadMaster.TStaticMaster = localMaster;
       try
       {
-        lock (localMaster.LockObj)
-        {
-          // Registration happens inside the thread, so WaitTillAllThreadsAreTerminated can see a
-          // count of zero before a started thread has added itself.
-          localMaster.Threads.Add(ThreadObject);
-        }
         TraceLog.Verbose($"Thread '{ThreadObject.Name}' on '{localMaster.Name}' started.");
         externalMethod();
       }
@@ -176,9 +179,8 @@ namespace DalveTra.Core.Threading
     {
       get
       {
-        // With the token constructor, cancellationTokenSource is null and this throws
-        // NullReferenceException.
-        return cancellationTokenSource.IsCancellationRequested;
+        // The token of either constructor: the own source's or the caller's.
+        return InternalCancellationToken.IsCancellationRequested;
       }
     }
 
