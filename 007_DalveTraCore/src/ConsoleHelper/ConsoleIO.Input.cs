@@ -91,11 +91,9 @@ public static partial class ConsoleIO
                 Console.WriteLine();
                 continue;
             }
-            // Written as "not below min and not above max" rather than "value >= min && value <=
-            // max"; with NaN every comparison is false, so this test accepts a NaN input where the
-            // integer form would reject it. Infinity is accepted only when the matching bound is
-            // infinite.
-            if (!(value < min) && !(value > max))
+            // With NaN every comparison is false, so a NaN input is rejected like any value
+            // outside [min, max]. Infinity is accepted only when the matching bound is infinite.
+            if (value >= min && value <= max)
                 break;
 
             WriteRed("Your value is out of range!");
@@ -122,9 +120,9 @@ public static partial class ConsoleIO
                 Console.WriteLine();
                 continue;
             }
-            // Same negated test as in ReadFloat: a parsed NaN passes and is returned, while any
-            // finite or infinite value outside [min, max] is rejected.
-            if (!(value < min) && !(value > max))
+            // Same test as in ReadFloat: a parsed NaN and any finite or infinite value outside
+            // [min, max] are rejected.
+            if (value >= min && value <= max)
                 break;
 
             WriteRed("Your value is out of range!");

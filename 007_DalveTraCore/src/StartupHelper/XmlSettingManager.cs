@@ -43,8 +43,8 @@ namespace DalveTra.Core.StartupHelper
           writer.Flush();
         }
       }
-      catch (IOException ) {
-        TraceLog.Error("XmlSettingManager could not access the file " + filePath + " for writing because it is being used by another process.");
+      catch (IOException ex) {
+        TraceLog.Error("XmlSettingManager could not write the file " + filePath + ": " + ex.Message);
       }
     }
 
