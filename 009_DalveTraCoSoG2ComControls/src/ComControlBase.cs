@@ -524,9 +524,9 @@ namespace DalveTra.CoSoG2.ComControls
             }
             lock (LogBufferSettings)
             {
-                // Keyed by DateTime.Now. Two snapshots taken at the same tick throw an
-                // ArgumentException on Add.
-                LogBufferSettings.Add(DateTime.Now, logValues);
+                // Keyed by DateTime.Now. A second snapshot taken at the same tick replaces the
+                // first.
+                LogBufferSettings[DateTime.Now] = logValues;
             }
             OnLogBufferSettingsDataAdded();
         }

@@ -112,9 +112,9 @@ namespace DalveTra.CoSoG2.ComControls
 				else
 					mainItem.ParName = mainItem.ParentWindow.Title + " / " + mainItem.ParName;
         
-				//  if shortname is empty, then use longname and name is expected to contain ' / '
+				//  if shortname is empty, then use longname after its last '/' (all of it without one)
 				if (string.IsNullOrWhiteSpace(mainItem.ParShortName))
-					mainItem.ParShortName = mainItem.ParName.Substring(mainItem.ParName.LastIndexOf('/') + 2);
+					mainItem.ParShortName = mainItem.ParName.Substring(mainItem.ParName.LastIndexOf('/') + 1).TrimStart();
 			}
 			//  register funktion for handling updates of siblings
 			foreach (ComControlBase item in allComControlBaseElements)

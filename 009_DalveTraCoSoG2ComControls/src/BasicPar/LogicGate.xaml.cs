@@ -21,6 +21,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             this.GateOutputStatus = new PropObservable<bool>(false);
             this.InitializeComponent();
             this.OptionItems.CollectionChanged += this.OptionItems_CollectionChanged;
+            this.OptionItemsReplaced += () => { this.OptionItems.CollectionChanged += this.OptionItems_CollectionChanged; this.OptionItems_CollectionChanged(null, null); };
         }
 
         public static readonly DependencyProperty FunctionTextProperty =

@@ -1,5 +1,6 @@
 using DalveTra.Core.Diagnostics;
 using System;
+using System.Collections;
 using System.Globalization;
 using System.Net;
 using System.Text;
@@ -295,8 +296,9 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             {
                 var backConvert = StringToDynamicParse(TxtInput.Text,  (dynamic)ParActual.GetType());
                 // Input equal to the displayed actual value clears the change state, even if the
-                // text differs, such as "1.230" against "1.23".
-                if (backConvert == displayValue)
+                // text differs, such as "1.230" against "1.23". Values are compared by value, byte
+                // arrays element by element.
+                if (StructuralComparisons.StructuralEqualityComparer.Equals(backConvert, displayValue))
                 {
                     ParNew = ParActual;
                     ActualIsUnequalNew = false;

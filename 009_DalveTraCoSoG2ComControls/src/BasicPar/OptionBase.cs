@@ -15,7 +15,13 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
     /// </summary>
     public class OptionBase : BasicParBase
     {
-        public static readonly DependencyProperty OptionItemsProperty = DependencyProperty.Register("OptionItems", typeof(ObservableCollection<OptionItem>), typeof(OptionBase), new UIPropertyMetadata(null));
+        public static readonly DependencyProperty OptionItemsProperty = DependencyProperty.Register("OptionItems", typeof(ObservableCollection<OptionItem>), typeof(OptionBase), new UIPropertyMetadata(null, (d, e) => ((OptionBase)d).OptionItemsReplaced()));
+
+        /// <summary>
+        /// OptionItems got another collection (a sibling takes its main control's): a control that
+        /// follows the collection's changes subscribes to the new one.
+        /// </summary>
+        internal event Action OptionItemsReplaced = delegate { };
 
 
         public OptionBase()

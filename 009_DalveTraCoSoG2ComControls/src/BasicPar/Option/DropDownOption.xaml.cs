@@ -98,9 +98,12 @@ public partial class DropDownOption
         // sibling update.
         if (ParIsPassive)
         {
-            // This indexes OptionItems directly, so UserSelectedIndex must not be -1 here.
-            ParNew                   = OptionItems[UserSelectedIndex.Value].Number;
-            UserSelectedNumber.Value = OptionItems[UserSelectedIndex.Value].Number;
+            // -1 comes when the device value has no item: nothing is picked then.
+            if (UserSelectedIndex.Value >= 0)
+            {
+                ParNew                   = OptionItems[UserSelectedIndex.Value].Number;
+                UserSelectedNumber.Value = OptionItems[UserSelectedIndex.Value].Number;
+            }
             return;
         }
 
