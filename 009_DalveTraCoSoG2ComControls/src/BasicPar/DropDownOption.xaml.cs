@@ -58,12 +58,12 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
         private void ChangedIcon1Clicked(object sender, EventArgs e)
         {
             // -1 means the device value has no item, so resetting leaves the list empty and the
-            // error must be shown again.
+            // error must be shown again, after SelectionChanged has hidden the icon.
+            UserSelectedIndex.Value = actualSelectedIndex;
             if(actualSelectedIndex == -1)
             {
                 IconShowErrorText();
             }
-            UserSelectedIndex.Value = actualSelectedIndex;
         }
 
         private void Combo1_SelectionChanged(object sender, SelectionChangedEventArgs e)

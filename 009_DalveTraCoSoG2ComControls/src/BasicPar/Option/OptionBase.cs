@@ -174,7 +174,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
                     }
                 case ComControlBase.UpdateSiblingsEventArgs.Options.Initialize:
                     {
-                        this.ParIsMonitor = this.ParIsMonitor;
+                        this.ParIsMonitor = myBaseSibling.ParIsMonitor;
                         this.ParName = sibling.ParName;
                         this.ParShortName = sibling.ParShortName;
                         this.ParDescription = sibling.ParDescription;

@@ -151,8 +151,8 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
     }
     private void IconShowChanged()
     {
-      // Single throws if ParNew matches no option or more than one.
-      ChangedIcon1.IconShowChanged(OptionItems.Where(p => p.Number == ParNew).Single().Option, GetActualOptionText());
+      // The option the user picked, also when another option shares its Number.
+      ChangedIcon1.IconShowChanged(OptionItems[UserSelectedIndex.Value].Option, GetActualOptionText());
     }
   }
 }
