@@ -77,10 +77,21 @@ namespace DalveTra.LanreLio.Tests
 		}
 
 		[Fact]
+		public void ScpiRunsOneCommandFromItsArgumentsWithItsOutputRedirected()
+		{
+			// Redirected, the console's cursor stands on the top row; the arguments still make the command.
+			using Process scpi = Process.Start(Scpi("dotnet", Path.Combine(AppContext.BaseDirectory, "DalveTra.LanreLio.SCPI.dll"), "TEC0:TempControl:NominalTemp:TargetObjectTemp:CH1", "22.25"));
+			scpi.StandardInput.Close();
+			Assert.Equal("OK", scpi.StandardOutput.ReadToEnd().Trim());
+			Assert.True(scpi.WaitForExit(10000));
+			Assert.Equal(22.25f, simulator.Devices[0].Parameters[3000].Values[0]);
+		}
+
+		[Fact]
 		public void ScpiRunsOneCommandFromItsArgumentsInATerminal()
 		{
-			// The one-shot form needs a cursor row other than 0: run it in a pseudo terminal
-			// (script) and answer its cursor position query with row 5.
+			// In a pseudo terminal (script) as well, whose cursor position query, where asked, is
+			// answered with row 5.
 			string command = $"dotnet '{Path.Combine(AppContext.BaseDirectory, "DalveTra.LanreLio.SCPI.dll")}' TEC0:TempControl:NominalTemp:TargetObjectTemp:CH1 22.25";
 			using Process script = Process.Start(Scpi("script", "-qc", command, "/dev/null"));
 			StringBuilder output = new StringBuilder();

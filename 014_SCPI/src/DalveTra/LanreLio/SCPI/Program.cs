@@ -24,10 +24,9 @@ namespace DalveTra.LanreLio.SCPI
                
         static void Main(string[] args)
         {
-            // The command-line path runs only when CursorTop is non-zero; with arguments and the
-            // cursor at the top row nothing happens, and without arguments elsewhere the program
-            // returns at once.
-            if (Console.CursorTop != 0){
+            // Arguments run as one command; without arguments the interactive loop reads standard
+            // input.
+            if (args.Length > 0){
                 if (args.Length > 0) {
                     ConnectFtdi();
                     ConnectDevice(lanreLioPhy);
