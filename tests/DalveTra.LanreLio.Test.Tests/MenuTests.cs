@@ -208,6 +208,11 @@ namespace DalveTra.LanreLio.Test.Tests
 			// A table that is no whole number of points is refused.
 			simulator.Devices[0].Parameters[4100].Values[2] = new float[7];
 			Assert.Throws<FormatException>(() => Run(port, q => new GeneralApiCommands(q).SubLoop(), "2"));
+
+			// A list of 400000 points (9.6 MB of floats) reaches the device, which refuses more than
+			// its 120 values.
+			List<SplineSet> longList = Enumerable.Repeat(new SplineSet(1, 1), 400000).ToList();
+			Assert.Throws<ComCommandException>(() => Run(port, q => new SplineCom(q).Download(null, 4100, 1, longList)));
 		}
 	}
 }

@@ -27,9 +27,9 @@ namespace DalveTra.LanreLio.GeneralApi.SplineConversion
         /// <param name="splineSets">The values to set</param>
         public void Download(byte? address, ushort parameterId, byte instance, List<SplineSet> splineSets)
         {
-            // Each set takes six floats on the stack, so a list of 100 sets needs 600 floats (2400
-            // bytes); very long lists can overflow the stack.
-            Span<float> data = stackalloc float[splineSets.Count * SplineSet.NrOfElements];
+            // Each set takes six floats, so a list of 100 sets needs 600 floats (2400 bytes), held
+            // on the heap whatever the list's length.
+            Span<float> data = new float[splineSets.Count * SplineSet.NrOfElements];
             for (int i= 0; i < splineSets.Count; i++)
             {
                 // Each set writes into its own fixed six-float slice, so set i fills floats i*6
