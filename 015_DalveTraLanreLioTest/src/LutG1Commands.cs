@@ -73,9 +73,11 @@ namespace DalveTra.LanreLio.Test
                 }
 
                 // If the table is still NoInit or Analyzing after the polling window, the download is
-                // treated as unconfirmed. Any other status counts as success.
+                // treated as unconfirmed. Only a valid table (Ready or Executing) counts as success.
                 if (status == LutG1Status.NoInit || status == LutG1Status.Analyzing)
                     throw new LutG1Exception("Timeout while trying to get Lookup Table status!");
+                if (status != LutG1Status.Ready && status != LutG1Status.Executing)
+                    throw new LutG1Exception($"Lookup Table not accepted, status: {status}");
 
                 ProgressUpdate(100, "Download successful.\n");
             }

@@ -9,6 +9,7 @@ using DalveTra.DeviceSimulator;
 using DalveTra.LanreLio.Core;
 using DalveTra.LanreLio.GeneralApi.SplineConversion;
 using DalveTra.LanreLio.PhyWrapper;
+using DalveTra.LanreLio.TEC.LookupTable;
 
 namespace DalveTra.LanreLio.Test.Tests
 {
@@ -126,6 +127,11 @@ namespace DalveTra.LanreLio.Test.Tests
 			Assert.Equal(4, simulator.Devices[0].Parameters[52002].Values[0]);
 			Run(port, q => new LutG1Commands(q).SubLoop(), "3", "1");
 			Assert.Equal(3, simulator.Devices[0].Parameters[52002].Values[0]);
+
+			// Without its EOF record the device finds the table not valid, and the download fails.
+			File.WriteAllLines(path, new[] { "Instruction;Field 1;Field 2", "TABLE_INFO;START;1", "WAIT;TIME;500", "TABLE_INFO;END;1" });
+			Assert.Throws<LutG1Exception>(() => Run(port, q => new LutG1Commands(q).SubLoop(), "1", path));
+			Assert.Equal(1, simulator.Devices[0].Parameters[52002].Values[0]);
 		}
 
 		[Fact]
