@@ -12,8 +12,8 @@ namespace DalveTra.LanreLio.LDD.LookupTable
         internal uint minInstances;
         internal uint maxInstances;
         /// <summary>
-        /// Record limits are checked per table while parsing; the minimum applies only when an
-        /// empty cell ends the table.
+        /// Record limits are checked per table while parsing; the minimum applies when an empty
+        /// cell or the end of the file ends the table.
         /// </summary>
         internal uint minRecordsCount;
         internal uint maxRecordsCount;

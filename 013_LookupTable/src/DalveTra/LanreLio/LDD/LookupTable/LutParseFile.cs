@@ -71,11 +71,10 @@ namespace DalveTra.LanreLio.LDD.LookupTable
                     byte instance;
                     try
                     {
-                        // Convert.ToByte throws OverflowException for values above 255, which is
-                        // not caught here.
+                        // Convert.ToByte throws OverflowException for values above 255 or below 0.
                         instance = Convert.ToByte(rawInstance);
                     }
-                    catch (FormatException)
+                    catch (Exception ex) when (ex is FormatException || ex is OverflowException)
                     {
                         throw new LutException($"Invalid instance {rawInstance}, not a valid number");
                     }
@@ -167,8 +166,13 @@ namespace DalveTra.LanreLio.LDD.LookupTable
                 }
             }
 
-            // A table that never meets an empty cell ends at end of file without the minimum
-            // record check.
+            // A table that never meets an empty cell ends at end of file; it needs the minimum
+            // number of records too.
+            var shortTable = tables.FirstOrDefault(t => t.Length() < limits.minRecordsCount);
+            if (shortTable != null)
+            {
+                throw new LutException($"Not enough records in instance {shortTable.Instance}, minimum {limits.minRecordsCount}");
+            }
             return tables;
         }
     }
