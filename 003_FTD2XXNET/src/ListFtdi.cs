@@ -5,8 +5,9 @@ namespace FTD2XX_NET
     public class ListFtdi
     {
         /// <summary>
-        /// Returns an empty array, never null, when the D2XX driver fails to load. When devices are
-        /// present, the array length is the count reported at the time of the query.
+        /// Returns an empty array, never null, when the D2XX driver fails to load or the device list
+        /// query fails. When devices are present, the array length is the count reported at the
+        /// time of the query.
         /// </summary>
         public static FTDI.FT_DEVICE_INFO_NODE[] EnumFtdi()
         {
@@ -30,8 +31,11 @@ namespace FTD2XX_NET
 
                 // Populate our device list
                 ftStatus = myFtdiDevice.GetDeviceList(ftdiDeviceList);
-                // The GetDeviceList status is not checked, so entries may be unfilled if that call
-                // fails.
+                // A failed list query gives an empty array, as a driver that fails to load does.
+                if (ftStatus != FTDI.FT_STATUS.FT_OK)
+                {
+                    return new FTDI.FT_DEVICE_INFO_NODE[0];
+                }
                 return ftdiDeviceList;
             }
             return new FTDI.FT_DEVICE_INFO_NODE[0];
