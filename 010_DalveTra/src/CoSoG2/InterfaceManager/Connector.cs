@@ -131,14 +131,14 @@ namespace DalveTra.CoSoG2.InterfaceManager
             string ipString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ethernet" && p.Item2.Key == "IP").Item2.Value;
             if (ipString != null)
             {
-                // If Port fails to parse, TryParse leaves port at 0, not 50000, and only an error
-                // is logged.
+                // If Port fails to parse, an error is logged and the default 50000 stays.
                 int port = 50000; // default
                 string portString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ethernet" && p.Item2.Key == "Port").Item2.Value;
                 if (portString != null)
                 {
                     if (!int.TryParse(portString, out port))
                     {
+                        port = 50000; // default
                         TraceLog.Error("Cannot parse the /Ethernet -Port=xxx argument");
                     }
                 }

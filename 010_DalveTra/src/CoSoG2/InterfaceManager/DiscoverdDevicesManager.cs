@@ -16,9 +16,9 @@ namespace DalveTra.CoSoG2.InterfaceManager {
     internal void FtdiUpdateValues(string ftdiSerialNumber, DiscoveredDeviceStatus status, string ifString = "", int? DeviceSerialNumber = null, string deviceName = "") {
       Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
         new Action(() => {
-          // Single throws if the serial number is absent or listed twice, for example when removal
-          // ran first.
-          var d = DiscoveredDevices.Where(p => p.IsFtdiDevice && p.FtdiSerialNumber == ftdiSerialNumber).Single();
+          // A device that the refresh already removed has no entry, and its update is dropped.
+          var d = DiscoveredDevices.Where(p => p.IsFtdiDevice && p.FtdiSerialNumber == ftdiSerialNumber).SingleOrDefault();
+          if (d == null) return;
           ifString = ifString.Trim();
           // A status can only rise in enum order: a Ready device is not downgraded by a later
           // DoesNotAnswer, and an equal status refreshes the timestamp.

@@ -124,6 +124,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 
             catch (System.Exception e)
             {
+                phyCom.CloseClient();
 
                 ShortMessage = "Connection failed.";
                 DetailMessage = $"Connecting failed: " + e.Message;

@@ -183,10 +183,13 @@ namespace DalveTra.CoSoG2.InterfaceManager
 
 						discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.Ready, ifString, deviceSerialNumber);
 
-						// At this point the device has been probed and shown as Ready but left
-						// open; the next OpenBySerialNumber reuses the same phyCom.
+						// With auto connection off the probed device is only shown as Ready and
+						// closed again, before the next OpenBySerialNumber reuses the same phyCom.
 						if (criteria.Ftdi.TryConnecting == false)
+						{
+							phyCom.Close();
 							continue;
+						}
 
 						if (criteria.General.DeviceSerialNumberUse && criteria.General.DeviceSerialNumber != deviceSerialNumber)
 						{
