@@ -38,8 +38,8 @@ public static class ObjectSearch
 
     private static List<T> FindChild<T>(DependencyObject parent, ref int maxDepth) where T : DependencyObject
     {
-        // The shared ref counter is decremented once per call, including recursive calls into
-        // siblings, so later siblings get less remaining depth than earlier ones.
+        // The ref counter is decremented once per call; each child is searched with its own copy
+        // of the remaining depth, so later siblings get as much depth as earlier ones.
         maxDepth -= 1;
         foreach (var rawChild in LogicalTreeHelper.GetChildren(parent))
         {
@@ -59,7 +59,8 @@ public static class ObjectSearch
             }
 
             // Only the first result is taken, so the list never holds more than one item.
-            foreach (var childOfChild in FindChild<T>(child, ref maxDepth))
+            var childDepth = maxDepth;
+            foreach (var childOfChild in FindChild<T>(child, ref childDepth))
             {
                 return new List<T> { childOfChild };
             }
@@ -160,7 +161,8 @@ public static class ObjectSearch
         foreach (var obj in LogicalTreeHelper.GetChildren(parent))
         {
             // 如果子元素不是制定类型,查找下一级逻辑子树  
-            if ((obj as T) == null)
+            // A child of the type whose name differs is searched below as well.
+            if ((obj as T) == null || (!string.IsNullOrEmpty(childName) && (obj as FrameworkElement)?.Name != childName))
             {
                 var depChild = obj as DependencyObject;
                 if (depChild != null)
@@ -225,10 +227,10 @@ public static class ObjectSearch
         {
             var child = VisualTreeHelper.GetChild(parent, i);
             // 如果子元素不是制定类型,查找下一级子树  
-            if (child as T == null)
+            if (child as T == null || (!string.IsNullOrEmpty(childName) && (child as FrameworkElement)?.Name != childName))
             {
-                // A child of the right type whose name differs is not descended into, so a named
-                // match nested beneath it is never found.
+                // A child of the right type whose name differs is descended into as well, so a
+                // named match nested beneath it is found.
                 foundChild = FindVisualChild<T>(child, childName);
 
                 // 没找到子元素,继续下一个  

@@ -101,11 +101,30 @@ namespace DalveTra.WpfCore.PropHelper
                         //ターゲットプロパティは、ターゲットオブジェクトとソースオブジェクトは同様のプロパティを持っています
                         //このプロパティを更新する必要がある場合は、同じ方法でこのプロパティのすべてのプロパティを更新する
 
-                        if (!UpdatePropertiesTree(
-                            sourceProp.GetValue(destinationObject),
-                            sourceProp.GetValue(sourceObject),
+                        object destinationValue = sourceProp.GetValue(destinationObject);
+                        object sourceValue = sourceProp.GetValue(sourceObject);
+                        // A null on either side has no properties to walk: the value is compared
+                        // and written whole.
+                        if (destinationValue == null || sourceValue == null)
+                        {
+                            if (destinationValue != sourceValue)
+                            {
+                                success = false;
+                                if (dispatcher != null && sourceProp.CanWrite)
+                                    sourceProp.SetValue(destinationObject, sourceValue);
+                            }
+                        }
+                        else if (!UpdatePropertiesTree(
+                            destinationValue,
+                            sourceValue,
                             dispatcher))
+                        {
                             success = false;
+                            // A struct (a point, a thickness) was updated as a boxed copy, which is
+                            // written back.
+                            if (dispatcher != null && sourceProp.PropertyType.IsValueType && sourceProp.CanWrite)
+                                sourceProp.SetValue(destinationObject, destinationValue);
+                        }
                     }
                 }
             }
