@@ -25,7 +25,7 @@ public class CMessage : INotifyPropertyChanged
 
     private static readonly CMessage current = new CMessage();
     protected NotifyProperty Props;
-    private object messagesLocker = new object();
+    internal object messagesLocker = new object();
     private CMessageFilter messageFilter;
     private IConfigurationSection configSection;
 
@@ -91,7 +91,7 @@ public class CMessage : INotifyPropertyChanged
                 isNew = true;
             }
             currentMessage.Level = level;
-            // The filter may swap in a different instance carrying confirmed data saved earlier.
+            // The filter copies in the confirmed data saved earlier for this level, or clears it.
             currentMessage = messageFilter.AddFilterInformation(currentMessage);
             currentMessage.RunIndex = source.RunIndex;
 

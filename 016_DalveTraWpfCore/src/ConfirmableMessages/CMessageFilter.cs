@@ -58,13 +58,17 @@ namespace DalveTra.WpfCore.ConfirmableMessages
         {
             lock (filterLocker)
             {
-                // On duplicates the first stored entry wins. A match returns the stored instance,
-                // not newMessage.
+                // On duplicates the first stored entry wins. A match copies its confirmation into
+                // newMessage; the stored instance itself is never handed out.
                 var filter = filterDataRoot.CMessages.FirstOrDefault(p => p.Source == newMessage.Source && p.Message == newMessage.Message && p.Level == newMessage.Level);
 
                 if (filter != null)
                 {
-                    return filter;
+                    newMessage.IsConfirmed = filter.IsConfirmed;
+                    newMessage.ConfirmDateTime = filter.ConfirmDateTime;
+                    newMessage.ConfirmReason = filter.ConfirmReason;
+                    newMessage.ConfirmOpratorName = filter.ConfirmOpratorName;
+                    return newMessage;
                 }
 
                 // With no stored entry, the confirmation fields are reset, so a message only shows
@@ -80,7 +84,11 @@ namespace DalveTra.WpfCore.ConfirmableMessages
         {
             lock (filterLocker)
             {
-                filterDataRoot.CMessages.Add(newMessage);
+                // A copy is stored, so a later change to the listed message (its level) leaves the
+                // stored confirmation as it was.
+                var storedMessage = new CMessageViewModel();
+                PropertiesUpdater.UpdatePublicProperties(storedMessage, newMessage);
+                filterDataRoot.CMessages.Add(storedMessage);
             }
         }
 
@@ -123,13 +131,13 @@ namespace DalveTra.WpfCore.ConfirmableMessages
             if (File.Exists(filterXmlFullPath))
             {
                 var xmlSerializer = new XmlSerializer(typeof(CMessageFilterData));
-                TextReader tr = new StreamReader(filterXmlFullPath);
+                // Closed also when a malformed or half-written file makes Deserialize throw.
+                using TextReader tr = new StreamReader(filterXmlFullPath);
 
                 lock (filterLocker)
                 {
                     filterDataRoot = (CMessageFilterData)xmlSerializer.Deserialize(tr);
                 }
-                tr.Close();
             }
             else
             {
@@ -138,18 +146,22 @@ namespace DalveTra.WpfCore.ConfirmableMessages
         }
 
         /// <summary>
-        /// Replaces each current message with its stored entry where one exists. The merge gets
-        /// Dispatcher.Invoke so it can run on the UI thread.
+        /// Gives each current message the confirmation of its stored entry where one exists. The
+        /// merge gets Dispatcher.Invoke so it can run on the UI thread. It holds the messages'
+        /// lock, so no message is added or removed meanwhile.
         /// </summary>
         private void UpdateMessagesWithFilterInformation()
         {
-            var newMessages = new System.Collections.ObjectModel.ObservableCollection<CMessageViewModel>();
-            foreach (var item in CMessage.Current.Messages)
+            lock (CMessage.Current.messagesLocker)
             {
-                newMessages.Add(this.AddFilterInformation(item));
-            }
+                var newMessages = new System.Collections.ObjectModel.ObservableCollection<CMessageViewModel>();
+                foreach (var item in CMessage.Current.Messages)
+                {
+                    newMessages.Add(this.AddFilterInformation(item));
+                }
 
-            PropertiesUpdater.UpdatePropertiesTree(CMessage.Current.Messages, newMessages, Application.Current.Dispatcher.Invoke);
+                PropertiesUpdater.UpdatePropertiesTree(CMessage.Current.Messages, newMessages, Application.Current.Dispatcher.Invoke);
+            }
         }
     }
 }
