@@ -118,6 +118,17 @@ namespace DalveTra.Core.Tests
             public List<int> Values { get; set; } = new List<int>();
         }
 
+        public class Frame
+        {
+            public Settings Inner { get; set; }
+            public Spot Corner { get; set; }
+        }
+
+        public struct Spot
+        {
+            public int X { get; set; }
+        }
+
         public class IndexedSettings : Settings
         {
             private readonly string[] slots = new string[2];
@@ -147,6 +158,19 @@ namespace DalveTra.Core.Tests
 
             Assert.False(PropertiesUpdater.UpdatePropertiesTree(destination, new Settings { Limit = now }, callback => callback()));
             Assert.Equal(now, destination.Limit);
+        }
+
+        [Fact]
+        public void TreeUpdateCopiesANullObjectAndAChangedStructWhole()
+        {
+            var destination = new Frame { Inner = new Settings() };
+
+            Assert.False(PropertiesUpdater.UpdatePropertiesTree(destination, new Frame { Corner = new Spot { X = 4 } }, callback => callback()));
+            Assert.Null(destination.Inner);
+            Assert.Equal(4, destination.Corner.X);
+
+            Assert.False(PropertiesUpdater.UpdatePropertiesTree(destination, new Frame { Inner = new Settings { Name = "TEC" } }, callback => callback()));
+            Assert.Equal("TEC", destination.Inner.Name);
         }
 
         [Fact]

@@ -54,8 +54,8 @@ namespace DalveTra.Core.PropHelper
                 throw new NotSupportedException("UpdatePropertiesTree can only handle two objects of the same type");
             }
 
-            // Both arguments must be non-null, since GetType is called on them and on every nested
-            // value reached by recursion.
+            // Both arguments must be non-null, since GetType is called on them; a nested null is
+            // compared and copied whole instead of recursed into.
             if (typeof(IList).IsAssignableFrom(destinationObject.GetType()))
             {
                 if (!UpdateList(destinationObject, sourceObject, dispatcher))
@@ -113,9 +113,30 @@ namespace DalveTra.Core.PropHelper
                         continue;
                     }
 
-                    if (!UpdatePropertiesTree(property.GetValue(destinationObject), property.GetValue(sourceObject), dispatcher))
+                    object destinationValue = property.GetValue(destinationObject);
+                    object sourceObjectValue = property.GetValue(sourceObject);
+                    // A null on either side has no properties to walk: the value is compared and
+                    // written whole.
+                    if (destinationValue == null || sourceObjectValue == null)
+                    {
+                        if (destinationValue != sourceObjectValue)
+                        {
+                            destChanged = false;
+                            if (dispatcher != null && property.CanWrite)
+                            {
+                                property.SetValue(destinationObject, sourceObjectValue);
+                            }
+                        }
+                    }
+                    else if (!UpdatePropertiesTree(destinationValue, sourceObjectValue, dispatcher))
                     {
                         destChanged = false;
+                        // A struct (a point, a thickness) was updated as a boxed copy, which is
+                        // written back.
+                        if (dispatcher != null && property.PropertyType.IsValueType && property.CanWrite)
+                        {
+                            property.SetValue(destinationObject, destinationValue);
+                        }
                     }
                 }
             }
