@@ -4,6 +4,7 @@ using System.Net;
 using System.Net.Sockets;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using DalveTra.Core.StartupHelper;
 using DalveTra.Core.Threading;
 using DalveTra.DeviceSimulator;
@@ -77,6 +78,13 @@ namespace DalveTra.DeviceServer.Tests
 			MemoryStream answer = new MemoryStream();
 			client.GetStream().CopyTo(answer);
 			Assert.Equal("ME-Device-Server-Error: Address 0 is not supported", Encoding.ASCII.GetString(answer.ToArray()));
+		}
+
+		[Fact]
+		public void ScanUpToAddress255Ends()
+		{
+			Task scan = Task.Run(() => Execute("/ClientFTDI -OpenBySerialNumber=SIM00001 /Scan -Start=255 -End=255 -NrOfTries=1 /Server -Port=0"));
+			Assert.True(scan.Wait(10000), "the scan did not end");
 		}
 
 		[Theory]
