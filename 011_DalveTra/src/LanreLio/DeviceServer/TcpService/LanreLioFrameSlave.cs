@@ -8,7 +8,11 @@ public class LanreLioFrameSlave
 {
 	private MemoryStream localRxBuf = new MemoryStream();
 
-	public LanreLioPacket BytesToPacket(Span<byte> rx)
+	/// <summary>
+	/// Takes the bytes of rx up to the first complete frame and returns its packet; rx is left
+	/// holding the bytes after that frame (empty when no frame completed).
+	/// </summary>
+	public LanreLioPacket BytesToPacket(ref Span<byte> rx)
 	{
 		LanreLioPacket receivePacket = new LanreLioPacket();
 		for (int i = 0; i < rx.Length; i++)
@@ -51,9 +55,12 @@ public class LanreLioFrameSlave
 					receivePacket.Payload.Position = 0;
 
 					receivePacket.RcvType = ERcvType.LanreLioPacketFail;
+					rx = rx.Slice(i + 1);
 					return receivePacket;
 				}
-				else
+				// A frame holds at most MaxPayloadLength payload characters; bytes past the longest
+				// frame (start char, address, sequence number, payload, CRC) are dropped, and its CRC fails.
+				else if (localRxBuf.Length < 1 + 2 + 4 + LanreLioFrame.MaxPayloadLength + 4)
 				{
 					localRxBuf?.WriteByte(readByte);
 				}
@@ -63,6 +70,7 @@ public class LanreLioFrameSlave
 			}
 		}
 
+		rx = Span<byte>.Empty;
 		return receivePacket;
 	}
 

@@ -45,14 +45,19 @@ public class TcpServer
 				var task = listener.AcceptTcpClientAsync();
 				task.Wait(ThreadMaster.CancellationToken);
 				TcpClient client = task.Result;
-				ThreadMaster.CancellationToken.Register(client.Close);
+				CancellationTokenRegistration registration = ThreadMaster.CancellationToken.Register(client.Close);
 
-				new ThreadCreator(() => HandlerTask(client), $"TCP Handler {nrOfHandlersCreated}").Start();
+				// The registration goes with the handler, so it holds no client that has gone.
+				new ThreadCreator(() => { using (registration) HandlerTask(client); }, $"TCP Handler {nrOfHandlersCreated}").Start();
 				nrOfHandlersCreated++;
 			}
 		}
 		catch (OperationCanceledException)
 		{
+		}
+		finally
+		{
+			listener.Stop();
 		}
 	}
 
@@ -60,21 +65,27 @@ public class TcpServer
 	{
 		try
 		{
-			NrOfOpenConnections++;
+			Interlocked.Increment(ref NrOfOpenConnections);
 			using (NetworkStream networkStream = tcpClient.GetStream())
 			{
 				Span<byte> rxBuffer = stackalloc byte[1024];
 				LanreLioFrameSlave lanreLioFrameSlave = new LanreLioFrameSlave();
+				Span<byte> rx = rxBuffer.Slice(0, 0);
 
 				while (true)
 				{
-					var readBytes = networkStream.Read(rxBuffer);
-					if (readBytes == 0) // meaning disconnect
+					// Reads only when the frames of the last read are all handled.
+					if (rx.IsEmpty)
 					{
-						return;
+						var readBytes = networkStream.Read(rxBuffer);
+						if (readBytes == 0) // meaning disconnect
+						{
+							return;
+						}
+						rx = rxBuffer.Slice(0, readBytes);
 					}
 
-					LanreLioPacket lanreLioPacket = lanreLioFrameSlave.BytesToPacket(rxBuffer.Slice(0, readBytes));
+					LanreLioPacket lanreLioPacket = lanreLioFrameSlave.BytesToPacket(ref rx);
 					if (lanreLioPacket.RcvType == ERcvType.LanreLioPacketFail)
 					{
 						try
@@ -115,7 +126,7 @@ public class TcpServer
 		}
 		finally
 		{
-			NrOfOpenConnections--;
+			Interlocked.Decrement(ref NrOfOpenConnections);
 		}
 	}
 
