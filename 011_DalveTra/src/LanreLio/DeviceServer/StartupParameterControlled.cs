@@ -122,6 +122,10 @@ public static class StartupParameterControlled
 							((ILanreLioPhy)ftPort).SetTimeout(rxTxTimeoutMs);
 						};
 				}
+				else
+				{
+					throw new ArgumentException("For /ClientFTDI one of the -OpenBySerialNumber, -OpenByDescription or -OpenByIndex arguments is required.");
+				}
 			}
 		}
 
