@@ -86,8 +86,8 @@ namespace DalveTra.Core.ObjectHandling
                 }
                 type = type.BaseType;
             }
-            // Throws if no handler is attached, because the field then holds null.
-            field.GetValue(parent).Invoke(parent, new PropertyChangedEventArgs(callerName));
+            // The field holds null while no handler is attached; then nobody is notified.
+            field.GetValue(parent)?.Invoke(parent, new PropertyChangedEventArgs(callerName));
         }
 
         private dynamic GetDynamicDefault(dynamic dynamicValue)
