@@ -34,6 +34,20 @@ namespace DalveTra.Core.Tests
         }
 
         [Fact]
+        public void ExitsWithTheProgramsExitCode()
+        {
+            var script = Path.Combine(AppContext.BaseDirectory, "fail_amd64.sh");
+            File.WriteAllText(script, "#!/bin/sh\nexit 3\n");
+            File.SetUnixFileMode(script, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+
+            using var proc = RunReCall("fail.sh", "x");
+            proc.StandardOutput.ReadToEnd();
+            proc.WaitForExit();
+
+            Assert.Equal(3, proc.ExitCode);
+        }
+
+        [Fact]
         public void WithoutArgumentPrintsMessageAndExitsWithOne()
         {
             using var proc = RunReCall();

@@ -59,7 +59,8 @@ namespace DalveTra.Tool.ReCall
 
                 var proc = Process.Start(targetPath, arguments);
                 proc.WaitForExit();
-                Environment.Exit(0);
+                // The launcher ends with the program's exit code, so callers see its failure.
+                Environment.Exit(proc.ExitCode);
             }
             catch (Exception e)
             {
