@@ -104,7 +104,8 @@ namespace DalveTra.DeviceSimulator
 		///   2 Uint16 config id, Uint8 n, n x (Uint16 id, Uint8 inst, Uint16 inhibit time in 10 us)
 		///                                       -> one Uint8 error code per capture (one with n = 0); all 0 takes them
 		///   3                                   -> empty; the next package is a sync package
-		/// The stream: packages 88 00 (88 01 sync), payload, 88 10, a 0x88 in the payload doubled. Payload:
+		/// The stream: packages 88 00 (88 01 sync), payload, 88 10, a 0x88 in the payload doubled; its end
+		/// (position and reads) stops before the newest package's last byte, which the device is still writing. Payload:
 		/// (sync: Uint16 config id,) Uint16 time in 10 us, then the captures due (a sync package: all) as
 		/// item = index and a float, or index | 0x80, MeParType + 1 and the value; little endian.
 		/// </summary>
@@ -116,7 +117,7 @@ namespace DalveTra.DeviceSimulator
 				throw new ServerErrorException(ServerError.NotSupported);
 			}
 			AdvanceStream();
-			long end = streamRingStart + streamRing.Count;
+			long end = streamRingStart + streamRing.Count - Math.Min(1, streamRing.Count);
 			switch (payload.ReadUint8())
 			{
 				case 0:

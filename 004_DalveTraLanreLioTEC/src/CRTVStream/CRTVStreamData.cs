@@ -146,10 +146,10 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
             {
                 if (circularBuffer[i] == CONTROL_CHARACTER)
                 {
-                    // May step to the last index when 0x88 is the final buffered byte; the frame
-                    // then waits for more data.
+                    // Steps past the end when 0x88 is the final buffered byte; the frame then waits
+                    // for more data.
                     i++;
-                    if (circularBuffer[i] == START_CHARACTER || circularBuffer[i] == START_CHARACTER_SYNC)
+                    if (i < circularBuffer.Size && (circularBuffer[i] == START_CHARACTER || circularBuffer[i] == START_CHARACTER_SYNC))
                     {
                         //found valid start of package
                         bool isSync = (circularBuffer[i++] == START_CHARACTER_SYNC);
@@ -158,9 +158,9 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
                         {
                             if (circularBuffer[i] == CONTROL_CHARACTER)
                             {
-                                //check end or replaced character
+                                //check end or replaced character (past the end: wait for more data)
                                 i++;
-                                if (circularBuffer[i] == END_CHARACTER)
+                                if (i < circularBuffer.Size && circularBuffer[i] == END_CHARACTER)
                                 {
                                     //found valid end of package
                                     int payloadLength = i - beginOfPayloadIndex - 1;
