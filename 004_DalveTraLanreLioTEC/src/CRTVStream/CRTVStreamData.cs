@@ -326,7 +326,8 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
                     // An unknown type cannot be skipped because its length is unknown, so the
                     // whole package is rejected.
                     default:
-                        throw new NotSupportedException("This type is not supported");
+                        TraceLog.Warn("Package rejected: type {0} is not supported", type);
+                        return;
                 }
 
                 sample.Items.Add(id, data);
