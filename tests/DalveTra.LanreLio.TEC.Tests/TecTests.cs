@@ -93,6 +93,24 @@ namespace DalveTra.LanreLio.TEC.Tests
 		}
 
 		[Fact]
+		public void RecordingIntoAMissingFolderEndsAndCanStartAgain()
+		{
+			using ThreadMaster master = new ThreadMaster("TEC stream test");
+			CRTVStreamHandler handler = new CRTVStreamHandler { QuerySet = querySet, DeviceAddress = 1 };
+			handler.Initialize();
+			CRTVStreamCSV csv = new CRTVStreamCSV(handler) { CsvPath = Path.Combine(path + ".missing", "stream.csv") };
+			csv.StartRecording();
+			Assert.True(SpinWait.SpinUntil(() => csv.Status == CRTVStreamCSV.CRTVStreamCsvStatus.Idle, 5000), $"{csv.Status}");
+
+			csv.CsvPath = path;
+			csv.StartRecording();
+			csv.StopRecording();
+			Assert.True(SpinWait.SpinUntil(() => csv.Status == CRTVStreamCSV.CRTVStreamCsvStatus.Idle, 5000), $"{csv.Status}");
+			master.CancelAllThreads();
+			Assert.StartsWith("Time;Milliseconds;OLE Automation Date;ID;", File.ReadAllText(path));
+		}
+
+		[Fact]
 		public void HwInfoReadsTheDeviceOnceTheVersionIsConfirmed()
 		{
 			HwInfo info = new HwInfo { QuerySet = querySet, DeviceAddress = 1 };

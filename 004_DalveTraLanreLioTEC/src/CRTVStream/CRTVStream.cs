@@ -157,8 +157,8 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
 
                 var resp = querySet.Query(req);
 
-                // The reply holds two bytes per capture, but only one byte per capture is read as
-                // an error code.
+                // The reply holds one Uint8 error code per capture, two hex characters each (the
+                // payload's length counts characters).
                 if (captures.Count > 0)
                 { // With one or more captures the response is the list of error codes
                     if (resp.Payload.Length != (captures.Count * 2))
@@ -346,123 +346,133 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
         void CsvWriterThread()
         {
             var lastNotEmptyItems = new Dictionary<int, object>();
+            StreamWriter file = null;
 
-            // Open file
-            var file = new StreamWriter(CsvPath);
-
-            // Write Header
-            file.Write("Time;" +
-                       "Milliseconds;" +
-                       "OLE Automation Date;" +
-                       "ID;");
-
-            // Header columns follow CurrentCaptures at the moment the thread starts; data columns
-            // are later written by capture index from 0.
-            foreach (var item in streamHandler.CurrentCaptures)
+            // Whatever ends the writing (a stop, a cancel or an exception, e.g. a folder that does
+            // not exist), the file is closed and the instance can be started again.
+            try
             {
-                file.Write("{0};", item.ToString());
-            }
-            file.Write(";" + "In Excel use the 'Custom Cell Format' for row C: TT.MM.JJ hh:mm:ss.000 or TT.MM.JJ hh:mm:ss,000");
-            file.WriteLine();
-            // The header counts as the first line.
-            nrOfLinesWritten = 1;
+                // Open file
+                file = new StreamWriter(CsvPath);
 
-            // Send Sync
-            // It is important that after sending the sync there is no handling inside the thread
-            // Otherwise the sync can come to late because it was sent before stopping to pick up
-            // new samples 
-            streamHandler.SendSyncSignal();
+                // Write Header
+                file.Write("Time;" +
+                           "Milliseconds;" +
+                           "OLE Automation Date;" +
+                           "ID;");
 
-            // Wait till Sync received
-            TraceLog.Verbose("Start waiting for Sync");
-            // Samples popped before the sync sample arrives are dropped.
-            bool isSynched = false;
-            // The outer loop polls every 100 ms; the inner loop drains everything currently
-            // buffered. Only the dequeue is locked, so writing to the file never blocks the stream
-            // callback.
-            while (!threadCreator.CancellationToken.WaitHandle.WaitOne(100) && Status == CRTVStreamCsvStatus.Started)
-            {
-                // Handle all samples in the buffer
-                while (!threadCreator.CancellationToken.IsCancellationRequested && Status == CRTVStreamCsvStatus.Started)
+                // Header columns follow CurrentCaptures at the moment the thread starts; data columns
+                // are later written by capture index from 0.
+                foreach (var item in streamHandler.CurrentCaptures)
                 {
-                    CRTVStreamSample item;
-
-                    lock (circularBufferLock)
-                    {
-                        if (circularBuffer.IsEmpty)
-                            break;
-
-                        item = circularBuffer[0];
-                        circularBuffer.PopFront();
-                    }
-
-                    // Wait until Sync is received
-                    if (!isSynched)
-                    {
-                        if (!item.IsSync)
-                            continue;
-
-                        TraceLog.Verbose("Sync received");
-                        isSynched = true;
-                    }
-
-                    // Store valid items
-                    foreach (var item2 in item.Items)
-                    {
-                        // The latest values are updated before the change filter runs, so skipped
-                        // samples still feed the filled values of later lines.
-                        lastNotEmptyItems[item2.Key] = item.Items[item2.Key];
-                    }
-
-                    // Write on change
-                    if (WriteOnChangedCaptureIndex.HasValue && !item.Items.ContainsKey(WriteOnChangedCaptureIndex.Value))
-                    {
-                        continue;
-                    }
-
-                    // Columns are: time, its millisecond part, OLE automation date (column C, as
-                    // the header hint says), and the capture configuration id.
-                    file.Write("{0};{1};{2};{3};",
-                        item.Time,
-                        item.Time.Millisecond,
-                        item.Time.ToOADate(),
-                        item.CaptureConfigId);
-
-                    // Columns run from 0 to the highest index ever seen, so missing indexes
-                    // produce empty cells and the columns stay aligned across lines.
-                    var last = lastNotEmptyItems.Max(p => p.Key);
-                    for (int i = 0; i <= last; i++)
-                    {
-                        // Show the latest value for each capture
-                        Dictionary<int, object> dict;
-                        // In change-triggered mode the values are always filled, because the
-                        // triggering sample alone usually carries only a few values.
-                        if (FillValues || WriteOnChangedCaptureIndex.HasValue)
-                            dict = lastNotEmptyItems; // Write the latest value of all captures
-                        else
-                            dict = item.Items; // Write empty cells for values that didn't come in this sample
-
-                        if (dict.ContainsKey(i))
-                            file.Write("{0};", dict[i]);
-                        else
-                            file.Write(";");
-                    }
-                    file.WriteLine();
-                    nrOfLinesWritten++;
+                    file.Write("{0};", item.ToString());
                 }
+                file.Write(";" + "In Excel use the 'Custom Cell Format' for row C: TT.MM.JJ hh:mm:ss.000 or TT.MM.JJ hh:mm:ss,000");
+                file.WriteLine();
+                // The header counts as the first line.
+                nrOfLinesWritten = 1;
 
-                // Save number of lines
-                NrOfLinesWritten = nrOfLinesWritten;
+                // Send Sync
+                // It is important that after sending the sync there is no handling inside the thread
+                // Otherwise the sync can come to late because it was sent before stopping to pick up
+                // new samples 
+                streamHandler.SendSyncSignal();
+
+                // Wait till Sync received
+                TraceLog.Verbose("Start waiting for Sync");
+                // Samples popped before the sync sample arrives are dropped.
+                bool isSynched = false;
+                // The outer loop polls every 100 ms; the inner loop drains everything currently
+                // buffered. Only the dequeue is locked, so writing to the file never blocks the stream
+                // callback.
+                while (!threadCreator.CancellationToken.WaitHandle.WaitOne(100) && Status == CRTVStreamCsvStatus.Started)
+                {
+                    // Handle all samples in the buffer
+                    while (!threadCreator.CancellationToken.IsCancellationRequested && Status == CRTVStreamCsvStatus.Started)
+                    {
+                        CRTVStreamSample item;
+
+                        lock (circularBufferLock)
+                        {
+                            if (circularBuffer.IsEmpty)
+                                break;
+
+                            item = circularBuffer[0];
+                            circularBuffer.PopFront();
+                        }
+
+                        // Wait until Sync is received
+                        if (!isSynched)
+                        {
+                            if (!item.IsSync)
+                                continue;
+
+                            TraceLog.Verbose("Sync received");
+                            isSynched = true;
+                        }
+
+                        // Store valid items
+                        foreach (var item2 in item.Items)
+                        {
+                            // The latest values are updated before the change filter runs, so skipped
+                            // samples still feed the filled values of later lines.
+                            lastNotEmptyItems[item2.Key] = item.Items[item2.Key];
+                        }
+
+                        // Write on change
+                        if (WriteOnChangedCaptureIndex.HasValue && !item.Items.ContainsKey(WriteOnChangedCaptureIndex.Value))
+                        {
+                            continue;
+                        }
+
+                        // Columns are: time, its millisecond part, OLE automation date (column C, as
+                        // the header hint says), and the capture configuration id.
+                        file.Write("{0};{1};{2};{3};",
+                            item.Time,
+                            item.Time.Millisecond,
+                            item.Time.ToOADate(),
+                            item.CaptureConfigId);
+
+                        // Columns run from 0 to the highest index ever seen, so missing indexes
+                        // produce empty cells and the columns stay aligned across lines.
+                        var last = lastNotEmptyItems.Max(p => p.Key);
+                        for (int i = 0; i <= last; i++)
+                        {
+                            // Show the latest value for each capture
+                            Dictionary<int, object> dict;
+                            // In change-triggered mode the values are always filled, because the
+                            // triggering sample alone usually carries only a few values.
+                            if (FillValues || WriteOnChangedCaptureIndex.HasValue)
+                                dict = lastNotEmptyItems; // Write the latest value of all captures
+                            else
+                                dict = item.Items; // Write empty cells for values that didn't come in this sample
+
+                            if (dict.ContainsKey(i))
+                                file.Write("{0};", dict[i]);
+                            else
+                                file.Write(";");
+                        }
+                        file.WriteLine();
+                        nrOfLinesWritten++;
+                    }
+
+                    // Save number of lines
+                    NrOfLinesWritten = nrOfLinesWritten;
+                }
             }
+            finally
+            {
+                // Close file
+                file?.Close();
+                // Writing that ended on an exception takes no more samples, as after a stop.
+                streamHandler.NewSampleCallback -= StreamHandler_NewSampleCallback;
+                // Status is set to Idle last, so a new StartRecording cannot create a new thread until
+                // this one has finished with the file.
+                threadCreator = null;
 
-            // Close file
-            file.Close();
-            // Status is set to Idle last, so a new StartRecording cannot create a new thread until
-            // this one has finished with the file.
-            threadCreator = null;
-
-            Status = CRTVStreamCsvStatus.Idle;
-            TraceLog.Verbose("Writing terminated");
+                Status = CRTVStreamCsvStatus.Idle;
+                TraceLog.Verbose("Writing terminated");
+            }
         }
 
         /// <summary>
