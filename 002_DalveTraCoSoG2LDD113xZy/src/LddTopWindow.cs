@@ -90,6 +90,12 @@ public partial class LddTopWindow
                 {
                     ShowErrorMessage("Operation canceled, please try again.");
                 }
+                catch (Exception ex)
+                {
+                    // A failed send, or a file that failed to load (shown already), ends this
+                    // download only; the thread goes on waiting for the next file.
+                    ShowErrorMessage($"The lookup table was not downloaded: {ex.Message}");
+                }
             }
 
         }
@@ -163,6 +169,11 @@ public partial class LddTopWindow
 
             //Read the values and check the cell validity
             int arrLength = ws.Rows.Count - 1;
+            if (arrLength > maxNrOfValues)
+            {
+                ShowErrorMessage($"The table holds {arrLength} values, the device takes at most {maxNrOfValues}!");
+                throw new OperationCanceledException();
+            }
             float[] values = new float[arrLength];
 
             // Row 0 holds the header, so data row i is read from sheet row i+1 (cell B(i+2)).
