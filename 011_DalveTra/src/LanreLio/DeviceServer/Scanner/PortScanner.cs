@@ -27,18 +27,17 @@ public static class PortScanner
         {
             if (!specs.NoScan)
             {
-                // If EndAddress were 255 the byte would wrap to 0 after the last pass, so the loop
-                // would never end.
-                for (byte address = specs.StartAddress; address <= specs.EndAddress; address++)
+                // The counter is an int, so an EndAddress of 255 ends the loop instead of wrapping to 0.
+                for (int address = specs.StartAddress; address <= specs.EndAddress; address++)
                 {
                     ConsoleIO.SameLineWrite($"Scanning Address {address}");
 
                     try
                     {
-                        var infoString = basicCmd.GetIdentString(address, querySpecs);
+                        var infoString = basicCmd.GetIdentString((byte)address, querySpecs);
 
                         var lanreLioDeviceInfo = new LanreLioDeviceInfo();
-                        lanreLioDeviceInfo.DeivceAddress = address;
+                        lanreLioDeviceInfo.DeivceAddress = (byte)address;
                         lanreLioDeviceInfo.InfoString = infoString;
                         scannedDevices.Add(lanreLioDeviceInfo);
 
