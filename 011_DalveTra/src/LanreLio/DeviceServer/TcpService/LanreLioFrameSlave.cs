@@ -58,10 +58,10 @@ public class LanreLioFrameSlave
 					rx = rx.Slice(i + 1);
 					return receivePacket;
 				}
-				// A frame holds at most MaxPayloadLength payload characters; bytes past the longest
-				// frame (start char, address, sequence number, payload, CRC) are dropped, and its CRC fails.
 				else if (localRxBuf.Length < 1 + 2 + 4 + LanreLioFrame.MaxPayloadLength + 4)
 				{
+					// Kept up to the longest frame (start char, address, sequence number, at most
+					// MaxPayloadLength payload characters, CRC); bytes past it are dropped and its CRC fails.
 					localRxBuf?.WriteByte(readByte);
 				}
 			}
