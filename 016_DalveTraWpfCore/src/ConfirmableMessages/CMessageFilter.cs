@@ -4,7 +4,6 @@ using System;
 using System.IO;
 using System.Linq;
 using System.Timers;
-using System.Windows;
 using System.Xml.Serialization;
 
 namespace DalveTra.WpfCore.ConfirmableMessages
@@ -146,21 +145,17 @@ namespace DalveTra.WpfCore.ConfirmableMessages
         }
 
         /// <summary>
-        /// Gives each current message the confirmation of its stored entry where one exists. The
-        /// merge gets Dispatcher.Invoke so it can run on the UI thread. It holds the messages'
-        /// lock, so no message is added or removed meanwhile.
+        /// Gives each current message the confirmation of its stored entry where one exists, in
+        /// place. It holds the messages' lock, so no message is added or removed meanwhile.
         /// </summary>
         private void UpdateMessagesWithFilterInformation()
         {
             lock (CMessage.Current.messagesLocker)
             {
-                var newMessages = new System.Collections.ObjectModel.ObservableCollection<CMessageViewModel>();
                 foreach (var item in CMessage.Current.Messages)
                 {
-                    newMessages.Add(this.AddFilterInformation(item));
+                    this.AddFilterInformation(item);
                 }
-
-                PropertiesUpdater.UpdatePropertiesTree(CMessage.Current.Messages, newMessages, Application.Current.Dispatcher.Invoke);
             }
         }
     }
