@@ -1,5 +1,5 @@
 // Part of the device stand-in (see Program.cs): the LDD-112x lookup table download ?TD (field
-// layout in 013's LutLDD112x, table frame in its LutTable).
+// layout in LookupTable's LutLDD112x, table frame in its LutTable).
 using System;
 using System.Collections.Generic;
 using System.IO;

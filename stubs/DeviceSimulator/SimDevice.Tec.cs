@@ -1,5 +1,5 @@
 // Part of the device stand-in (see Program.cs): the TEC's lookup table download ?LT and its run
-// parameters 52000-52002 (field layouts in 004's LutG1Cmd), and the live stream ?RS (004's
+// parameters 52000-52002 (field layouts in the TEC library's LutG1Cmd), and the live stream ?RS (the TEC library's
 // CRTVStreamCmd and CRTVStreamData).
 using System;
 using System.Collections.Generic;
@@ -12,7 +12,7 @@ namespace DalveTra.DeviceSimulator
 {
 	public partial class SimDevice
 	{
-		// Lookup table status (52002) as 004's LutG1Status numbers it.
+		// Lookup table status (52002) as the TEC library's LutG1Status numbers it.
 		private const int LutG1NotValid = 1;
 		private const int LutG1Ready = 3;
 		private const int LutG1Executing = 4;

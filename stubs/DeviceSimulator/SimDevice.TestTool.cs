@@ -1,6 +1,6 @@
-// Part of the device stand-in (see Program.cs): what the test tool's (015) debug items ask of a device
+// Part of the device stand-in (see Program.cs): what the test tool's debug items ask of a device
 // beside the library's commands: the rack search ?RC, the test command ?TT (field layouts in
-// 015's DebugSpecialCommands) and a device whose output supplies others (the power switcher).
+// the test tool's DebugSpecialCommands) and a device whose output supplies others (the power switcher).
 using System;
 using System.Collections.Generic;
 using System.IO;

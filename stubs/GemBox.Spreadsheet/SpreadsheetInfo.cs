@@ -1,5 +1,5 @@
 // Stand-in for the GemBox.Spreadsheet component, which no registry serves: only the members that
-// 002 LddTopWindow and 008 DataLoggerWindow call. The .xlsx work is handed on to ClosedXML.
+// the LDD-113x program's LddTopWindow and BasicWindows' DataLoggerWindow call. The .xlsx work is handed on to ClosedXML.
 namespace GemBox.Spreadsheet
 {
     public static class SpreadsheetInfo

@@ -1,5 +1,5 @@
 // A plain stand-in for the WinForms chart control (no registry serves it), with only the members
-// that 002 LddGraphWindow uses: a Control that draws its series as lines with GDI+ in the first
+// that the LDD-113x program's LddGraphWindow uses: a Control that draws its series as lines with GDI+ in the first
 // chart area, with axes whose labels come from the FormatNumber event. A drag with the left mouse
 // button zooms the X and Y axes where the cursors allow selection; a double-click zooms out.
 using System.Collections.Generic;

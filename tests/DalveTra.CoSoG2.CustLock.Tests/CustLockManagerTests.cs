@@ -13,7 +13,7 @@ using DalveTra.LanreLio.PhyWrapper;
 namespace DalveTra.CoSoG2.CustLock.Tests
 {
 	/// <summary>
-	/// CustLockManager as 002 and the lock window (008) call it, against an in-process device stand-in
+	/// CustLockManager as the LDD-113x program and the lock window (BasicWindows) call it, against an in-process device stand-in
 	/// (the LDD-113x at address 2).
 	/// </summary>
 	public class CustLockManagerTests : IDisposable

@@ -15,7 +15,7 @@ using DalveTra.LanreLio.PhyWrapper;
 namespace DalveTra.DeviceServer.Tests
 {
 	/// <summary>
-	/// The DeviceServer (011) started from its arguments, over the FTDI stand-in or TCP to an
+	/// The DeviceServer started from its arguments, over the FTDI stand-in or TCP to an
 	/// in-process device stand-in that serves all the tests (they change no device value).
 	/// </summary>
 	public class DeviceServerTests : IDisposable

@@ -5,7 +5,7 @@ using DalveTra.LanreLio.LDD.LookupTable;
 namespace DalveTra.LanreLio.GeneralApi.Tests
 {
 	/// <summary>
-	/// The LDD-112x lookup table (013): the CSV errors that ParseCSV refuses.
+	/// The LDD-112x lookup table: the CSV errors that ParseCSV refuses.
 	/// </summary>
 	public class LddLookupTableTests : IDisposable
 	{

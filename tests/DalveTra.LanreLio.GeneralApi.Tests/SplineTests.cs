@@ -6,7 +6,7 @@ using DalveTra.LanreLio.GeneralApi.SplineConversion;
 namespace DalveTra.LanreLio.GeneralApi.Tests
 {
 	/// <summary>
-	/// Spline coefficients (012) of linear and natural cubic splines.
+	/// Spline coefficients of linear and natural cubic splines.
 	/// </summary>
 	public class SplineTests
 	{

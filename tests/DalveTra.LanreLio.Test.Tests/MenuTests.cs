@@ -14,7 +14,7 @@ using DalveTra.LanreLio.TEC.LookupTable;
 namespace DalveTra.LanreLio.Test.Tests
 {
 	/// <summary>
-	/// The test tool's (015) menus, each on its console input as the program joins them, against an
+	/// The test tool's menus, each on its console input as the program joins them, against an
 	/// in-process device stand-in. Console is process-global: the tests run one after the other.
 	/// </summary>
 	[Collection("Console")]

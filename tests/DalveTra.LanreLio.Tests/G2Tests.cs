@@ -79,7 +79,7 @@ namespace DalveTra.LanreLio.Tests
 			Assert.Equal(1, g2.GetValue(1, 2010, 1, MeParType.@int));
 			Assert.Equal(1, basic.GetINT32Value(1, 2010));
 
-			// The stream (004) reads TEC values as type 0 and a type byte as MeParType + 1.
+			// The TEC stream reads TEC values as type 0 and a type byte as MeParType + 1.
 			Assert.NotEqual(0, (int)MeParType.None);
 			Assert.Equal(6, ServerErrorCode(() => g2.SetValue(1, 3000, 1, MeParType.Int32, 5)));
 			Assert.Equal(6, ServerErrorCode(() => g2.GetValue(1, 3000, 1, MeParType.Double)));
@@ -104,7 +104,7 @@ namespace DalveTra.LanreLio.Tests
 			g2.SetBigData(1, 556, 2, MeParType.Par64Float, doubles);
 			Assert.Equal(doubles, (double[])g2.GetBigData(1, 556, 2, MeParType.Par64Float));
 
-			// SplineCom (012): None takes the type from the value and, reading, from the device.
+			// SplineCom: None takes the type from the value and, reading, from the device.
 			float[] spline = { 1, 2, 0, 0, 0.5f, 2, 2, 2.5f, 0, 0, 0.5f, 2.5f };
 			g2.SetBigData(1, 4100, 4, MeParType.None, spline, null);
 			Assert.Equal(spline, g2.GetBigData(1, 4100, 4, MeParType.None, null, 0));

@@ -10,7 +10,7 @@ using DalveTra.DeviceSimulator;
 namespace DalveTra.LanreLio.Tests
 {
 	/// <summary>
-	/// SCPI (014) over the FTDI stand-in, against an in-process device stand-in.
+	/// SCPI over the FTDI stand-in, against an in-process device stand-in.
 	/// </summary>
 	public class ScpiTests : IDisposable
 	{
