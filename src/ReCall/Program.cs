@@ -45,7 +45,7 @@ namespace DalveTra.Tool.ReCall
                 // from other folders still find the sibling builds.
                 var workingDir = Path.GetDirectoryName(Assembly.GetExecutingAssembly().Location);
                 Console.WriteLine("workingDir: {0}", workingDir);
-                var targetPath  =Path.Combine(workingDir, osExeName);
+                var targetPath = Path.Combine(workingDir, osExeName);
                 Console.WriteLine("targetPath: {0}", targetPath);
 
                 var arguments = "";
