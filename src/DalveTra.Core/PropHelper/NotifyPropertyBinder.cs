@@ -126,11 +126,11 @@ namespace DalveTra.Core.PropHelper
 		{
 			PropertyInfo propertyInfoDestination = parentOfDestinationProperty.GetType().GetProperty(nameOfDestinationProperty);
 
-			// Despite its name, this holds the AND of all sources. With no pairs, All gives true,
-			// so the destination is set to true. A non-bool source throws on the cast.
-			bool orValue = sourcePropertyPairs.All(s => (bool)s.SourceOwner.GetType().GetProperty(s.SourcePropertyName).GetValue(s.SourceOwner));
+			// The AND of all sources. With no pairs, All gives true, so the destination is set to
+			// true. A non-bool source throws on the cast.
+			bool andValue = sourcePropertyPairs.All(s => (bool)s.SourceOwner.GetType().GetProperty(s.SourcePropertyName).GetValue(s.SourceOwner));
 
-			propertyInfoDestination.SetValue(parentOfDestinationProperty, orValue);
+			propertyInfoDestination.SetValue(parentOfDestinationProperty, andValue);
 
 			// Each handler recomputes the AND over all sources. For example, with sources true and
 			// true, one turning false sets the destination to false.
@@ -140,9 +140,9 @@ namespace DalveTra.Core.PropHelper
 				{
 					if ((sender == sourceProperty.SourceOwner) && (e.PropertyName == sourceProperty.SourcePropertyName))
 					{
-						var newor = sourcePropertyPairs.All(s => (bool)s.SourceOwner.GetType().GetProperty(s.SourcePropertyName).GetValue(s.SourceOwner));
+						var newAndValue = sourcePropertyPairs.All(s => (bool)s.SourceOwner.GetType().GetProperty(s.SourcePropertyName).GetValue(s.SourceOwner));
 
-						propertyInfoDestination.SetValue(parentOfDestinationProperty, newor);
+						propertyInfoDestination.SetValue(parentOfDestinationProperty, newAndValue);
 					}
 				};
 			}
