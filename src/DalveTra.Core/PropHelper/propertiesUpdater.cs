@@ -45,7 +45,7 @@ namespace DalveTra.Core.PropHelper
         {
             // True means no difference was found so far. Any difference flips it to false, and it
             // never flips back.
-            bool destChanged = true;
+            bool noChanges = true;
 
             //check if base is enumerable
 
@@ -60,7 +60,7 @@ namespace DalveTra.Core.PropHelper
             {
                 if (!UpdateList(destinationObject, sourceObject, dispatcher))
                 {
-                    destChanged = false;
+                    noChanges = false;
                 }
             }
             else
@@ -83,7 +83,7 @@ namespace DalveTra.Core.PropHelper
 
                         if (UpdateList(destList, sourceList, dispatcher) == false)
                         {
-                            destChanged = false;
+                            noChanges = false;
                         }
                         continue;
                     }
@@ -101,7 +101,7 @@ namespace DalveTra.Core.PropHelper
 
                             if (sourceValue != destValue)
                             {
-                                destChanged = false;
+                                noChanges = false;
                                 // A null dispatcher makes this a dry run that reports differences
                                 // without writing.
                                 if (dispatcher != null)
@@ -121,7 +121,7 @@ namespace DalveTra.Core.PropHelper
                     {
                         if (destinationValue != sourceObjectValue)
                         {
-                            destChanged = false;
+                            noChanges = false;
                             if (dispatcher != null && property.CanWrite)
                             {
                                 property.SetValue(destinationObject, sourceObjectValue);
@@ -130,7 +130,7 @@ namespace DalveTra.Core.PropHelper
                     }
                     else if (!UpdatePropertiesTree(destinationValue, sourceObjectValue, dispatcher))
                     {
-                        destChanged = false;
+                        noChanges = false;
                         // A struct (a point, a thickness) was updated as a boxed copy, which is
                         // written back.
                         if (dispatcher != null && property.PropertyType.IsValueType && property.CanWrite)
@@ -141,25 +141,25 @@ namespace DalveTra.Core.PropHelper
                 }
             }
 
-            return destChanged;
+            return noChanges;
         }
 
 
         private static bool UpdateList(dynamic destinationList, dynamic sourceList, DispatcherCallback dispatcher)
         {
-            bool destChanged = true;
+            bool noChanges = true;
 
             // An empty source empties the destination through the dispatcher.
             if (sourceList.Count == 0 && destinationList.Count != 0)
             {
-                destChanged = false;
+                noChanges = false;
 
                 if (dispatcher != null)
                 {
                     dispatcher(() => destinationList.Clear());
                 }
 
-                return destChanged;
+                return noChanges;
             }
 
             var sameNumberOfElements = 0;
@@ -181,7 +181,7 @@ namespace DalveTra.Core.PropHelper
                 {
                     if (destinationList[i] != sourceList[i])
                     {
-                        destChanged = false;
+                        noChanges = false;
                         if (dispatcher != null)
                         {
                             int index = i;
@@ -196,7 +196,7 @@ namespace DalveTra.Core.PropHelper
                 {
                     if (UpdatePropertiesTree(destinationList[i], sourceList[i], dispatcher) == false)
                     {
-                        destChanged = false;
+                        noChanges = false;
                     }
                 }
             }
@@ -205,7 +205,7 @@ namespace DalveTra.Core.PropHelper
             // 4 are appended here.
             if (sourceList.Count > destinationList.Count)
             {
-                destChanged = false;
+                noChanges = false;
                 //this method may be called from outside the UI thread.
                 //if so, we need to marshall the call to the UI thread
                 if (dispatcher != null)
@@ -221,7 +221,7 @@ namespace DalveTra.Core.PropHelper
             }
             else if (destinationList.Count - 1 >= sameNumberOfElements)
             {
-                destChanged = false;
+                noChanges = false;
                 if (dispatcher != null)
                 {
                     dispatcher(delegate
@@ -237,7 +237,7 @@ namespace DalveTra.Core.PropHelper
             }
 
 
-            return destChanged;
+            return noChanges;
         }
     }
 }
