@@ -80,10 +80,10 @@ namespace DalveTra.Core.StartupHelper
             foreach (var item in config.Switches)
             {
                 var name = item.Key;
-                var trace = ToUpperFirstCharOnly(item.Value);
+                var levelName = ToUpperFirstCharOnly(item.Value);
                 // Example: "warning" becomes "Warning". An empty value throws in
                 // ToUpperFirstCharOnly, and an unknown name makes Enum.Parse throw.
-                var level = (TraceLevel)Enum.Parse(typeof(TraceLevel), trace);
+                var level = (TraceLevel)Enum.Parse(typeof(TraceLevel), levelName);
                 var tswitch = new TraceSwitch(name, "Switch in application configuration file.");
                 tswitch.Level = level;
                 TraceLog.Switches.Add(tswitch);

@@ -37,8 +37,8 @@ namespace DalveTra.Core.StartupHelper
               var arg = args[i].Substring(1);
               // Splitting on every "=" drops anything after a second "=". For example, "-K=a=b"
               // gives the value "a".
-              var w = arg.Contains('=') ?  arg.Split('=') : new[] { arg, "" };
-              var pair = new KeyValuePair<string, string>(w[0],w[1]);
+              var keyAndValue = arg.Contains('=') ?  arg.Split('=') : new[] { arg, "" };
+              var pair = new KeyValuePair<string, string>(keyAndValue[0],keyAndValue[1]);
               parsed.Add((category, pair));
             }
             else if (args[i].StartsWith("/"))
