@@ -32,13 +32,13 @@ namespace DalveTra.Core.VersionControl
     public static class VersionHelper
     {
         private static readonly List<AssemblyName> allReferencedMeAssemblies;
-        private static readonly byte[] emtryPublicKeyToken;
+        private static readonly byte[] entryPublicKeyToken;
 
         // Constructor
         static VersionHelper()
         {
             allReferencedMeAssemblies = new List<AssemblyName>();
-            emtryPublicKeyToken = Assembly.GetEntryAssembly().GetName().GetPublicKeyToken();
+            entryPublicKeyToken = Assembly.GetEntryAssembly().GetName().GetPublicKeyToken();
             CollectAllReferencedMeAssemblies();
         }
 
@@ -187,7 +187,7 @@ namespace DalveTra.Core.VersionControl
             // Only assemblies with the same public key token and the "DalveTra." prefix are
             // followed. The duplicate check by FullName stops revisits and cycles in the reference
             // graph, while Assembly.Load may throw and end the whole walk.
-            if (emtryPublicKeyToken.SequenceEqual(assemblyName.GetPublicKeyToken()) &&
+            if (entryPublicKeyToken.SequenceEqual(assemblyName.GetPublicKeyToken()) &&
               assemblyName.FullName.StartsWith("DalveTra.") &&
               allReferencedMeAssemblies.SingleOrDefault(p => p.FullName == assemblyName.FullName) == null)
             {
