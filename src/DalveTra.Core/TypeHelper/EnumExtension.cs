@@ -18,8 +18,7 @@ namespace DalveTra.Core.TypeHelper
             // Falls back to ToString() when the value has no DescriptionAttribute, or when it has
             // no matching member, as with combined flags or undefined values.
             var enumValueMemberInfo = value.GetType().GetMember(value.ToString()).FirstOrDefault();
-            var description = enumValueMemberInfo?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
-            return description;
+            return enumValueMemberInfo?.GetCustomAttribute<DescriptionAttribute>()?.Description ?? value.ToString();
         }
     }
 }
