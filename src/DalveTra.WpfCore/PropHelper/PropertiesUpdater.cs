@@ -40,7 +40,7 @@ namespace DalveTra.WpfCore.PropHelper
             object sourceObject,
             DispatcherCallback dispatcher)
         {
-            bool success = true;
+            bool noChanges = true;
 
             // Types are matched by full name, so differing types fail before any property is read;
             // a null argument fails here too.
@@ -51,7 +51,7 @@ namespace DalveTra.WpfCore.PropHelper
             {
                 //リストやコレクション、この部分だけを完全に上書きする
                 if (!UpdateList(destinationObject, sourceObject, dispatcher))
-                    success = false;
+                    noChanges = false;
             }
             else
             {
@@ -69,7 +69,7 @@ namespace DalveTra.WpfCore.PropHelper
                         dynamic destinationList = sourceProp.GetValue(destinationObject);
 
                         if (UpdateList(destinationList, sourceList, dispatcher) == false)
-                            success = false;
+                            noChanges = false;
                     }
                     else if (IsSimpleType(sourceProp.PropertyType))
                     {
@@ -84,7 +84,7 @@ namespace DalveTra.WpfCore.PropHelper
                             // mismatch still counts as a change even when no dispatcher is given.
                             if (srcData != dstData)
                             {
-                                success = false;
+                                noChanges = false;
                                 // A null dispatcher turns the call into a pure comparison: changes
                                 // are reported through the return value but nothing is written.
                                 if (dispatcher != null)
@@ -109,7 +109,7 @@ namespace DalveTra.WpfCore.PropHelper
                         {
                             if (destinationValue != sourceValue)
                             {
-                                success = false;
+                                noChanges = false;
                                 if (dispatcher != null && sourceProp.CanWrite)
                                     sourceProp.SetValue(destinationObject, sourceValue);
                             }
@@ -119,7 +119,7 @@ namespace DalveTra.WpfCore.PropHelper
                             sourceValue,
                             dispatcher))
                         {
-                            success = false;
+                            noChanges = false;
                             // A struct (a point, a thickness) was updated as a boxed copy, which is
                             // written back.
                             if (dispatcher != null && sourceProp.PropertyType.IsValueType && sourceProp.CanWrite)
@@ -129,7 +129,7 @@ namespace DalveTra.WpfCore.PropHelper
                 }
             }
             // False means at least one difference was found, whether or not it was written.
-            return success;
+            return noChanges;
         }
 
         private static bool UpdateList(
