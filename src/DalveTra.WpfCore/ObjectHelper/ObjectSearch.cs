@@ -23,11 +23,11 @@ public static class ObjectSearch
         {
             // A copy is passed because FindChild decrements its ref argument, which would
             // otherwise shift the loop counter.
-            var newI = i;
-            var get = FindChild<T>(parent, ref newI);
-            if (get is not null && get.Count > 0)
+            var depth = i;
+            var found = FindChild<T>(parent, ref depth);
+            if (found is not null && found.Count > 0)
             {
-                return get[0];
+                return found[0];
             }
         }
 
