@@ -16,7 +16,7 @@ namespace DalveTra.WpfCore.Controls
                 return;
             }
             var triggerObjectAbsolutePosition = triggerObject.PointToScreen(new Point(0, 0));
-            var childAbsolutePosition = (popup.Child as Visual).PointToScreen(new Point(0, 0));
+            var childAbsolutePosition = popup.Child.PointToScreen(new Point(0, 0));
 
             // WPF may have flipped the popup to the other side to keep it on screen; comparing
             // screen positions tells which side it really opened on, and Placement is set to
@@ -61,8 +61,8 @@ namespace DalveTra.WpfCore.Controls
                 // This popup isnt ready yet, skip it.
                 return;
             }
-            Point triggerObjectAbsolutePosition = (triggerObject as UIElement).PointToScreen(new Point(0, 0));
-            Point childAbsolutePosition = (popup.Child as UIElement).PointToScreen(new Point(0, 0));
+            Point triggerObjectAbsolutePosition = triggerObject.PointToScreen(new Point(0, 0));
+            Point childAbsolutePosition = popup.Child.PointToScreen(new Point(0, 0));
 
             var dpi = VisualTreeHelper.GetDpi(triggerObject);
             switch (popup.Placement)
