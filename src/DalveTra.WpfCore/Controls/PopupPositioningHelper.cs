@@ -73,8 +73,7 @@ namespace DalveTra.WpfCore.Controls
                         // PointToScreen gives device pixels, so dividing by the DPI scale turns
                         // the offset into layout units. At 150% scale, a 300 px gap gives a 200
                         // margin.
-                        var left = ((triggerObjectAbsolutePosition.X - childAbsolutePosition.X) / dpi.DpiScaleX);
-                        popup.ArrowTopBottomShiftMargin = new Thickness(left, 0, 0, 0);
+                        popup.ArrowTopBottomShiftMargin = new Thickness((triggerObjectAbsolutePosition.X - childAbsolutePosition.X) / dpi.DpiScaleX, 0, 0, 0);
                         break;
                     }
                 case PlacementMode.Left:
