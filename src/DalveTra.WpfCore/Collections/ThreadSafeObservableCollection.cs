@@ -1,6 +1,5 @@
 using System.Collections.ObjectModel;
 using System.Collections.Specialized;
-using System.Linq;
 using System.Windows.Threading;
 
 namespace DalveTra.WpfCore.Collections
@@ -22,7 +21,7 @@ namespace DalveTra.WpfCore.Collections
                 var eventHandler = CollectionChanged;
                 if (eventHandler == null) return;
 
-                foreach (NotifyCollectionChangedEventHandler handler in eventHandler.GetInvocationList().Cast<NotifyCollectionChangedEventHandler>())
+                foreach (NotifyCollectionChangedEventHandler handler in eventHandler.GetInvocationList())
                 {
                     var dispatcherObject = handler.Target as DispatcherObject;
 
