@@ -166,9 +166,9 @@ namespace DalveTra.WpfCore.Guide
             {
                 text.Append(contentString);
             }
-            else if (Contents is UIElement uieContnts)
+            else if (Contents is UIElement contentsElement)
             {
-                BuildStringFromChilds(uieContnts, text);
+                BuildStringFromChilds(contentsElement, text);
             }
 
             Clipboard.SetText(text.ToString());
