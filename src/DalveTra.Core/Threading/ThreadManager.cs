@@ -222,7 +222,7 @@ namespace DalveTra.Core.Threading
     public void WaitTillAllThreadsAreTerminated(int timeout)
     {
       TraceLog.Verbose($"{Name}: Wait method entered. Timeout: {timeout}ms");
-      bool result = false;
+      bool allThreadsFinished = false;
       Stopwatch stopWatch = new Stopwatch();
       stopWatch.Start();
 
@@ -235,14 +235,14 @@ namespace DalveTra.Core.Threading
         {
           if (Threads.Count == 0)
           {
-            result = true;
+            allThreadsFinished = true;
             break;
           }
         }
       }
       stopWatch.Stop();
 
-      if (result)
+      if (allThreadsFinished)
       {
         TraceLog.Verbose($"{Name}: All threads stopped within {stopWatch.ElapsedMilliseconds}ms.");
       }
