@@ -91,13 +91,13 @@ namespace DalveTra.CoSoG2.InterfaceManager
         {
             // FirstOrDefault on a missing argument yields a default tuple whose value is null, so
             // the null check means "not given".
-            string firmwareVersionFwUpdaterMin = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "InterfaceManager" && p.Item2.Key == "FirmwareVersionFwUpdaterMin").Item2.Value;
+            string firmwareVersionFwUpdaterMin = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "InterfaceManager" && p.Param.Key == "FirmwareVersionFwUpdaterMin").Param.Value;
             if (firmwareVersionFwUpdaterMin != null)
             {
                 FirmwareVersionFwUpdaterMin = float.Parse(firmwareVersionFwUpdaterMin);
             }
 
-            string ignoreBranchIdString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "InterfaceManager" && p.Item2.Key == "IgnoreBranchId").Item2.Value;
+            string ignoreBranchIdString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "InterfaceManager" && p.Param.Key == "IgnoreBranchId").Param.Value;
             if (ignoreBranchIdString != null)
             {
                 if (bool.Parse(ignoreBranchIdString))
@@ -107,7 +107,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 }
             }
 
-            string addrString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Connection" && p.Item2.Key == "DevAddr").Item2.Value;
+            string addrString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Connection" && p.Param.Key == "DevAddr").Param.Value;
             if (addrString != null)
             {
                 if (byte.TryParse(addrString, out byte addr))
@@ -117,7 +117,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 }
             }
 
-            string deviceSerialString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Connection" && p.Item2.Key == "DevSerialNr").Item2.Value;
+            string deviceSerialString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Connection" && p.Param.Key == "DevSerialNr").Param.Value;
             if (deviceSerialString != null)
             {
                 if (int.TryParse(deviceSerialString, out int deviceSerial))
@@ -128,12 +128,12 @@ namespace DalveTra.CoSoG2.InterfaceManager
             }
 
             //currently, either TCP or serial is used, these two settings are considered mutually exclusive
-            string ipString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ethernet" && p.Item2.Key == "IP").Item2.Value;
+            string ipString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Ethernet" && p.Param.Key == "IP").Param.Value;
             if (ipString != null)
             {
                 // If Port fails to parse, an error is logged and the default 50000 stays.
                 int port = 50000; // default
-                string portString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ethernet" && p.Item2.Key == "Port").Item2.Value;
+                string portString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Ethernet" && p.Param.Key == "Port").Param.Value;
                 if (portString != null)
                 {
                     if (!int.TryParse(portString, out port))
@@ -149,14 +149,14 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 LiveConnectionCriteria.Ftdi.Use = false;
             }
 
-            string ftdiSerialNumberString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ftdi" && p.Item2.Key == "SerialNr").Item2.Value;
+            string ftdiSerialNumberString = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Ftdi" && p.Param.Key == "SerialNr").Param.Value;
             if (ftdiSerialNumberString != null)
             {
                 LiveConnectionCriteria.Ftdi.SerialNumber = ftdiSerialNumberString;
                 LiveConnectionCriteria.Ftdi.SerialNumberUse = true;
             }
 
-            string ftdiSpeedLow = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ftdi" && p.Item2.Key == "LowSpeed").Item2.Value;
+            string ftdiSpeedLow = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Ftdi" && p.Param.Key == "LowSpeed").Param.Value;
             if (ftdiSpeedLow != null)
             {
                 if (int.TryParse(ftdiSpeedLow, out int ftdiSpeed))
@@ -166,7 +166,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 }
             }
 
-            string ftdiSpeedHigh = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ftdi" && p.Item2.Key == "HighSpeed").Item2.Value;
+            string ftdiSpeedHigh = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Ftdi" && p.Param.Key == "HighSpeed").Param.Value;
             if (ftdiSpeedHigh != null)
             {
                 if (int.TryParse(ftdiSpeedHigh, out int ftdiSpeed))
@@ -176,7 +176,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 }
             }
 
-            string ftdiSpeedSingle = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Ftdi" && p.Item2.Key == "Speed").Item2.Value;
+            string ftdiSpeedSingle = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Ftdi" && p.Param.Key == "Speed").Param.Value;
             if (ftdiSpeedSingle != null)
             {
                 if (int.TryParse(ftdiSpeedSingle, out int ftdiSpeed))
@@ -189,7 +189,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 }
             }
 
-            string serialPortName = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Serial" && p.Item2.Key == "Name").Item2.Value;
+            string serialPortName = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Serial" && p.Param.Key == "Name").Param.Value;
             if (serialPortName != null)
             {
                 LiveConnectionCriteria.Serial.PortName = serialPortName;
@@ -197,7 +197,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 LiveConnectionCriteria.Serial.Use = true;
             }
 
-            string serialSpeedLow = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Serial" && p.Item2.Key == "LowSpeed").Item2.Value;
+            string serialSpeedLow = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Serial" && p.Param.Key == "LowSpeed").Param.Value;
             if (serialSpeedLow != null)
             {
                 if (int.TryParse(serialSpeedLow, out int serialSpeed))
@@ -206,7 +206,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 }
             }
 
-            string serialSpeedHigh = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Serial" && p.Item2.Key == "HighSpeed").Item2.Value;
+            string serialSpeedHigh = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Serial" && p.Param.Key == "HighSpeed").Param.Value;
             if (serialSpeedHigh != null)
             {
                 if (int.TryParse(serialSpeedHigh, out int serialSpeed))
@@ -215,7 +215,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                 }
             }
 
-            string serialSpeedSingle = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Item1 == "Serial" && p.Item2.Key == "Speed").Item2.Value;
+            string serialSpeedSingle = StartupArgumentHandler.Arguments.FirstOrDefault(p => p.Argument == "Serial" && p.Param.Key == "Speed").Param.Value;
             if (serialSpeedSingle != null)
             {
                 if (int.TryParse(serialSpeedSingle, out int serialSpeed))
