@@ -335,53 +335,53 @@ namespace DalveTra.CoSoG2.InterfaceManager
         {
             try
             {
-                bool deviceSupportsIfVersionCheck = false;
+                bool firmwareVersionIsOk = false;
 
-                float deviceIfVersion;
+                float deviceFirmwareVersion;
                 try
                 {
-                    var ifVersion = basicCmd.GetFirmwareVersionInfo();
+                    var firmwareVersionInfo = basicCmd.GetFirmwareVersionInfo();
                     // The device reports the version times 100. For example, 412 becomes 4.12.
-                    deviceIfVersion = ifVersion.Version / 100f;
+                    deviceFirmwareVersion = firmwareVersionInfo.Version / 100f;
                 }
                 catch (ComCommandException)
                 {
                     TraceLog.Info("Query firmware Version with ?VI did not work. Try to read the float version with ID 112");
-                    deviceIfVersion = basicCmd.GetFloatValue(null, 112);
+                    deviceFirmwareVersion = basicCmd.GetFloatValue(null, 112);
                 }
 
                 // Out-of-range firmware still marks the link as ready, with the version flagged as
                 // not OK, so the connection stays open and is monitored by polling the ident
                 // string.
-                if (deviceIfVersion > FirmwareVersionMax)
+                if (deviceFirmwareVersion > FirmwareVersionMax)
                 {
-                    statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.TooNew, "Version conflict!", $"Device Firmware too new (v{deviceIfVersion:0.00}), please use a newer Configuration Software version!");
+                    statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.TooNew, "Version conflict!", $"Device Firmware too new (v{deviceFirmwareVersion:0.00}), please use a newer Configuration Software version!");
                 }
-                else if (deviceIfVersion < FirmwareVersionMin)
+                else if (deviceFirmwareVersion < FirmwareVersionMin)
                 {
                     // Firmware below the supported minimum but inside the updater window is still
                     // usable by the firmware updater.
-                    bool specialFW = deviceIfVersion >= FirmwareVersionFwUpdaterMin && deviceIfVersion <= FirmwareVersionFwUpdaterMax;
+                    bool specialFW = deviceFirmwareVersion >= FirmwareVersionFwUpdaterMin && deviceFirmwareVersion <= FirmwareVersionFwUpdaterMax;
                     if (!specialFW)
                     {
-                        statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.TooOld, "Version conflict!", $"Device Firmware too old (v{deviceIfVersion:0.00}), please use an older Configuration Software version!");
+                        statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.TooOld, "Version conflict!", $"Device Firmware too old (v{deviceFirmwareVersion:0.00}), please use an older Configuration Software version!");
                     }
                     else
                     {
-                        statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.OnlyFirmwareUpdater, "Firmware too old!", $"Device Firmware too old (v{deviceIfVersion:0.00}), please use an older Configuration Software version or update the device firmware!");
+                        statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.OnlyFirmwareUpdater, "Firmware too old!", $"Device Firmware too old (v{deviceFirmwareVersion:0.00}), please use an older Configuration Software version or update the device firmware!");
                     }
                 }
                 else
                 {
                     statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.LoadingParameters, "Loading...", "Loading parameters from " + connectedToString);
-                    deviceSupportsIfVersionCheck = true;
+                    firmwareVersionIsOk = true;
                 }
 
                 QuerySet.SetIsReady(true);
-                QuerySet.SetVersionIsOK(deviceSupportsIfVersionCheck);
+                QuerySet.SetVersionIsOK(firmwareVersionIsOk);
 
                 int devTimer = 0;
-                if (deviceSupportsIfVersionCheck)
+                if (firmwareVersionIsOk)
                 {
                     // Reads value 115 once as a baseline. Any later change is treated as a device
                     // reboot.
@@ -423,7 +423,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                         statusHandler.SetStatus(StatusBarInfo.InterfaceStatus.Error, "Connection lost", "Connection lost unexpected.");
                         return;
                     }
-                    if (deviceSupportsIfVersionCheck)
+                    if (firmwareVersionIsOk)
                     {
                         if (devTimer != basicCmd.GetINT32Value(null, 115, specs: null))
                         {
