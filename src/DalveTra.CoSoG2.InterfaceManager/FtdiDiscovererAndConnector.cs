@@ -21,14 +21,14 @@ namespace DalveTra.CoSoG2.InterfaceManager
 		private LanreLioPhyFTDI phyCom;
 		private LanreLioQuerySet querySet;
 		private LanreLioBasicCmd basicCmd;
-		private StatusHandler discoverdStatusManager;
+		private StatusHandler statusHandler;
 
 		private bool useOldCs = false;
 
-		public FtdiDiscovererAndConnector(LanreLioQuerySet querySet, StatusHandler discoverdStatusManager)
+		public FtdiDiscovererAndConnector(LanreLioQuerySet querySet, StatusHandler statusHandler)
 		{
 			this.querySet = querySet;
-			this.discoverdStatusManager = discoverdStatusManager;
+			this.statusHandler = statusHandler;
 			phyCom = new LanreLioPhyFTDI();
 			basicCmd = new LanreLioBasicCmd(querySet);
 
@@ -62,8 +62,8 @@ namespace DalveTra.CoSoG2.InterfaceManager
 			try
 			{
 				// find the number of FTDIs connected
-				uint numFTDIn = 0;
-				FTDI.FT_STATUS ftStatus = phyCom.GetNumberOfDevices(ref numFTDIn);
+				uint ftdiDeviceCount = 0;
+				FTDI.FT_STATUS ftStatus = phyCom.GetNumberOfDevices(ref ftdiDeviceCount);
 				if (ftStatus != FTDI.FT_STATUS.FT_OK)
 				{
 					ShortMessage = "USB driver error!";
@@ -73,13 +73,13 @@ namespace DalveTra.CoSoG2.InterfaceManager
 					return false;
 				}
 
-				TraceLog.Verbose("FTDI: Number of devices: {0}", numFTDIn);
+				TraceLog.Verbose("FTDI: Number of devices: {0}", ftdiDeviceCount);
 				// Cancellation is checked between every slow step so a pending cancel stops before
 				// the next driver or device call.
 				if (criteria.CancelCurrentConnection) return false;
 
 				// create enough space (Need to include the space for the NULLs)
-				FTDI.FT_DEVICE_INFO_NODE[] listOfFTDI = new FTDI.FT_DEVICE_INFO_NODE[numFTDIn + 10];
+				FTDI.FT_DEVICE_INFO_NODE[] listOfFTDI = new FTDI.FT_DEVICE_INFO_NODE[ftdiDeviceCount + 10];
 				ftStatus = phyCom.GetDeviceList(listOfFTDI);
 				listOfFTDI = TrimFtdiNodeArray(listOfFTDI);
 				if (ftStatus != FTDI.FT_STATUS.FT_OK)
@@ -114,7 +114,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 					// can show what is attached.
 					if (criteria.Ftdi.TryConnecting && criteria.Ftdi.SerialNumberUse && node.SerialNumber != criteria.Ftdi.SerialNumber)
 					{
-						discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.FtdiSerialNumberNoMatch);
+						statusHandler.FtdiUpdateValues(node.SerialNumber, DeviceStatus.FtdiSerialNumberNoMatch);
 						TraceLog.Info("FTDI node skipped, because SerialNumber is not the required!");
 						continue;
 					}
@@ -122,7 +122,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 					ftStatus = phyCom.OpenBySerialNumber(node.SerialNumber);
 					if (ftStatus != FTDI.FT_STATUS.FT_OK)
 					{
-						discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.CanNotOpen);
+						statusHandler.FtdiUpdateValues(node.SerialNumber, DeviceStatus.CanNotOpen);
 						TraceLog.Verbose("FTDI node skipped, because opening was not possible: {0}", ftStatus.ToString());
 						continue;
 					}
@@ -159,7 +159,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 						if (criteria.General.BranchId != null && branchId != criteria.General.BranchId)
 						{
 							//connection is not possible
-							discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.BranchIdNotMatch);
+							statusHandler.FtdiUpdateValues(node.SerialNumber, DeviceStatus.BranchIdNotMatch);
 							TraceLog.Verbose("FTDI node skipped, because the branch ID did not match. Expected: {0}, Detected: {1}", criteria.General.BranchId, branchId);
 							phyCom.Close();
 							continue;
@@ -171,7 +171,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 						if (ifString != criteria.General.DeviceIdentification)
 						{
 							//connection is not possible
-							discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.IfStringNotMatch, ifString);
+							statusHandler.FtdiUpdateValues(node.SerialNumber, DeviceStatus.IfStringNotMatch, ifString);
 							TraceLog.Verbose("FTDI node skipped, because of the wrong Identification string");
 							phyCom.Close();
 							continue;
@@ -181,7 +181,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 						deviceSerialNumber = basicCmd.GetINT32Value(parameterId: (ushort) ParID.DeviceSerialNumber, Instance: 1);
 						TraceLog.Verbose("Detected Serial Number: {0}", deviceSerialNumber);
 
-						discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.Ready, ifString, deviceSerialNumber);
+						statusHandler.FtdiUpdateValues(node.SerialNumber, DeviceStatus.Ready, ifString, deviceSerialNumber);
 
 						// With auto connection off the probed device is only shown as Ready and
 						// closed again, before the next OpenBySerialNumber reuses the same phyCom.
@@ -236,13 +236,13 @@ namespace DalveTra.CoSoG2.InterfaceManager
 						{
 							if (ex.InnerException.GetType() == typeof(LanreLioQuerySet.GeneralException))
 							{
-								discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.DoesNotAnswer);
+								statusHandler.FtdiUpdateValues(node.SerialNumber, DeviceStatus.DoesNotAnswer);
 								TraceLog.Verbose("FTDI: Com problem during connecting: {0}", ex.Message);
 								continue;
 							}
 							else if (ex.InnerException.GetType() == typeof(LanreLioQuerySet.ServerException))
 							{
-								discoverdStatusManager.FtdiUpdateValues(node.SerialNumber, DeviceStatus.ServerErrorReceived);
+								statusHandler.FtdiUpdateValues(node.SerialNumber, DeviceStatus.ServerErrorReceived);
 								TraceLog.Verbose("FTDI: Com problem during connecting: {0}", ex.Message);
 								continue;
 							}
@@ -305,7 +305,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
 				current.Add(node.SerialNumber);
 			}
 
-			discoverdStatusManager.FtdiUpdateDevices(current);
+			statusHandler.FtdiUpdateDevices(current);
 		}
 	}
 }
