@@ -17,38 +17,38 @@ namespace DalveTra.CoSoG2.InterfaceManager {
       Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal,
         new Action(() => {
           // A device that the refresh already removed has no entry, and its update is dropped.
-          var d = DiscoveredDevices.Where(p => p.IsFtdiDevice && p.FtdiSerialNumber == ftdiSerialNumber).SingleOrDefault();
-          if (d == null) return;
+          var device = DiscoveredDevices.Where(p => p.IsFtdiDevice && p.FtdiSerialNumber == ftdiSerialNumber).SingleOrDefault();
+          if (device == null) return;
           ifString = ifString.Trim();
           // A status can only rise in enum order: a Ready device is not downgraded by a later
           // DoesNotAnswer, and an equal status refreshes the timestamp.
-          if (status >= d.Status) {
-            d.Status = status;
+          if (status >= device.Status) {
+            device.Status = status;
             switch (status) {
               case DiscoveredDeviceStatus.Unknown:
-                d.Info = "Unknown, not asked yet";
-                d.IfString = "";
-                d.DeviceSerialNumber = null;
+                device.Info = "Unknown, not asked yet";
+                device.IfString = "";
+                device.DeviceSerialNumber = null;
                 break;
               case DiscoveredDeviceStatus.CanNotOpen:
-                d.Info = "USB Port busy";
-                d.IfString = "";
-                d.DeviceSerialNumber = null;
+                device.Info = "USB Port busy";
+                device.IfString = "";
+                device.DeviceSerialNumber = null;
                 break;
               case DiscoveredDeviceStatus.DoesNotAnswer:
-                d.Info = "No answer from device";
-                d.IfString = "";
-                d.DeviceSerialNumber = null;
+                device.Info = "No answer from device";
+                device.IfString = "";
+                device.DeviceSerialNumber = null;
                 break;
               case DiscoveredDeviceStatus.IfStringNotMatch:
-                d.Info = "Unknown device detected";
-                d.IfString = ifString;
-                d.DeviceSerialNumber = null;
+                device.Info = "Unknown device detected";
+                device.IfString = ifString;
+                device.DeviceSerialNumber = null;
                 break;
               case DiscoveredDeviceStatus.Ready:
-                d.Info = "Ready to connect";
-                d.IfString = ifString;
-                d.DeviceSerialNumber = DeviceSerialNumber;
+                device.Info = "Ready to connect";
+                device.IfString = ifString;
+                device.DeviceSerialNumber = DeviceSerialNumber;
                 break;
               default:
                 throw new NotImplementedException();
@@ -56,7 +56,7 @@ namespace DalveTra.CoSoG2.InterfaceManager {
 
             // Only accepted updates set this, so a device stuck at a rejected lower status ages
             // out after 30 seconds.
-            d.LastSuccessfulUpdate = DateTime.Now;
+            device.LastSuccessfulUpdate = DateTime.Now;
           }
         }));
     }
@@ -82,9 +82,9 @@ namespace DalveTra.CoSoG2.InterfaceManager {
             DiscoveredDevices.Remove(device);
           }
 
-          foreach (var device in currentSerialNumbers) {
-            if (DiscoveredDevices.FirstOrDefault(p => p.FtdiSerialNumber == device) == null) {
-              DiscoveredDevices.Add(new DiscoveredDevice() { IsFtdiDevice = true, FtdiSerialNumber = device });
+          foreach (var serialNumber in currentSerialNumbers) {
+            if (DiscoveredDevices.FirstOrDefault(p => p.FtdiSerialNumber == serialNumber) == null) {
+              DiscoveredDevices.Add(new DiscoveredDevice() { IsFtdiDevice = true, FtdiSerialNumber = serialNumber });
             }
           }
         }));

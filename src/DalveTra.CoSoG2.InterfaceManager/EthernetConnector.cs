@@ -76,9 +76,9 @@ namespace DalveTra.CoSoG2.InterfaceManager
                     // passes only when no branch is required or the required branch is 0.
                     branchId = basicCmd.GetBranchId();
                 }
-                catch (ComCommandException comE3)
+                catch (ComCommandException ex)
                 {
-                    TraceLog.Verbose("GetBranchId did not work. Assume 0. Detail: {0}", comE3.Message);
+                    TraceLog.Verbose("GetBranchId did not work. Assume 0. Detail: {0}", ex.Message);
                 }
                 if (criteria.General.BranchId != null)
                 {

@@ -50,9 +50,9 @@ namespace DalveTra.Lib
         {
             // Frame 0 is PrintMessage and frame 1 the public level method, so frame 2 is the
             // caller being tagged; calling PrintMessage from anywhere else shifts this.
-            String c = new StackTrace().GetFrame(2).GetMethod().ReflectedType.Name;
-            String m = new StackTrace().GetFrame(2).GetMethod().Name;
-            String msg = string.Format("[{0}] - {1} - {2}.{3} - {4}  ", DateTime.Now.ToString(), Level, c, m, Message);
+            String className = new StackTrace().GetFrame(2).GetMethod().ReflectedType.Name;
+            String methodName = new StackTrace().GetFrame(2).GetMethod().Name;
+            String msg = string.Format("[{0}] - {1} - {2}.{3} - {4}  ", DateTime.Now.ToString(), Level, className, methodName, Message);
             Trace.WriteLine(msg);
         }
 
