@@ -92,7 +92,7 @@ namespace DalveTra.CoSoG2.InterfaceManager
                     }
                 }
 
-                int deviceSN = basicCmd.GetINT32Value(null, 102);
+                int deviceSN = basicCmd.GetINT32Value(null, (ushort) ParID.DeviceSerialNumber);
                 TraceLog.Verbose("Detected Serial Number: {0}", deviceSN);
                 if (criteria.General.DeviceSerialNumberUse && criteria.General.DeviceSerialNumber != deviceSN)
                 {
