@@ -147,7 +147,7 @@ namespace DalveTra.CoSoG2.InterfaceManager.ConnectionCriteria
         {
             foreach (object window in Application.Current.Windows)
             {
-                foreach (ConnectionCriteriaUserControl item in ObjectSearch.FindLogicalChildren<ConnectionCriteriaUserControl>((DependencyObject)(Window)window))
+                foreach (ConnectionCriteriaUserControl item in ObjectSearch.FindLogicalChildren<ConnectionCriteriaUserControl>((Window)window))
                 {
                     item.LiveCriteriaParameters = parameters;
                 }
