@@ -255,19 +255,19 @@ public static class StartupParameterControlled
 
 	private static void ReadOptionalBool(List<(string Argument, KeyValuePair<string, string> Param)> args, string argumentName, ref bool outputValue)
 	{
-		string? argSpeedChangeInitial = args.FirstOrDefault(p => p.Param.Key == argumentName).Param.Value;
-		if (argSpeedChangeInitial != null)
+		string? argValue = args.FirstOrDefault(p => p.Param.Key == argumentName).Param.Value;
+		if (argValue != null)
 		{
-			if (!int.TryParse(argSpeedChangeInitial, out int speedChangeInitialInt))
+			if (!int.TryParse(argValue, out int intvalue))
 			{
-				throw new ArgumentException($"Cannot convert {argumentName} Argument '{argSpeedChangeInitial}' to int");
+				throw new ArgumentException($"Cannot convert {argumentName} Argument '{argValue}' to int");
 			}
 
-			if (speedChangeInitialInt == 1)
+			if (intvalue == 1)
 			{
 				outputValue = true;
 			}
-			else if (speedChangeInitialInt == 0)
+			else if (intvalue == 0)
 			{
 				outputValue = false;
 			}
@@ -282,11 +282,11 @@ public static class StartupParameterControlled
 		string? argValue = args.FirstOrDefault(p => p.Param.Key == argumentName).Param.Value;
 		if (argValue != null)
 		{
-			if (!byte.TryParse(argValue, out var intvalue))
+			if (!byte.TryParse(argValue, out var byteValue))
 			{
 				throw new ArgumentException($"Cannot convert {argumentName} Argument '{argValue}' to byte");
 			}
-			outputValue = intvalue;
+			outputValue = byteValue;
 		}
 	}
 
