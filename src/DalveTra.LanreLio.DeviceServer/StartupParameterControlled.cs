@@ -185,12 +185,12 @@ public static class StartupParameterControlled
 		observeHandler.PhyCom = phyTcp;
 		phyTcp.OpenClient(hostName, port);
 		phyTcp.DoThrowLanreLioPhyTimeoutException = true;
-		((ILanreLioPhy)phyTcp).SetTimeout(rxTxTimeoutMs);
+		phyTcp.SetTimeout(rxTxTimeoutMs);
 
 		observeHandler.OnInterfaceConnect += () =>
 			{
 				phyTcp.OpenClient(hostName, port);
-				((ILanreLioPhy)phyTcp).SetTimeout(rxTxTimeoutMs);
+				phyTcp.SetTimeout(rxTxTimeoutMs);
 			};
 
 		observeHandler.OnInterfaceFailed += () =>

@@ -27,7 +27,7 @@ public class LanreLioFrameSlave
 					localRxBuf.SetLength(0);
 					localRxBuf.WriteByte(readByte);
 				}
-				else if (readByte == (byte)13 && localRxBuf.Length >= 13)
+				else if (readByte == 13 && localRxBuf.Length >= 13)
 				{
 					//Ending new message
 

@@ -90,7 +90,7 @@ public class TcpServer
 					{
 						try
 						{
-							if ((int?)lanreLioPacket.Address == 0)
+							if (lanreLioPacket.Address == 0)
 							{
 								throw new Exception("Address 0 is not supported");
 							}
