@@ -100,8 +100,7 @@ public class TcpServer
 							}
 							LanreLioPacket downstreamReturn = ProcessClientPacket(lanreLioPacket);
 
-							LanreLioPacket sendPacketToClient = downstreamReturn;
-							var txStream = LanreLioFrameSlave.PacketToStream(sendPacketToClient);
+							var txStream = LanreLioFrameSlave.PacketToStream(downstreamReturn);
 							txStream.WriteTo(networkStream);
 						}
 						catch (LanreLioQuerySet.ServerException e)
