@@ -202,17 +202,17 @@ public class ObserveHandler
         // Only one broadcast speed change per polling pass, however many devices time out.
         var didOneChangeSpeed = false;
         consoleLine = 0;
-        foreach (LanreLioDeviceInfo d in DevicesToObserve)
+        foreach (LanreLioDeviceInfo device in DevicesToObserve)
         {
             try
             {
-                ConsoleIO.WriteTo(0, consoleLine, $"Address {d.DeivceAddress}\t{d}           ");
+                ConsoleIO.WriteTo(0, consoleLine, $"Address {device.DeivceAddress}\t{device}           ");
                 ConsoleIO.WriteTo(50, consoleLine, "??           ");
 
                 sw.Restart();
                 // A single try per device keeps a pass short, and with ResetReadyFlagOnFail off a
                 // miss does not stop the shared link.
-                basicCmd.GetIdentString(d.DeivceAddress, new LanreLioQuerySetSpecs()
+                basicCmd.GetIdentString(device.DeivceAddress, new LanreLioQuerySetSpecs()
                 {
                     NrOfReTrials = 1,
                     ResetReadyFlagOnFail = false
@@ -231,11 +231,11 @@ public class ObserveHandler
 
                         if (SpeedChangeOnObserveTimeout)
                         {
-                            if (d.NeedsServiceChangeSpeed)
+                            if (device.NeedsServiceChangeSpeed)
                             {
                                 // Devices that need the service speed command are recovered one by
                                 // one at their own address.
-                                basicCmd.ChangeComSpeedSeSo(d.DeivceAddress, SpeedChangeHighSpeed, new LanreLioQuerySetSpecs
+                                basicCmd.ChangeComSpeedSeSo(device.DeivceAddress, SpeedChangeHighSpeed, new LanreLioQuerySetSpecs
                                 {
                                     TemporaryBaudRate = SpeedChangeLowSpeed,
                                     NrOfReTrials = 1,
