@@ -90,7 +90,7 @@ public class TcpServer
 					{
 						try
 						{
-							if ((int?)lanreLioPacket.Address == 0)
+							if (lanreLioPacket.Address == 0)
 							{
 								throw new Exception("Address 0 is not supported");
 							}
@@ -100,8 +100,7 @@ public class TcpServer
 							}
 							LanreLioPacket downstreamReturn = ProcessClientPacket(lanreLioPacket);
 
-							LanreLioPacket sendPacketToClient = downstreamReturn;
-							var txStream = LanreLioFrameSlave.PacketToStream(sendPacketToClient);
+							var txStream = LanreLioFrameSlave.PacketToStream(downstreamReturn);
 							txStream.WriteTo(networkStream);
 						}
 						catch (LanreLioQuerySet.ServerException e)
