@@ -7,7 +7,6 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Threading;
-using RWTS = System.Threading.WaitHandle;
 
 namespace DalveTra.LanreLio.TEC.CRTVStream
 {

@@ -5,7 +5,6 @@ using DalveTra.LanreLio.TEC.CRTVStream;
 using System;
 using System.Collections.Generic;
 using System.Threading;
-using RWTS = System.Threading.WaitHandle;
 
 namespace DalveTra.LanreLio.TEC.CRTVStream
 {
@@ -65,7 +64,7 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
 
             CurrentCaptures = captures;
             cRTVStreamData.TriggerConfigureCapture(capId, captures, () => autoReset.Set());
-            RWTS.WaitAny(new RWTS[] { autoReset, ct.WaitHandle });
+            WaitHandle.WaitAny(new WaitHandle[] { autoReset, ct.WaitHandle });
         }
 
         private void CRTVStreamData_NewSampleCallback(CRTVStreamSample sample)
