@@ -412,11 +412,11 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
                         }
 
                         // Store valid items
-                        foreach (var item2 in item.Items)
+                        foreach (var capturedValue in item.Items)
                         {
                             // The latest values are updated before the change filter runs, so skipped
                             // samples still feed the filled values of later lines.
-                            lastNotEmptyItems[item2.Key] = item.Items[item2.Key];
+                            lastNotEmptyItems[capturedValue.Key] = item.Items[capturedValue.Key];
                         }
 
                         // Write on change

@@ -77,12 +77,12 @@ namespace DalveTra.LanreLio.TEC.LookupTable
             // 32 records of 8 bytes give 256 bytes of record data per page; the last page may hold
             // fewer records and is zero-padded in DownloadPage.
             List<List<LutG1Record>> splittedRecords = SplitList(records, 32);
-            int nrOfTable = splittedRecords.Count;
-            foreach (var (value, i) in splittedRecords.Select((value, i) => (value, i)))
+            int nrOfPages = splittedRecords.Count;
+            foreach (var (page, i) in splittedRecords.Select((page, i) => (page, i)))
             {
-                DownloadPage(address, value, i);
+                DownloadPage(address, page, i);
                 // Integer progress, e.g. page 2 of 4 gives 98*2/4 = 49.
-                callback?.Invoke(98 * (i + 1) / nrOfTable, "Downloading...");
+                callback?.Invoke(98 * (i + 1) / nrOfPages, "Downloading...");
             }
 
             callback?.Invoke(99, "Analyzing Data...");
@@ -407,9 +407,9 @@ namespace DalveTra.LanreLio.TEC.LookupTable
                         record.Instruction = LUT_LIN_RAMP_TIME_INSTR;
                         // Field1 is kept only when it lies between 10 and 16777216; otherwise it
                         // stays 0 without an error.
-                        uint val = Convert.ToUInt32(field1);
-                        if (val >= 10 && val <= 16777216)
-                            record.Field1 = val;
+                        uint linRampField1 = Convert.ToUInt32(field1);
+                        if (linRampField1 >= 10 && linRampField1 <= 16777216)
+                            record.Field1 = linRampField1;
                         record.Field2Float = float.Parse(field2, NumberStyles.Float, CultureInfo.InvariantCulture);
                         break;
                     case "STATUS":
@@ -437,9 +437,9 @@ namespace DalveTra.LanreLio.TEC.LookupTable
                         {
                             record.Field1 = LUT_WAIT_F1_TIME;
                             // Negative wait times are dropped and Field2 stays 0.
-                            int i = Convert.ToInt32(field2);
-                            if (i >= 0)
-                                record.Field2Int = i;
+                            int waitTime = Convert.ToInt32(field2);
+                            if (waitTime >= 0)
+                                record.Field2Int = waitTime;
                         }
                         else
                         {
@@ -448,18 +448,18 @@ namespace DalveTra.LanreLio.TEC.LookupTable
                         break;
                     case "SET_FLOAT":
                         record.Instruction = LUT_SET_FLOAT_INSTR;
-                        uint val2 = Convert.ToUInt32(field1);
+                        uint setFloatField1 = Convert.ToUInt32(field1);
                         // The >= 0 test always holds for uint; only the upper bound filters, and a
                         // rejected value silently leaves Field1 at 0.
-                        if (val2 >= 0 && val2 <= 16777216)
-                            record.Field1 = val2;
+                        if (setFloatField1 >= 0 && setFloatField1 <= 16777216)
+                            record.Field1 = setFloatField1;
                         record.Field2Float = float.Parse(field2, NumberStyles.Float, CultureInfo.InvariantCulture);
                         break;
                     case "SET_INT":
                         record.Instruction = LUT_SET_INT_INSTR;
-                        uint val3 = Convert.ToUInt32(field1);
-                        if (val3 >= 0 && val3 <= 16777216)
-                            record.Field1 = val3;
+                        uint setIntField1 = Convert.ToUInt32(field1);
+                        if (setIntField1 >= 0 && setIntField1 <= 16777216)
+                            record.Field1 = setIntField1;
                         record.Field2Int = Convert.ToInt32(field2);
                         break;
                     case "TILL_TEMP_STABLE":
