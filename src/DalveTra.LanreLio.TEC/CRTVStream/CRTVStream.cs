@@ -217,7 +217,7 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
                 LanreLioVarConvert.AddUint8(req.Payload, 3); // Send sync
 
                 // The reply is not inspected; only a failed query raises an error.
-                var resp = querySet.Query(req);
+                querySet.Query(req);
             }
             catch (Exception ex)
             {

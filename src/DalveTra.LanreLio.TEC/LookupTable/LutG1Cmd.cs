@@ -183,7 +183,7 @@ namespace DalveTra.LanreLio.TEC.LookupTable
                 {
                     for (int i = 0; i < (524 - length); i++)
                     {
-                        LanreLioVarConvert.AddUint4(comSetPacket.Payload, Convert.ToByte(0));
+                        LanreLioVarConvert.AddUint4(comSetPacket.Payload, 0);
                     }
                 }
 
