@@ -152,10 +152,10 @@ namespace DalveTra.LanreLio.SCPI
                         }
                     case 3:
                         {
-                            int param1 = lanreLioBasicCmd.GetINT32Value(null, 105 /*par_DeviceError*/, 1);
-                            int param2 = lanreLioBasicCmd.GetINT32Value(null, 106 /*par_DeviceModule*/, 1);
-                            int param3 = lanreLioBasicCmd.GetINT32Value(null, 107 /*par_DeviceLine*/, 1);
-                            Console.WriteLine("Error {0}.{1}.{2}", param1, param2, param3);
+                            int deviceError = lanreLioBasicCmd.GetINT32Value(null, 105 /*par_DeviceError*/, 1);
+                            int deviceModule = lanreLioBasicCmd.GetINT32Value(null, 106 /*par_DeviceModule*/, 1);
+                            int deviceLine = lanreLioBasicCmd.GetINT32Value(null, 107 /*par_DeviceLine*/, 1);
+                            Console.WriteLine("Error {0}.{1}.{2}", deviceError, deviceModule, deviceLine);
                             return;
                         }
                     default:
