@@ -217,7 +217,7 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
                 LanreLioVarConvert.AddUint8(req.Payload, 3); // Send sync
 
                 // The reply is not inspected; only a failed query raises an error.
-                var resp = querySet.Query(req);
+                querySet.Query(req);
             }
             catch (Exception ex)
             {
@@ -412,11 +412,11 @@ namespace DalveTra.LanreLio.TEC.CRTVStream
                         }
 
                         // Store valid items
-                        foreach (var item2 in item.Items)
+                        foreach (var capturedValue in item.Items)
                         {
                             // The latest values are updated before the change filter runs, so skipped
                             // samples still feed the filled values of later lines.
-                            lastNotEmptyItems[item2.Key] = item.Items[item2.Key];
+                            lastNotEmptyItems[capturedValue.Key] = item.Items[capturedValue.Key];
                         }
 
                         // Write on change
