@@ -30,30 +30,30 @@ namespace DalveTra.Core.ObjectHandling
         /// </summary>
         public object Get(object defaultValue, [CallerMemberName] string propertyName = "")
         {
-            if (dictionary.TryGetValue(propertyName, out var obj))
+            if (dictionary.TryGetValue(propertyName, out var values))
             {
-                return obj.currentValue;
+                return values.currentValue;
             }
             else
             {
-                obj = new PropertyValues();
-                obj.currentValue = defaultValue;
-                obj.OldValue = defaultValue;
-                dictionary.TryAdd(propertyName, obj);
+                values = new PropertyValues();
+                values.currentValue = defaultValue;
+                values.OldValue = defaultValue;
+                dictionary.TryAdd(propertyName, values);
                 return defaultValue;
             }
         }
 
         public void Set(dynamic newValue, [CallerMemberName] string propertyName = "")
         {
-            if (dictionary.TryGetValue(propertyName, out var obj))
+            if (dictionary.TryGetValue(propertyName, out var values))
             {
-                obj.currentValue = newValue;
+                values.currentValue = newValue;
                 // Comparison is dynamic, so value types compare by value and reference types by
                 // reference unless they overload the operator.
-                if (obj.OldValue != obj.currentValue)
+                if (values.OldValue != values.currentValue)
                 {
-                    obj.OldValue = obj.currentValue;
+                    values.OldValue = values.currentValue;
                     NotifyPropertyChanged(propertyName);
                 }
             }
@@ -61,10 +61,10 @@ namespace DalveTra.Core.ObjectHandling
             {
                 // The first Set of an unseen name always notifies, even if the value equals what a
                 // getter would have defaulted to.
-                obj = new PropertyValues();
-                obj.currentValue = newValue;
-                obj.OldValue = newValue;
-                dictionary.TryAdd(propertyName, obj);
+                values = new PropertyValues();
+                values.currentValue = newValue;
+                values.OldValue = newValue;
+                dictionary.TryAdd(propertyName, values);
                 NotifyPropertyChanged(propertyName);
             }
         }
