@@ -71,7 +71,7 @@ namespace DalveTra.CoSoG2.CustLock
         }
         #endregion // Base class properties and methods
 
-        #region AttributeBase class methods
+        #region Derived class discovery
 
         // on class initialize
         // get all the the non abstract class that inherit this base class
@@ -95,6 +95,6 @@ namespace DalveTra.CoSoG2.CustLock
 
             return objects;
         }
-        #endregion // AttributeBase class methods
+        #endregion // Derived class discovery
     }
 }
