@@ -49,11 +49,11 @@ namespace DalveTra.CoSoG2.LTC_114x
                     dataGrid.ItemsSource = dSet.Tables[0].DefaultView;
                     txtBlock.Text = totalCommands;
                 }
-                catch (Exception ee)
+                catch (Exception ex)
                 {
                     // Any failure, including an XML with no table, only shows its message in place
                     // of the total.
-                    txtBlock.Text = ee.Message;
+                    txtBlock.Text = ex.Message;
                 }
             }
         }

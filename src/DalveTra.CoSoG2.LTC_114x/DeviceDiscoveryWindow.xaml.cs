@@ -19,7 +19,7 @@ namespace DalveTra.CoSoG2.LTC_114x
 
             this.discoverdDevicesManager = discoverdDevicesManager;
 
-            ItemControl1.ItemsSource = discoverdDevicesManager.DiscoveredDevices;
+            DevicesItemsControl.ItemsSource = discoverdDevicesManager.DiscoveredDevices;
         }
     }
 }

@@ -9,15 +9,15 @@ namespace DalveTra.CoSoG2.LTC_114x
     /// </summary>
     public partial class TraceWindow : WindowBase
     {
-        private DalveTra.Lib.TextBoxTraceListener debugListener;
+        private DalveTra.Lib.TextBoxTraceListener traceListener;
 
         public TraceWindow()
         {
             InitializeComponent();
-            this.debugListener = new DalveTra.Lib.TextBoxTraceListener(this.txtTrace);
+            this.traceListener = new DalveTra.Lib.TextBoxTraceListener(this.txtTrace);
             // The listener stays in the global Trace.Listeners collection, so every Trace call
             // process-wide reaches this text box.
-            Trace.Listeners.Add(this.debugListener);
+            Trace.Listeners.Add(this.traceListener);
         }
 
         private void txtTrace_TextChanged( object sender, System.Windows.Controls.TextChangedEventArgs e )
@@ -32,7 +32,7 @@ namespace DalveTra.CoSoG2.LTC_114x
 
         private void txtTrace_MouseEnter( object sender, MouseEventArgs e )
         {
-            this.debugListener.ResetColor();
+            this.traceListener.ResetColor();
         }
     }
 }

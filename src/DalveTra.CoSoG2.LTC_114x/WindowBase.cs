@@ -28,9 +28,9 @@ namespace DalveTra.CoSoG2.LTC_114x
         /// </summary>
         public void ShowAndCenter()
         {
-            Point myPoint = Application.Current.MainWindow.PointToScreen(Mouse.GetPosition(Application.Current.MainWindow));
-            Left = myPoint.X - (Width / 2.0);
-            Top = myPoint.Y - (Height / 2.0);
+            Point mousePosition = Application.Current.MainWindow.PointToScreen(Mouse.GetPosition(Application.Current.MainWindow));
+            Left = mousePosition.X - (Width / 2.0);
+            Top = mousePosition.Y - (Height / 2.0);
             if (Left < 50)
             {
                 Left = 50;
