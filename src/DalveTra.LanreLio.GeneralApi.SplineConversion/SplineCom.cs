@@ -54,10 +54,10 @@ namespace DalveTra.LanreLio.GeneralApi.SplineConversion
             // wrong length, so it is rejected rather than cut short.
             if (data.Length % SplineSet.NrOfElements != 0)
                 throw new FormatException($"Number of float values {data.Length}, Expected a multiple of {SplineSet.NrOfElements}");
-            int nrOfValues = data.Length / SplineSet.NrOfElements;
+            int nrOfSets = data.Length / SplineSet.NrOfElements;
             List<SplineSet> result = new List<SplineSet>();
 
-            for (int i = 0; i < nrOfValues; i++)
+            for (int i = 0; i < nrOfSets; i++)
             {
                 // Each slice holds exactly NrOfElements floats, which DeserializeUpdate requires.
                 result.Add(new SplineSet(data.Slice(i * SplineSet.NrOfElements, SplineSet.NrOfElements)));
