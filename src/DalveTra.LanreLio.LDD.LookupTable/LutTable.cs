@@ -34,7 +34,7 @@ namespace DalveTra.LanreLio.LDD.LookupTable
 
         internal List<byte> ToFrameBytes()
         {
-            int reservedField = 0;
+            int checksum = 0;
             // Size covers the header and the float records; 100 records give 100 * 4 + 12 = 412
             // bytes.
             int dataSize = this.Length() * sizeof(float) + LUT_HEADER_SIZE;
@@ -43,7 +43,7 @@ namespace DalveTra.LanreLio.LDD.LookupTable
             List<byte> data = new List<byte>();
             // The checksum field starts as a zero placeholder and is overwritten after the CRC is
             // computed.
-            data.AddRange(BitConverter.GetBytes(reservedField));
+            data.AddRange(BitConverter.GetBytes(checksum));
             data.AddRange(BitConverter.GetBytes(dataSize));
             data.AddRange(BitConverter.GetBytes(optionalDataS));
             foreach (float r in this.Records)
@@ -54,11 +54,11 @@ namespace DalveTra.LanreLio.LDD.LookupTable
 
             // The CRC covers everything after the checksum field, so the placeholder value does
             // not affect it.
-            reservedField = (int)LUT_CalcCrc(data.Skip(sizeof(uint)));
-            byte[] tmp = BitConverter.GetBytes(reservedField);
+            checksum = (int)LUT_CalcCrc(data.Skip(sizeof(uint)));
+            byte[] checksumBytes = BitConverter.GetBytes(checksum);
             for (int i = 0; i < 4; i++)
             {
-                data[i] = tmp[i];
+                data[i] = checksumBytes[i];
             }
 
             return data;
