@@ -92,11 +92,11 @@ namespace DalveTra.LanreLio.LDD.LookupTable
             {
                 if (((CRC & 0x80000000) != 0))
                 {
-                    CRC = (uint)(((CRC << 1) ^ 0x4C11DB7) & 0xffffffff);
+                    CRC = ((CRC << 1) ^ 0x4C11DB7) & 0xffffffff;
                 }
                 else
                 {
-                    CRC = (uint)((CRC << 1) & 0xffffffff);
+                    CRC = (CRC << 1) & 0xffffffff;
                 }
             }
 
