@@ -139,9 +139,7 @@ namespace DalveTra.LanreLio.LDD.LookupTable
 
             try
             {
-                var status = meQuerySet.Query(lanreLioPacket).Payload.ReadUint8();
-
-                return status;
+                return meQuerySet.Query(lanreLioPacket).Payload.ReadUint8();
             }
             catch (Exception ex)
             {
