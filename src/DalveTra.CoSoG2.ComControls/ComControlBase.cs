@@ -77,7 +77,7 @@ namespace DalveTra.CoSoG2.ComControls
         {
             get
             {
-                return (byte)meParInstCache;
+                return meParInstCache;
             }
             set
             {

@@ -263,7 +263,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                 // TextChanged compares like with like. With NrOfDecimals 2, an actual of 1.23456
                 // is shown as "1.23" and stored as 1.23, so leaving "1.23" in the box counts as
                 // unchanged.
-                displayValue = StringToDynamicParse(originalDisplayText, (dynamic)ParActual.GetType());
+                displayValue = StringToDynamicParse(originalDisplayText, ParActual.GetType());
                 // Text set from the device value must not count as user input, otherwise every
                 // read would mark the parameter as changed.
                 SuppressUserInputDetection = true;
@@ -294,7 +294,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
 
             try
             {
-                var backConvert = StringToDynamicParse(TxtInput.Text,  (dynamic)ParActual.GetType());
+                var backConvert = StringToDynamicParse(TxtInput.Text,  ParActual.GetType());
                 // Input equal to the displayed actual value clears the change state, even if the
                 // text differs, such as "1.230" against "1.23". Values are compared by value, byte
                 // arrays element by element.
@@ -315,7 +315,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                         // cut to 31.
                         if (parNew.Length > (MetaData.MaxNrOfElements - 1))
                         {
-                            ParNew = parNew.Substring(0, ((int)MetaData.MaxNrOfElements) - 1);
+                            ParNew = parNew.Substring(0, MetaData.MaxNrOfElements - 1);
                             ActualIsUnequalNew = true;
                             if (DirectAccess.IsConnected())
                             {
