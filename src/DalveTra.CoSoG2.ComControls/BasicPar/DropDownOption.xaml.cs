@@ -19,8 +19,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
 
         protected override void UpdateWithChangedActualValue()
         {
-            dynamic dVal = ParActual;
-            if (dVal.GetType() != typeof(int))
+            if (ParActual.GetType() != typeof(int))
             {
                 TraceLog.Error(typeof(TraceLog), "Source Switch can only handle INT32 values! MeParID: {1}.{2}", ParActual, MeParID, MeParInst);
                 return;

@@ -82,8 +82,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             this.GateInputStatus.Clear();
             for (int i = 0; i < OptionItems.Count; ++i)
             {
-                var temp = new PropObservable<bool>(false);
-                this.GateInputStatus.Add(temp);
+                this.GateInputStatus.Add(new PropObservable<bool>(false));
             }
         }
     }

@@ -571,8 +571,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             {
                 throw new FormatException("No valid IP Detected!");
             }
-            var output = BitConverter.ToInt32(bytes);
-            return output;
+            return BitConverter.ToInt32(bytes);
         }
 
         private string Int32ToIPv4String(dynamic input)
@@ -585,8 +584,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             // The address must be an int, because GetBytes on an int yields exactly the four
             // octets.
             byte[] bytes = BitConverter.GetBytes((int)input);
-            var output = string.Format("{0}.{1}.{2}.{3}", bytes[0], bytes[1], bytes[2], bytes[3]);
-            return output;
+            return string.Format("{0}.{1}.{2}.{3}", bytes[0], bytes[1], bytes[2], bytes[3]);
         }
 
         /// <summary>
@@ -605,8 +603,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
 
             var minutes = input / 60;
 
-            var output = string.Format("{0}d.{1:D2}:{2:D2}", days, hours, minutes);
-            return output;
+            return string.Format("{0}d.{1:D2}:{2:D2}", days, hours, minutes);
         }
 
         private byte[] HexStringToByteArray(string stringValue)

@@ -102,8 +102,7 @@ namespace DalveTra.CoSoG2.ComControls.StatusBarInfo
         {
             foreach (var window in Application.Current.Windows)
             {
-                var _comControlsStatusBarInfos = ((Window)window).FindLogicalChildren<ComControlsStatusBarInfo>();
-                foreach (var comControlsStatusBarInfo in _comControlsStatusBarInfos)
+                foreach (var comControlsStatusBarInfo in ((Window)window).FindLogicalChildren<ComControlsStatusBarInfo>())
                 {
                     comControlsStatusBarItems.Add(comControlsStatusBarInfo);
                 }

@@ -72,8 +72,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 			// OptionItems.
 			GateInputStatus.Clear();
 			for (int i = 0; i < OptionItems.Count; i++) {
-				PropObservable<bool> gateInput = new PropObservable<bool>(false);
-				GateInputStatus.Add(gateInput);
+				GateInputStatus.Add(new PropObservable<bool>(false));
 			}
 		}
 		private void Rectangle1_MouseEnterLeave(object sender, MouseEventArgs Args)
