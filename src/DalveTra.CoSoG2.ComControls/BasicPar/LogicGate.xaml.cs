@@ -52,17 +52,17 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
 
             for (int i = 0; i < OptionItems.Count; ++i)
             {
-                var temp = OptionItems[i].Number;
+                var bitPos = OptionItems[i].Number;
                 // Bit 31 is reserved for the gate output. Returning here keeps inputs already set
                 // in this pass and skips the output update.
-                if (temp > 30)
+                if (bitPos > 30)
                 {
                     TraceLog.Error("Bit number > 30 is not possible for LogicGate!");
                     return;
                 }
                 // Index i lines up with OptionItems because the collection-changed handler keeps
                 // both lists the same length.
-                GateInputStatus[i].Value = bitArray[temp];
+                GateInputStatus[i].Value = bitArray[bitPos];
             }
             // The sign bit is the output, so any negative status value shows the output as on.
             GateOutputStatus.Value = bitArray[31];

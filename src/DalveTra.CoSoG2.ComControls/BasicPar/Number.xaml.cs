@@ -213,7 +213,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
         internal override void UpdateValuesFromSibling(ComControlBase sibling, UpdateSiblingsEventArgs e)
         {
             Dispatcher.VerifyAccess();
-            var siblingsNumbers = (Number)sibling;
+            var siblingNumber = (Number)sibling;
 
             // Set during the update so the TextChanged or value change caused here does not raise
             // UpdateSiblings again and bounce between linked controls.
@@ -223,24 +223,24 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                 case UpdateSiblingsEventArgs.Options.ActualValueChanged:
                     // The sender is also in the sibling set; skipping itself avoids re-applying
                     // its own value.
-                    if (!ReferenceEquals(this,siblingsNumbers))
+                    if (!ReferenceEquals(this,siblingNumber))
                     {
-                        SetActualValue(siblingsNumbers.ParActual, true);
+                        SetActualValue(siblingNumber.ParActual, true);
                     }
                     break;
 
                 case UpdateSiblingsEventArgs.Options.UserInputChanged:
-                    if (!ReferenceEquals(this, siblingsNumbers))
+                    if (!ReferenceEquals(this, siblingNumber))
                     {
-                        TxtInput.Text = siblingsNumbers.TxtInput.Text;
+                        TxtInput.Text = siblingNumber.TxtInput.Text;
                     }
                     break;
 
                 case UpdateSiblingsEventArgs.Options.MetaDataChanged:
                     // Range text depends on MetaData, so it is rebuilt after the metadata is
                     // copied.
-                    this.MetaData = siblingsNumbers.MetaData;  
-                    this.MeParTypeName = siblingsNumbers.MeParTypeName;  
+                    this.MetaData = siblingNumber.MetaData;  
+                    this.MeParTypeName = siblingNumber.MeParTypeName;  
                     ValueRangeText      = GetRangeText();
                     break;
 

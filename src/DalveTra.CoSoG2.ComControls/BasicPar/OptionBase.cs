@@ -93,9 +93,9 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                     this.OptionItems = siblingAsOption.OptionItems;
                     // Logs once at the first out-of-range entry and stops; later entries are not
                     // checked.
-                    foreach (OptionItem o in OptionItems)
+                    foreach (OptionItem item in OptionItems)
                     {
-                        if (o.Number > this.MetaData.Max || o.Number < this.MetaData.Min)
+                        if (item.Number > this.MetaData.Max || item.Number < this.MetaData.Min)
                         {
                             TraceLog.Error("Defined Number is out of Range! MeParID: {0}.{1}", this.MeParID, this.MeParInst);
                             break;
@@ -130,15 +130,15 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
 
             // Matching is exact and case-sensitive; SingleOrDefault throws if two items share the
             // same Option text.
-            OptionItem oi = OptionItems.Where(p => p.Option == newXmlValue).SingleOrDefault();
-            if (oi == null)
+            OptionItem optionItem = OptionItems.Where(p => p.Option == newXmlValue).SingleOrDefault();
+            if (optionItem == null)
             {
                 TraceLog.Warn("Parameter {0}; MeParID {1}.{2}; Value '{3}' not found!", this.ParName, this.MeParID, this.MeParInst, newXmlValue);
             }
             else
             {
                 // Only the user selection is set; the actual value is not written here.
-                this.UserSelectedIndex.Value = this.OptionItems.IndexOf(oi);
+                this.UserSelectedIndex.Value = this.OptionItems.IndexOf(optionItem);
             }
         }
 

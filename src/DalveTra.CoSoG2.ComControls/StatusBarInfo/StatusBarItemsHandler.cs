@@ -79,9 +79,9 @@ namespace DalveTra.CoSoG2.ComControls.StatusBarInfo
                     // it.
                     Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                     {
-                        foreach (var csbii in comControlsStatusBarItems)
+                        foreach (var statusBarInfo in comControlsStatusBarItems)
                         {
-                            csbii.UpdateContent(currentState, unsavedElementsName);
+                            statusBarInfo.UpdateContent(currentState, unsavedElementsName);
                         }
                     }));
                 }

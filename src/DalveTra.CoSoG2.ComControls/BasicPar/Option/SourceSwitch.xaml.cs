@@ -43,11 +43,11 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
       // value never marks a pending change.
       SuppressUserInputDetection = true;
       // With duplicate Numbers the last matching option wins.
-      var ap = OptionItems.Where(p => p.Number == ParActual).LastOrDefault();
+      var foundItem = OptionItems.Where(p => p.Number == ParActual).LastOrDefault();
 
-      if (ap != null)
+      if (foundItem != null)
       {
-        UserSelectedIndex.Value = OptionItems.IndexOf(ap);
+        UserSelectedIndex.Value = OptionItems.IndexOf(foundItem);
         ActualIsUnequalNew = false;
         ParNew = ParActual;
         ChangedIcon1.IconHide();
@@ -134,9 +134,9 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
       SelectedRadioButtons.Clear();
       for (int i = 0; i < OptionItems.Count; i++)
       {
-        var op = new PropObservable<bool?>(false, i);
-        SelectedRadioButtons.Add(op);
-        op.PropObservableChanged += ObservableBool_PropObservableChanged;
+        var radioButtonState = new PropObservable<bool?>(false, i);
+        SelectedRadioButtons.Add(radioButtonState);
+        radioButtonState.PropObservableChanged += ObservableBool_PropObservableChanged;
       }
     }
     private void RadioButton_Loaded(object sender, System.Windows.RoutedEventArgs e)
