@@ -67,8 +67,8 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar.Option
 
         public void SetNewValue(int number)
         {
-            // Item numbers must be unique for the same reason. An unknown number leaves the
-            // selection unchanged and only writes a warning.
+            // SingleOrDefault throws if two items carry the same Number, so item numbers must be
+            // unique. An unknown number leaves the selection unchanged and only writes a warning.
             var selectedItem = OptionItems.SingleOrDefault(item => item.Number == number);
             if (selectedItem == null)
             {
