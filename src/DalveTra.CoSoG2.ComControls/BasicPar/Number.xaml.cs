@@ -213,7 +213,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
         internal override void UpdateValuesFromSibling(ComControlBase sibling, UpdateSiblingsEventArgs e)
         {
             Dispatcher.VerifyAccess();
-            var siblingsNumbers = (Number)sibling;
+            var siblingNumber = (Number)sibling;
 
             // Set during the update so the TextChanged or value change caused here does not raise
             // UpdateSiblings again and bounce between linked controls.
@@ -223,24 +223,24 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                 case UpdateSiblingsEventArgs.Options.ActualValueChanged:
                     // The sender is also in the sibling set; skipping itself avoids re-applying
                     // its own value.
-                    if (!ReferenceEquals(this,siblingsNumbers))
+                    if (!ReferenceEquals(this,siblingNumber))
                     {
-                        SetActualValue(siblingsNumbers.ParActual, true);
+                        SetActualValue(siblingNumber.ParActual, true);
                     }
                     break;
 
                 case UpdateSiblingsEventArgs.Options.UserInputChanged:
-                    if (!ReferenceEquals(this, siblingsNumbers))
+                    if (!ReferenceEquals(this, siblingNumber))
                     {
-                        TxtInput.Text = siblingsNumbers.TxtInput.Text;
+                        TxtInput.Text = siblingNumber.TxtInput.Text;
                     }
                     break;
 
                 case UpdateSiblingsEventArgs.Options.MetaDataChanged:
                     // Range text depends on MetaData, so it is rebuilt after the metadata is
                     // copied.
-                    this.MetaData = siblingsNumbers.MetaData;  
-                    this.MeParTypeName = siblingsNumbers.MeParTypeName;  
+                    this.MetaData = siblingNumber.MetaData;  
+                    this.MeParTypeName = siblingNumber.MeParTypeName;  
                     ValueRangeText      = GetRangeText();
                     break;
 
@@ -263,7 +263,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                 // TextChanged compares like with like. With NrOfDecimals 2, an actual of 1.23456
                 // is shown as "1.23" and stored as 1.23, so leaving "1.23" in the box counts as
                 // unchanged.
-                displayValue = StringToDynamicParse(originalDisplayText, (dynamic)ParActual.GetType());
+                displayValue = StringToDynamicParse(originalDisplayText, ParActual.GetType());
                 // Text set from the device value must not count as user input, otherwise every
                 // read would mark the parameter as changed.
                 SuppressUserInputDetection = true;
@@ -294,7 +294,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
 
             try
             {
-                var backConvert = StringToDynamicParse(TxtInput.Text,  (dynamic)ParActual.GetType());
+                var backConvert = StringToDynamicParse(TxtInput.Text,  ParActual.GetType());
                 // Input equal to the displayed actual value clears the change state, even if the
                 // text differs, such as "1.230" against "1.23". Values are compared by value, byte
                 // arrays element by element.
@@ -315,7 +315,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
                         // cut to 31.
                         if (parNew.Length > (MetaData.MaxNrOfElements - 1))
                         {
-                            ParNew = parNew.Substring(0, ((int)MetaData.MaxNrOfElements) - 1);
+                            ParNew = parNew.Substring(0, MetaData.MaxNrOfElements - 1);
                             ActualIsUnequalNew = true;
                             if (DirectAccess.IsConnected())
                             {
@@ -571,8 +571,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             {
                 throw new FormatException("No valid IP Detected!");
             }
-            var output = BitConverter.ToInt32(bytes);
-            return output;
+            return BitConverter.ToInt32(bytes);
         }
 
         private string Int32ToIPv4String(dynamic input)
@@ -585,8 +584,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
             // The address must be an int, because GetBytes on an int yields exactly the four
             // octets.
             byte[] bytes = BitConverter.GetBytes((int)input);
-            var output = string.Format("{0}.{1}.{2}.{3}", bytes[0], bytes[1], bytes[2], bytes[3]);
-            return output;
+            return string.Format("{0}.{1}.{2}.{3}", bytes[0], bytes[1], bytes[2], bytes[3]);
         }
 
         /// <summary>
@@ -605,8 +603,7 @@ namespace DalveTra.CoSoG2.ComControls.BasicPar
 
             var minutes = input / 60;
 
-            var output = string.Format("{0}d.{1:D2}:{2:D2}", days, hours, minutes);
-            return output;
+            return string.Format("{0}d.{1:D2}:{2:D2}", days, hours, minutes);
         }
 
         private byte[] HexStringToByteArray(string stringValue)

@@ -79,9 +79,9 @@ namespace DalveTra.CoSoG2.ComControls.StatusBarInfo
                     // it.
                     Application.Current.Dispatcher.Invoke(System.Windows.Threading.DispatcherPriority.Background, new Action(() =>
                     {
-                        foreach (var csbii in comControlsStatusBarItems)
+                        foreach (var statusBarInfo in comControlsStatusBarItems)
                         {
-                            csbii.UpdateContent(currentState, unsavedElementsName);
+                            statusBarInfo.UpdateContent(currentState, unsavedElementsName);
                         }
                     }));
                 }
@@ -102,8 +102,7 @@ namespace DalveTra.CoSoG2.ComControls.StatusBarInfo
         {
             foreach (var window in Application.Current.Windows)
             {
-                var _comControlsStatusBarInfos = ((Window)window).FindLogicalChildren<ComControlsStatusBarInfo>();
-                foreach (var comControlsStatusBarInfo in _comControlsStatusBarInfos)
+                foreach (var comControlsStatusBarInfo in ((Window)window).FindLogicalChildren<ComControlsStatusBarInfo>())
                 {
                     comControlsStatusBarItems.Add(comControlsStatusBarInfo);
                 }
