@@ -2,11 +2,11 @@ using DalveTra.LanreLio.Core;
 
 namespace DalveTra.LanreLio.Core {
   public class ExtendedCommands {
-    public ExtendedCommands(LanreLioQuerySet inMeQuerySet) {
-      MeQuerySet1 = inMeQuerySet;
+    public ExtendedCommands(LanreLioQuerySet querySet) {
+      this.querySet = querySet;
     }
 
-    private LanreLioQuerySet MeQuerySet1;
+    private LanreLioQuerySet querySet;
 
     /// <summary>
     /// Sends "CS" followed by the rate as a 32-bit value in a '%' packet. Any failure is rethrown
@@ -19,7 +19,7 @@ namespace DalveTra.LanreLio.Core {
         LanreLioVarConvert.AddUint32(req.Payload, newBaudRate);
 
         DalveTra.LanreLio.Core.LanreLioPacket response;
-        MeQuerySet1.Set(req, out response);
+        querySet.Set(req, out response);
       }
       catch (System.Exception e) {
         throw new ComCommandException(string.Format("Speed Change failed: Address: {0}, Detail: {1}", address, e.Message), e);
@@ -45,7 +45,7 @@ namespace DalveTra.LanreLio.Core {
           LanreLioG2Cmd.AddValue(req.Payload, type, element);
         }
 
-        MeQuerySet1.Set(req, out _);
+        querySet.Set(req, out _);
       }
       catch (System.Exception e) {
         throw new ComCommandException(string.Format("Set ME Value failed: Address: {0}, Detail: {1}", Adr, e.Message), e);
