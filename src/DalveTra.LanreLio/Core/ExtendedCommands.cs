@@ -1,5 +1,3 @@
-using DalveTra.LanreLio.Core;
-
 namespace DalveTra.LanreLio.Core {
   public class ExtendedCommands {
     public ExtendedCommands(LanreLioQuerySet querySet) {
@@ -18,8 +16,7 @@ namespace DalveTra.LanreLio.Core {
         LanreLioVarConvert.AddString(req.Payload, "CS");
         LanreLioVarConvert.AddUint32(req.Payload, newBaudRate);
 
-        DalveTra.LanreLio.Core.LanreLioPacket response;
-        querySet.Set(req, out response);
+        querySet.Set(req, out _);
       }
       catch (System.Exception e) {
         throw new ComCommandException(string.Format("Speed Change failed: Address: {0}, Detail: {1}", address, e.Message), e);

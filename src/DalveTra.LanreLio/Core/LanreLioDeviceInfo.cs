@@ -1,5 +1,3 @@
-using DalveTra.LanreLio.Core;
-
 namespace DalveTra.LanreLio.Core;
 
 public class LanreLioDeviceInfo
