@@ -48,7 +48,7 @@ public class LanreLioDeviceInfo
         // Parameter 100 gives the type number and 102 the serial number, both read from the device
         // at its own address.
         device.DeviceTypeNr = cmd.GetINT32Value(device.DeivceAddress, 100, 1);
-        device.SerialNumber = cmd.GetINT32Value(device.DeivceAddress, 102, 1);
+        device.SerialNumber = cmd.GetINT32Value(device.DeivceAddress, (ushort)ParID.DeviceSerialNumber, 1);
 
         string deviceTypeName = device.DeviceTypeNr switch
         {
