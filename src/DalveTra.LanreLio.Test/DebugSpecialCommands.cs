@@ -428,13 +428,13 @@ namespace DalveTra.LanreLio.Test
 		private void G2TestBigParLimits()
 		{
 
-			float[] x = new float[5];
-			x[0] = 1.0f;
-			x[1] = 2.0f;
-			x[2] = 2.5f;
-			x[3] = 3.0f;
-			x[4] = 4.0f;
-			lanreLioG2Cmd.SetBigData(null, 9999, 2, LanreLioG2Cmd.MeParType.Parameter_float32, x);
+			float[] values = new float[5];
+			values[0] = 1.0f;
+			values[1] = 2.0f;
+			values[2] = 2.5f;
+			values[3] = 3.0f;
+			values[4] = 4.0f;
+			lanreLioG2Cmd.SetBigData(null, 9999, 2, LanreLioG2Cmd.MeParType.Parameter_float32, values);
 			float[] read = (float[])lanreLioG2Cmd.GetBigData(null, 9999, 2, LanreLioG2Cmd.MeParType.Parameter_float32);
 		}
 
@@ -561,7 +561,7 @@ namespace DalveTra.LanreLio.Test
 		{
 			string csvPath = ConsoleHelper.ReadString("CSV file to load: ");
 			// This is a second G2 command object over the same query set as the field.
-			var lanreLioG2QuerySet = new LanreLioG2Cmd(lanreLioQuerySet);
+			var g2Cmd = new LanreLioG2Cmd(lanreLioQuerySet);
 
 			Console.WriteLine("Parsing file...");
 			// The file is checked against the LUT1321 limits while it is parsed. Only the first
@@ -569,7 +569,7 @@ namespace DalveTra.LanreLio.Test
 			var tableList = LutParseFile.ParseCSV(csvPath, LutLimits.LUT1321_LIMITS);
 
 			Console.WriteLine("Downloading table instance 1");
-			lanreLioG2QuerySet.SetBigData(null, 3200, 1, LanreLioG2Cmd.MeParType.Parameter_float32, tableList[0].GetLUTRecords().ToArray());
+			g2Cmd.SetBigData(null, 3200, 1, LanreLioG2Cmd.MeParType.Parameter_float32, tableList[0].GetLUTRecords().ToArray());
 			Console.WriteLine("Download successful");
 			Console.WriteLine();
 		}

@@ -74,7 +74,7 @@ namespace DalveTra.LanreLio.Test
             Console.WriteLine("Reading multiple values with one command:");
 
 
-            List<LanreLioG2Cmd.BulkParElement> stringObjects = new List<LanreLioG2Cmd.BulkParElement>()
+            List<LanreLioG2Cmd.BulkParElement> bulkElements = new List<LanreLioG2Cmd.BulkParElement>()
             {
                 // Set all parameters you want to read by a command.
                 // Needed for each parameter: Parameter ID, Instance, Type and Name
@@ -85,10 +85,10 @@ namespace DalveTra.LanreLio.Test
 
             // The results are read back from the same element objects after this call, so the list
             // must not be rebuilt in between.
-            lanreLioG2Cmd.BulkParRead(null, stringObjects);
+            lanreLioG2Cmd.BulkParRead(null, bulkElements);
 
-            // read values afterwards from string objects
-            foreach (LanreLioG2Cmd.BulkParElement element in stringObjects)
+            // read values afterwards from the elements
+            foreach (LanreLioG2Cmd.BulkParElement element in bulkElements)
             {
                 ConsoleHelper.WriteGreen(string.Format("{0}: {1}", element.Parent, element.Value));
             }
