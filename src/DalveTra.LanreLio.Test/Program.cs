@@ -1,4 +1,3 @@
-using FTD2XX_NET;
 using System;
 using DalveTra.Core.Threading;
 using DalveTra.LanreLio.Core;
@@ -145,7 +144,7 @@ namespace DalveTra.LanreLio.Test
             Console.WriteLine("Try to open the FTDI first FTDI interface...");
 
             var phyWrapperFtdi = new LanreLioPhyFTDI();
-            ((FTDI)phyWrapperFtdi).OpenByIndex(0);
+            phyWrapperFtdi.OpenByIndex(0);
 
             // 57600 is the same baud rate used for the serial port path.
             phyWrapperFtdi.LanreLioSetDefaultSettings(57600);
