@@ -646,9 +646,9 @@ namespace DalveTra.LanreLio.Test
             usbPowerSwitcher.OpenByDescription("PowerSwitcher");
             usbPowerSwitcher.LanreLioSetDefaultSettings(57600);
 
-            LanreLioBasicCmd mainDevice = new LanreLioBasicCmd(new LanreLioQuerySet(usbPowerSwitcher));
+            LanreLioBasicCmd powerSwitcher = new LanreLioBasicCmd(new LanreLioQuerySet(usbPowerSwitcher));
             // Writing 1 before the loop makes each cycle start from the same state, switched on.
-            mainDevice.SetINT32Value(0, 2010, 1, 1);
+            powerSwitcher.SetINT32Value(0, 2010, 1, 1);
             
 
 
@@ -656,11 +656,11 @@ namespace DalveTra.LanreLio.Test
             while (true)
             {
                 Console.WriteLine("Disable Power");
-                mainDevice.SetINT32Value(0, 2010, 1, 0);
+                powerSwitcher.SetINT32Value(0, 2010, 1, 0);
                 // Power stays off for 3 s before it is enabled again. The stopwatch starts only
                 // after the enable write.
                 Thread.Sleep(3000);
-                mainDevice.SetINT32Value(0, 2010, 1, 1);
+                powerSwitcher.SetINT32Value(0, 2010, 1, 1);
                 Console.WriteLine("Power Enabled");
                 sw.Restart();
                 while (true)
