@@ -69,18 +69,18 @@ namespace DalveTra.CoSoG2.LDD_113xZy
 
             // Interface connector 
             interfaceConnector = new Connector();
-            interfaceConnector.FirmwareVersionMin = 1.4f;
-            interfaceConnector.FirmwareVersionMax = 1.49f;
+            interfaceConnector.FirmwareVersionMin = GlobalSettings.FirmwareVersionMin;
+            interfaceConnector.FirmwareVersionMax = GlobalSettings.FirmwareVersionMax;
 
-            interfaceConnector.FirmwareVersionFwUpdaterMin = 1.4f;
-            interfaceConnector.FirmwareVersionFwUpdaterMax = 1.49f;
+            interfaceConnector.FirmwareVersionFwUpdaterMin = GlobalSettings.FirmwareVersionFwUpdaterMin;
+            interfaceConnector.FirmwareVersionFwUpdaterMax = GlobalSettings.FirmwareVersionFwUpdaterMax;
 
             interfaceConnector.LiveConnectionCriteria.Ftdi.Use = true;
             interfaceConnector.LiveConnectionCriteria.Ftdi.TryConnecting = true;
             interfaceConnector.LiveConnectionCriteria.Ftdi.SpeedChangeHigh = 921600;
 
-            interfaceConnector.LiveConnectionCriteria.General.DeviceIdentification = "9023-LDD-113x G2    ";
-            interfaceConnector.LiveConnectionCriteria.General.BranchId = 0;
+            interfaceConnector.LiveConnectionCriteria.General.DeviceIdentification = GlobalSettings.IdentificationString;
+            interfaceConnector.LiveConnectionCriteria.General.BranchId = GlobalSettings.BranchId;
 
             // Start connecting
             interfaceConnector.StartConnecting();
@@ -170,7 +170,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
         {
             XmlExportImportConfigBase.XSettings xsettings = new XmlExportImportConfigBase.XSettings();
             xsettings.Path = path;
-            xsettings.IdentificationString = "9023-LDD-113x G2    ";
+            xsettings.IdentificationString = GlobalSettings.IdentificationString;
             xsettings.ConfigurationSoftwareVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
             CoSoG2ComControlsRegistration.ExportConfig(xsettings);
@@ -180,7 +180,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
         {
             XmlExportImportConfigBase.XSettings xsettings = new XmlExportImportConfigBase.XSettings();
             xsettings.Path = path;
-            xsettings.IdentificationString = "9023-LDD-113x G2    ";
+            xsettings.IdentificationString = GlobalSettings.IdentificationString;
             xsettings.ConfigurationSoftwareVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
             CoSoG2ComControlsRegistration.ImportConfig(xsettings);
@@ -196,7 +196,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
             {
                 XmlExportImportConfigBase.XSettings xsettings = new XmlExportImportConfigBase.XSettings();
                 xsettings.Path = dlgSave.FileName;
-                xsettings.IdentificationString = "9023-LDD-113x G2    ";
+                xsettings.IdentificationString = GlobalSettings.IdentificationString;
                 xsettings.ConfigurationSoftwareVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
                 try
@@ -220,7 +220,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
             {
                 XmlExportImportConfigBase.XSettings xsettings = new XmlExportImportConfigBase.XSettings() { };
                 xsettings.Path = dlgOpen.FileName;
-                xsettings.IdentificationString = "9023-LDD-113x G2    ";
+                xsettings.IdentificationString = GlobalSettings.IdentificationString;
                 xsettings.ConfigurationSoftwareVersion = System.Reflection.Assembly.GetExecutingAssembly().GetName().Version;
 
                 try
