@@ -382,13 +382,13 @@ namespace DalveTra.CoSoG2.LDD_113xZy
             try
             {
                 // Let device update values only will querying is needed
-                if (autoUpdate || singleSequenceStart || basicCmd.GetINT32Value(null, (ushort)0x5BCC, 1) == 0)
+                if (autoUpdate || singleSequenceStart || basicCmd.GetINT32Value(null, 0x5BCC, 1) == 0)
                 {
                     singleSequenceStart = false;
                     // Writing 0 starts the device's recording. The loop below then polls every 100
                     // ms until the same parameter reads 2. It leaves early on cancellation or when
                     // the version check fails, so a window being closed never stays blocked here.
-                    basicCmd.SetINT32Value(null, (ushort)0x5BCC, 1, 0);
+                    basicCmd.SetINT32Value(null, 0x5BCC, 1, 0);
                     do
                     {
                         if (threadCreator.CancellationToken.WaitHandle.WaitOne(100))
@@ -400,12 +400,12 @@ namespace DalveTra.CoSoG2.LDD_113xZy
                             return;
                         }
                     }
-                    while (basicCmd.GetINT32Value(null, (ushort)0x5BCC, 1) != 2);
+                    while (basicCmd.GetINT32Value(null, 0x5BCC, 1) != 2);
                     // The point count and averaging are read only after the recording has
                     // finished, so they match the data about to be downloaded. The rest of this
                     // method uses these values for the length check, the plot and the CSV.
-                    chartSettings.NrOfPoints = basicCmd.GetINT32Value(null, (ushort)0x5BE0, 1);
-                    chartSettings.Averaging = basicCmd.GetINT32Value(null, (ushort)0x5BE1, 1);
+                    chartSettings.NrOfPoints = basicCmd.GetINT32Value(null, 0x5BE0, 1);
+                    chartSettings.Averaging = basicCmd.GetINT32Value(null, 0x5BE1, 1);
                     // Each point averages this many ADC samples of 1 µs each. For example, an
                     // averaging of 50 gives 50 µs between points.
                     chartSettings.PointToPointTime = chartSettings.Averaging * adcSmplingTime;
@@ -414,7 +414,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
                     if (ldCurrentEnable)
                     {
                         SetUploadProgressText("Loading current values...");
-                        currentValues = g2Cmd.GetBigData(null, (ushort)0x5BD6, 1, LanreLioG2Cmd.MeParType.Float, GraphUploadProgressUpdate, chartSettings.NrOfPoints);
+                        currentValues = g2Cmd.GetBigData(null, 0x5BD6, 1, LanreLioG2Cmd.MeParType.Float, GraphUploadProgressUpdate, chartSettings.NrOfPoints);
                         SetUploadProgressText("Checking current values...");
                         // A failed check aborts the whole cycle: nothing is plotted and no CSV is
                         // written. A disabled channel skips both the download and the check and
@@ -429,7 +429,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
                     if (ldChan2Enable)
                     {
                         SetUploadProgressText("Loading channel 2 values...");
-                        chan2Values = g2Cmd.GetBigData(null, (ushort)0x5BD7, 1, LanreLioG2Cmd.MeParType.Float, GraphUploadProgressUpdate, chartSettings.NrOfPoints);
+                        chan2Values = g2Cmd.GetBigData(null, 0x5BD7, 1, LanreLioG2Cmd.MeParType.Float, GraphUploadProgressUpdate, chartSettings.NrOfPoints);
                         SetUploadProgressText("Checking channel 2 values...");
                         if (!CheckLddChartData(chan2Values, "PDCurrent"))
                         {

@@ -119,8 +119,8 @@ public partial class LddTopWindow
         {
             // The metadata of instance 1 of the table parameter holds the number of elements the
             // device can hold.
-            var meta = this.g2Cmd.GetMetaData(null, LookupTableParameterId, (byte)1);
-            return (int)meta.MaxNrOfElements;
+            var meta = this.g2Cmd.GetMetaData(null, LookupTableParameterId, 1);
+            return meta.MaxNrOfElements;
         }
         catch (ComCommandException ex)
         {
@@ -136,7 +136,7 @@ public partial class LddTopWindow
     private void DownloadLookupTable(float[] values)
     {
         // Send process with progress report
-        g2Cmd.SetBigData(null, LookupTableParameterId, (byte)1, LanreLioG2Cmd.MeParType.Float32,
+        g2Cmd.SetBigData(null, LookupTableParameterId, 1, LanreLioG2Cmd.MeParType.Float32,
             values, LookupTableProgressUpdate);
     }
 

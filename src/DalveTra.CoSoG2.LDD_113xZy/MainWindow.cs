@@ -304,7 +304,7 @@ namespace DalveTra.CoSoG2.LDD_113xZy
                 
                 DalveTra.LanreLio.Core.LanreLioG2Cmd lanreLioG2Cmd = new DalveTra.LanreLio.Core.LanreLioG2Cmd(interfaceConnector.QuerySet);
 
-                string errorlog = lanreLioG2Cmd.GetBigData(null, 0x0460, (byte)1, LanreLioG2Cmd.MeParType.read, null, 0);
+                string errorlog = lanreLioG2Cmd.GetBigData(null, 0x0460, 1, LanreLioG2Cmd.MeParType.read, null, 0);
 
                 errorlog = errorlog.Replace("\n", "\r\n");
 
