@@ -132,17 +132,17 @@ namespace DalveTra.CoSoG2.BasicWindows
         /// </summary>
         private string ReadStatusTextTolerant()
         {
-            object obj;
+            object statusText;
             try
             {
-                g2Cmd.GetBigData(null, 9000, 1, LanreLioG2Cmd.MeParType.STRING, out obj);
+                g2Cmd.GetBigData(null, 9000, 1, LanreLioG2Cmd.MeParType.STRING, out statusText);
             }
             catch (ComCommandException ex)
             {
-                obj = "Error during status text read!";
+                statusText = "Error during status text read!";
                 TraceLog.Warn("Exception: {0}", ex.Message);
             }
-            return (string)obj;
+            return (string)statusText;
         }
 
         private void ComLost()
