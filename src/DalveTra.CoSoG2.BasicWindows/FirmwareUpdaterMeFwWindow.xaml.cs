@@ -368,7 +368,7 @@ namespace DalveTra.CoSoG2.BasicWindows
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                progUpdate.Value = (double)progress;
+                progUpdate.Value = progress;
             }));
         }
 
