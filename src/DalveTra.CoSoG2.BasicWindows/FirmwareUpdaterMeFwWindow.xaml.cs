@@ -229,7 +229,7 @@ namespace DalveTra.CoSoG2.BasicWindows
                 }
 
                 //Download the data
-                byte[] data = new byte[0x50 * 9];
+                byte[] data = new byte[LanreLioG2Cmd.FirmwarePieceSize];
 
                 using (BinaryReader binReader = new(File.Open(selectedMeFwFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
