@@ -74,12 +74,12 @@ namespace DalveTra.CoSoG2.BasicWindows
                 // scrolling while the pointer is over it.
                 e.Handled = true;
 
-                var e2 = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta);
-                e2.RoutedEvent = UIElement.MouseWheelEvent;
-                e2.Source = sender;
+                var forwardedEvent = new MouseWheelEventArgs(e.MouseDevice, e.Timestamp, e.Delta);
+                forwardedEvent.RoutedEvent = UIElement.MouseWheelEvent;
+                forwardedEvent.Source = sender;
 
                 var parent = ((Control)sender).Parent as UIElement;
-                parent.RaiseEvent(e2);
+                parent.RaiseEvent(forwardedEvent);
             }
         }
     }
