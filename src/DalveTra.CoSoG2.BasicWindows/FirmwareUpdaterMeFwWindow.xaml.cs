@@ -132,17 +132,17 @@ namespace DalveTra.CoSoG2.BasicWindows
         /// </summary>
         private string ReadStatusTextTolerant()
         {
-            object obj;
+            object statusText;
             try
             {
-                g2Cmd.GetBigData(null, 9000, 1, LanreLioG2Cmd.MeParType.STRING, out obj);
+                g2Cmd.GetBigData(null, 9000, 1, LanreLioG2Cmd.MeParType.STRING, out statusText);
             }
             catch (ComCommandException ex)
             {
-                obj = "Error during status text read!";
+                statusText = "Error during status text read!";
                 TraceLog.Warn("Exception: {0}", ex.Message);
             }
-            return (string)obj;
+            return (string)statusText;
         }
 
         private void ComLost()
@@ -229,7 +229,7 @@ namespace DalveTra.CoSoG2.BasicWindows
                 }
 
                 //Download the data
-                byte[] data = new byte[0x50 * 9];
+                byte[] data = new byte[LanreLioG2Cmd.FirmwarePieceSize];
 
                 using (BinaryReader binReader = new(File.Open(selectedMeFwFile, FileMode.Open, FileAccess.Read, FileShare.Read)))
                 {
@@ -368,7 +368,7 @@ namespace DalveTra.CoSoG2.BasicWindows
         {
             Application.Current.Dispatcher.BeginInvoke(DispatcherPriority.Normal, new Action(() =>
             {
-                progUpdate.Value = (double)progress;
+                progUpdate.Value = progress;
             }));
         }
 
